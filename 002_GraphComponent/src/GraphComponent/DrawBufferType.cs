@@ -1,0 +1,9 @@
+namespace GraphComponent
+{
+	public enum DrawBufferType
+	{
+		GDIPlus,
+		WinApi,
+		RazorWinApi,
+	}
+}

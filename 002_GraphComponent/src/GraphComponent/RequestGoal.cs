@@ -1,0 +1,9 @@
+namespace GraphComponent
+{
+	public enum RequestGoal
+	{
+		Min,
+		Average,
+		Max,
+	}
+}

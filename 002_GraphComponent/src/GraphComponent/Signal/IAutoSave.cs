@@ -1,0 +1,7 @@
+namespace GraphComponent.Signal
+{
+	interface IAutoSave
+	{
+		bool AutoSave();
+	}
+}

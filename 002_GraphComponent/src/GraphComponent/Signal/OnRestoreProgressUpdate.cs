@@ -1,0 +1,4 @@
+namespace GraphComponent.Signal
+{
+	public delegate void OnRestoreProgressUpdate(long nProgress);
+}

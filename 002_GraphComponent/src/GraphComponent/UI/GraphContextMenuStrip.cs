@@ -1,0 +1,3 @@
+namespace GraphComponent.UI {
+	using System.Windows.Forms;
+}
