@@ -307,7 +307,7 @@ namespace GraphComponent
 			// are clamped to.
 			double scaleOffset = _GetOctaveBase(_precision / 10);
 			double limitMin = Math.Max(_minValue, scaleOffset);
-			double limitMax = Math.Min(_maxValue, AxisScale[0]);
+			double limitMax = Math.Min(_maxValue, _weight[0]);
 			// Determine grid step. Grid step must be a value of 10^^K
 			double scaleOffsetNorm = _GetOctaveBase(limitMin);
 			// Pixel width of one decade.

@@ -1,5 +1,5 @@
-using GraphComponent.Libraries;
-using GraphComponent.Libraries.Signals;
+using Libraries;
+using Libraries.Signals;
 
 namespace GraphComponent
 {

@@ -8,6 +8,7 @@ using System.Drawing.Printing;
 using System.Text;
 using System.Windows.Forms;
 using Libraries;
+using GraphComponent.Helpers;
 using Libraries.Drawing;
 using Libraries.Globalization;
 using Libraries.MenuBuilderLib;
@@ -1150,7 +1151,7 @@ namespace GraphComponent
 				// one block per visible graph.
 				for (int i = 0; i < VisibleGraphsCount; i++)
 				{
-					var data = (VisibleGraphs[i].Plotter as PlotterY_t)?.DataSource;
+					IDataSourceTable data = (VisibleGraphs[i].Plotter as PlotterY_t)?.DataSource;
 					        data = data ?? (VisibleGraphs[i].Plotter as PlotterXY)?.DataSource;
 					sb.Clear();
 					ExportSignalToText(sb, VisibleGraphs[i].Name, data);
@@ -2103,7 +2104,7 @@ namespace GraphComponent
 				return;
 			int w = _impl.GetYAxisWidth(_yAxesPanel.DrawBuffer, _yAxesPanel.Width);
 			Rectangle yHeadR = new Rectangle(w * axis.IndexVisible, 0, w, _yHeadPanel.Height);
-			Rectangle yHeadRGraph = _impl.GetGraphImageRect(axis, yHeadR, AnchorXY.Top | AnchorXY.Center);
+			Rectangle yHeadRGraph = _impl.GetGraphImageRect(axis, yHeadR, AnchorXY.CenterTop);
 			if( yHeadRGraph.Contains(e.Location) )
 			{
 				// Clicking an axis makes its first visible graph active.
@@ -2173,7 +2174,7 @@ namespace GraphComponent
 				// The axis rectangle is shifted by the scroll offset so it matches the mouse
 				// location in the panel.
 				yR.Offset(-_yAxesScroll.Value, 0);
-				Rectangle yRGraph = _impl.GetGraphImageRect(axis, yR, AnchorXY.Top | AnchorXY.Center);
+				Rectangle yRGraph = _impl.GetGraphImageRect(axis, yR, AnchorXY.CenterTop);
 				if( yRGraph.Contains(e.Location) )
 				{
 					_impl.Graphs.ActiveItem = axis.VisibleGraphs[0];
@@ -3210,8 +3211,8 @@ namespace GraphComponent
 				_impl.ShowSightPoint = value;
 				// The header also shows the sight-point column while the point is shown.
 				_impl.Header.ViewType = value ?
-					HeaderTool.ViewTypes.Internal_And_SightPoint:
-					HeaderTool.ViewTypes.NotEmpty_Internal;
+					HeaderTool.ViewTypes.CaptionAndValue:
+					HeaderTool.ViewTypes.Caption;
 				if( _impl.SightPointAvailable )
 				{
 					if( _impl.Header.Visible )
@@ -3472,7 +3473,7 @@ namespace GraphComponent
 		/// </summary>
 		private bool _GetDraggedMarkerAnchor(Point currentLocation, Point startLocation, out AnchorXY anchor)
 		{
-			anchor = AnchorXY.Top | AnchorXY.Center;
+			anchor = AnchorXY.CenterTop;
 			if( _mouseHoverMarker == null )
 				return false;
 			Point markerScreenPos = _markerInfo.MarkerPos;
@@ -3506,7 +3507,7 @@ namespace GraphComponent
 				else if( dY > -textH2 && dY < textH2 )
 					anchY = AnchorY.Middle;
 			}
-			anchor = anchX | anchY;
+			anchor = (AnchorXY)((int)anchX | (int)anchY);
 			return true;
 		}
 		#endregion
@@ -4008,7 +4009,7 @@ namespace GraphComponent
 		#endregion
 
 		#region Each drawing panel type
-		private DrawBufferType _drawType = DrawBufferType.GdiPlus;
+		private DrawBufferType _drawType = DrawBufferType.GDIPlus;
 		[Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
 		public DrawBufferType DrawType
 		{

@@ -2,11 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using Altalia.Libraries;
-using Altalia.Libraries.Drawing;
-using Altalia.Libraries.Globalization;
-using Altalia.Libraries.Signals;
-using Altalia.Libraries.Themes;
+using Libraries;
+using Libraries.Drawing;
+using Libraries.Globalization;
+using Libraries.Signals;
+using Libraries.Themes;
 using GraphComponent.Graph;
 using GraphComponent.Graph.Headers;
 using GraphComponent.Graph.SightPoint;
@@ -22,6 +22,7 @@ namespace GraphComponent
 	internal class GraphControlImpl : IDisposable
 	{
 		private readonly GraphCollection _graphs = new GraphCollection();
+		public Marker.GroupingType MarkerGroupingType;
 		private bool _disposed;
 		private bool _trackX = true, _trackY = true;
 		private double _xRangeToTrack = 60;
@@ -359,7 +360,7 @@ namespace GraphComponent
 
 			if (Check.Valid(_sightPoint))
 			{
-				if (seek_result == AxisTracker.Result.NoTracking)
+				if (seek_result == AxisTracker.Result.NoTrack)
 					_UpdateSightPointData();
 				else if (track_left_right != null)
 				{
@@ -417,7 +418,7 @@ namespace GraphComponent
 					var yAxesBackBrushInactivePen = _yAxisBackBrushInactiveToPen.GetPen(_yAxisBackBrushInactive.Info);
 					foreach (Axis axis in _axes.VisibleItems)
 					{
-						Rectangle yAxisImageRect = GetGraphImageRect(axis, headRect, AnchorXY.XCenterYTop);
+						Rectangle yAxisImageRect = GetGraphImageRect(axis, headRect, AnchorXY.CenterTop);
 						if (!yAxisImageRect.IsEmpty && yAxisImageRect.IntersectsWith(clipRect))
 							axis.DrawImage(g, yAxisImageRect, axis.BrushDescr ?? _yAxisGroupBrush.Info);
 						graphRight = headRect.Right - 1;
@@ -425,7 +426,7 @@ namespace GraphComponent
 							break;
 						if(graphRight >= clipRect.Left)
 						{
-							var pen = (_theme.CreatedFrom == Theme.BuiltIn.Classic ? yAxesBackBrushInactivePen : _yAxisScalePen.Info);
+							var pen = (_theme.CreatedFrom == Theme.BuiltIn.Light ? yAxesBackBrushInactivePen : _yAxisScalePen.Info);
 							g.DrawLine(pen, graphRight, scale0, graphRight, graphBottom);
 						}
 						headRect.Offset(yAxesWidth, 0);
@@ -698,7 +699,7 @@ namespace GraphComponent
 							continue;
 
 						double sp_screenY = Math.Floor(graph.Axis.ValueToScreen(spData.Value));
-						if (Plotter.GetClipCode(clipSp, sp_screenX, sp_screenY) != LineClipResult.Inside)
+						if (Plotter.GetClipCode(clipSp, sp_screenX, sp_screenY) != Plotter.ClipCode.None)
 							continue;
 
 						int spRadius = _sightPointSize / 2;
@@ -837,7 +838,7 @@ namespace GraphComponent
 			int innerTop;
 			if (y_anchor == AnchorY.Bottom)
 				innerTop = imageArea.Height - 1 - imageSize.Height - 2; // with a bit of indentation
-			else if (y_anchor == AnchorY.Center)
+			else if (y_anchor == AnchorY.Middle)
 				innerTop = (imageArea.Height - imageSize.Height)/2;
 			else /*Top*/
 				innerTop = 2; // with a bit of indentation
@@ -927,7 +928,7 @@ namespace GraphComponent
 					Rectangle headRect = new Rectangle(0, _graphSize.Height + 1, axesWidth, clipRect.Height - _graphSize.Height);
 					foreach (Axis axis in axes)
 					{
-						Rectangle yAxisImageRect = GetGraphImageRect(axis, headRect, AnchorXY.XCenterYTop);
+						Rectangle yAxisImageRect = GetGraphImageRect(axis, headRect, AnchorXY.CenterTop);
 						if (!yAxisImageRect.IsEmpty && yAxisImageRect.IntersectsWith(clipRect))
 							axis.DrawImage(g, yAxisImageRect, axis.BrushDescr ?? _yAxisGroupBrush.Info);
 						headRect.Offset(axesWidth, 0);
@@ -949,7 +950,7 @@ namespace GraphComponent
 				if (_yAxesLabelSource != null && axes.Count != 0)
 				{
 					int labelHeight = GetXLabelHeight(g);
-					var pen = GraphControlTheme.GetXAxisLabelColor(Theme, XLabel.ColorRole.ForegroundPen).Info;
+					var pen = GraphControlTheme.GetXAxisLabelColor(Theme, 0).Info;
 					foreach (var obj in _yAxesLabelSource.GetYAxesLabels(_axes.VisibleItems, axesWidth))
 					{
 						graphBottom = r.Height - 1;
@@ -978,7 +979,7 @@ namespace GraphComponent
 
 				// background color for axis
 				var graph_Y_bckgroud_brush = ax.BrushDescr ?? _yAxisGroupBrush.Info;
-				if (_theme.CreatedFrom == Theme.BuiltIn.ClassicLight)
+				if (_theme.CreatedFrom == Theme.BuiltIn.Light)
 					g.FillRectangle(_yAxisBackBrushInactive.Info, clip);
 				else
 					g.FillRectangle(graph_Y_bckgroud_brush, clip);
@@ -995,7 +996,7 @@ namespace GraphComponent
 					{
 						if (activeMax > 0 || activeMin < height)
 						{
-							if (_theme.CreatedFrom != Theme.BuiltIn.ClassicLight)
+							if (_theme.CreatedFrom != Theme.BuiltIn.Light)
 							{
 								if (activeMin > 0)
 									g.FillRectangle(_graphBackBrush.Info, 3, activeMin, 3, 2);
@@ -1026,7 +1027,7 @@ namespace GraphComponent
 					bZero = aRangeMinY == height;
 					if (aRangeMaxY > aRangeMinY)
 					{
-						if (_theme.CreatedFrom != Theme.BuiltIn.ClassicLight)
+						if (_theme.CreatedFrom != Theme.BuiltIn.Light)
 							g.FillRectangle(yAxisGroupBrushedPen, Rectangle.FromLTRB(width - 4, aRangeMinY, width - 1, aRangeMaxY + 1));
 						else
 							g.FillRectangle(graph_Y_bckgroud_brush, Rectangle.FromLTRB(width - 4, aRangeMinY, width - 1, aRangeMaxY + 1));
@@ -1081,7 +1082,7 @@ namespace GraphComponent
 							width - 1, tickPos);
 				}
 
-				if (_theme.CreatedFrom != Theme.BuiltIn.ClassicLight)
+				if (_theme.CreatedFrom != Theme.BuiltIn.Light)
 					g.DrawLine(_yAxisBackBrushInactiveToPen.GetPen(_yAxisBackBrushInactive.Info), width, 0, width, height);
 				else
 					g.DrawLine(ax == linkedAxis ? _yAxisScalePen.Info : _yAxisScalePenDotted.GetPen(_yAxisScalePen.Info), width, 0, width, height);
@@ -1125,7 +1126,7 @@ namespace GraphComponent
 						const int yShift = 0;
 						g.FillRectangle(_yAxisBackBrushInactive.Info, -xShift, yShift, nameWidth, nameHeight);
 						g.DrawString(axisName, _yAxisNameFont.Info, graph_Y_bckgroud_brush, -xShift, yShift, _format);
-						if (_theme.CreatedFrom == Theme.BuiltIn.ClassicLight)
+						if (_theme.CreatedFrom == Theme.BuiltIn.Light)
 						{
 							var pen = ax.PenDescr ?? _yAxisGroupBrushToPen.GetPen(_yAxisGroupBrush.Info);
 							g.DrawRectangle(pen, -xShift, yShift, nameWidth, nameHeight);
@@ -1150,7 +1151,7 @@ namespace GraphComponent
 						new Point(zeroArrowX + zeroArrowShift, zeroArrowY + zeroArrowSize),
 						new Point(zeroArrowX - zeroArrowShift, zeroArrowY + zeroArrowSize),
 					};
-					if (_theme.CreatedFrom == Theme.BuiltIn.ClassicLight)
+					if (_theme.CreatedFrom == Theme.BuiltIn.Light)
 						g.FillPolygon(graph_Y_bckgroud_brush, zeroArrowPoints, FillMode.Alternate);
 					else
 						g.DrawPolygon(_yAxisBackBrushActiveToPen.GetPen(_yAxisBackBrushActive.Info), zeroArrowPoints);
@@ -1482,7 +1483,8 @@ namespace GraphComponent
 
 		internal int AddYAxis(Axis axis)
 		{
-			return _axes.Add(axis);
+			_axes.Add(axis);
+			return _axes.Count - 1;
 		}
 		
 		public IYAxesLabelsSource YAxesLabelsSource

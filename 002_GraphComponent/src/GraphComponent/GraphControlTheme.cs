@@ -98,7 +98,7 @@ namespace GraphComponent
         public static Theme CreateDefaultDarkTheme()
         {
             var theme = new Theme();
-            theme.CreatedFrom = Theme.BuiltIn.Night;
+            theme.CreatedFrom = Theme.BuiltIn.Dark;
             theme.AddElements(new ThemeElement[]
             {
                 new ThemePen(GraphSignalForePenID + "1", GraphRes.GraphSignalForePen + "1", Color.FromArgb(128, 255, 128)),

@@ -55,6 +55,14 @@ namespace GraphComponent
 
 		public static int	GroupsCount { get { return 3; } }
 
+		/// <summary>
+		/// How the host sorts markers into groups; this version keeps the group given to each marker.
+		/// </summary>
+		public enum GroupingType
+		{
+			None,
+		}
+
 		public int	Group
 		{
 			get { return _group; }
@@ -142,7 +150,7 @@ namespace GraphComponent
 			int dd = CrossSize/2 + 1;
 			// The extra pixel keeps the box off the cross arm when it sits centred on the other
 			// axis.
-			int xd = textHalfWidth + dd + (AnchorY == AnchorY.Center? 1 : 0);
+			int xd = textHalfWidth + dd + (AnchorY == AnchorY.Middle? 1 : 0);
 			int yd = textHalfHeght + dd + (AnchorX == AnchorX.Center? 1 : 0);
 
 			if (AnchorX == AnchorX.Right)
@@ -154,7 +162,7 @@ namespace GraphComponent
 
 			if (AnchorY == AnchorY.Top)
 				y += yd - textHalfHeght;
-			else if (AnchorY == AnchorY.Center)
+			else if (AnchorY == AnchorY.Middle)
 				y -= textHalfHeght;
 			else if (AnchorY == AnchorY.Bottom)
 				y -= yd + textHalfHeght;

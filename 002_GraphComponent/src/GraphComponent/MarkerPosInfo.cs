@@ -24,7 +24,7 @@ namespace GraphComponent
 			ConnectedGraph = graph;
 			PointIndex = pointIndex;
 			// Markers made from a bare point are anchored top-centre by default.
-			Anchor = AnchorXY.TopCenter;
+			Anchor = AnchorXY.CenterTop;
 		}
 
 		public MarkerPosInfo(Marker marker, GraphWrapper graph, long pointIndex)

@@ -93,7 +93,7 @@ namespace GraphComponent
 
             Libraries.PointD bestPoint = new Libraries.PointD (double.NaN, double.NaN);
             dist2 = int.MaxValue;
-            AnchorXY anchor = AnchorXY.Left | AnchorXY.Bottom;
+            AnchorXY anchor = AnchorXY.LeftBottom;
 
             string addInfo;
             long iPoint;
@@ -148,12 +148,12 @@ namespace GraphComponent
                         if (ty1 < ty2)
                             {
                             bestPoint = _Data[i].MinPoint;
-                            anchor = AnchorXY.Left | AnchorXY.Bottom;
+                            anchor = AnchorXY.LeftBottom;
                             }
                         else
                             {
                             bestPoint = _Data[i].MaxPoint;
-                            anchor = AnchorXY.Left | AnchorXY.Top;
+                            anchor = AnchorXY.LeftTop;
                             }
                         }
                     }

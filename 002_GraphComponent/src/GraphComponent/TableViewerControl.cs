@@ -210,7 +210,7 @@ namespace GraphComponent
                     for (int sx = 0; sx < Math.Min(line.cells.Count, _grid.ColumnCount); sx++)
                     {
                         if (line.cells[sx].style == TableScreenData.CellStyle.Default)
-                            _grid[sx, sy].Style = DefaultStyles[(int)TableScreenData.CellStyle.Caching].overrideStyle;
+                            _grid[sx, sy].Style = DefaultStyles[(int)TableScreenData.CellStyle.Grayed].overrideStyle;
                     }
                 }
             }
@@ -1866,15 +1866,15 @@ namespace GraphComponent
         {
             DefaultStyles[(int)TableScreenData.CellStyle.Default] = new StyleOverride(_grid.DefaultCellStyle);
             DefaultStyles[(int)TableScreenData.CellStyle.Default].overrideStyle.ForeColor = SystemColors.ControlText;
-            DefaultStyles[(int)TableScreenData.CellStyle.Caching] = new StyleOverride(_grid.DefaultCellStyle);
-            DefaultStyles[(int)TableScreenData.CellStyle.Caching].overrideStyle.ForeColor = SystemColors.GrayText;
-            DefaultStyles[(int)TableScreenData.CellStyle.Caching].overrideStyle.SelectionForeColor = Color.Black;
-            DefaultStyles[(int)TableScreenData.CellStyle.Caching].overrideStyle.SelectionBackColor = Color.LightGray;
-            DefaultStyles[(int)TableScreenData.CellStyle.CacheFault] = new StyleOverride(_grid.DefaultCellStyle);
-            DefaultStyles[(int)TableScreenData.CellStyle.CacheFault].overrideStyle.BackColor = Color.Red;
-            DefaultStyles[(int)TableScreenData.CellStyle.CacheFault].overrideStyle.ForeColor = Color.White;
-            DefaultStyles[(int)TableScreenData.CellStyle.CacheFault].overrideStyle.SelectionForeColor = Color.White;
-            DefaultStyles[(int)TableScreenData.CellStyle.CacheFault].overrideStyle.SelectionBackColor = Color.DarkRed;
+            DefaultStyles[(int)TableScreenData.CellStyle.Grayed] = new StyleOverride(_grid.DefaultCellStyle);
+            DefaultStyles[(int)TableScreenData.CellStyle.Grayed].overrideStyle.ForeColor = SystemColors.GrayText;
+            DefaultStyles[(int)TableScreenData.CellStyle.Grayed].overrideStyle.SelectionForeColor = Color.Black;
+            DefaultStyles[(int)TableScreenData.CellStyle.Grayed].overrideStyle.SelectionBackColor = Color.LightGray;
+            DefaultStyles[(int)TableScreenData.CellStyle.Error] = new StyleOverride(_grid.DefaultCellStyle);
+            DefaultStyles[(int)TableScreenData.CellStyle.Error].overrideStyle.BackColor = Color.Red;
+            DefaultStyles[(int)TableScreenData.CellStyle.Error].overrideStyle.ForeColor = Color.White;
+            DefaultStyles[(int)TableScreenData.CellStyle.Error].overrideStyle.SelectionForeColor = Color.White;
+            DefaultStyles[(int)TableScreenData.CellStyle.Error].overrideStyle.SelectionBackColor = Color.DarkRed;
 
         }
         #endregion

@@ -34,4 +34,13 @@ namespace Libraries {
             return (d1 < d2) ? d1 : d2;
         }
     }
+
+    public static class DoubleExtensions {
+        /// <summary>
+        /// True for NaN and both infinities.
+        /// </summary>
+        public static bool IsNanOrInfinity(this double value) {
+            return !Check.Valid(value);
+        }
+    }
 }

@@ -2,14 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 
-using Altalia.Serialization;
+using Libraries.Serialization;
 using Libraries;
 using Libraries.Signals;
 using GraphComponent.Editor.Undo;
 
 namespace GraphComponent.Signals
 {
-    public class SignalSimpleSorted : SignalSimple
+    public class SignalSimpleSorted : SignalSimple, IDataSource
     {
         /// <summary>
         /// Ignores samples with an invalid time or a time already present. The series never starts

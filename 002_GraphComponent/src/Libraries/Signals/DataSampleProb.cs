@@ -25,7 +25,7 @@ namespace Libraries.Signals
 
                 // Any goal other than Min or Max returns the average.
                 default:
-                case RequestGoal.Value:
+                case RequestGoal.Average:
                     return ValueAverage;
             }
         }

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using FileIntf;
+using static Libraries.Signals.FileIntf;
 
 namespace Libraries.Signals
 {
@@ -29,7 +29,7 @@ namespace Libraries.Signals
          // propagates, so no file handle is left open.
          try
          {
-            InitStoredMappingStorage(rez, fileName, allowTestResume ? OpenMode.ResumeTest : OpenMode.Read, typeToVerif,
+            InitStoredMappingStorage(rez, fileName, allowTestResume ? OpenMode.Append : OpenMode.Read, typeToVerif,
                iMinPointsBeforeStore, out revealedPtsCnt);
             return rez;
          }

@@ -49,4 +49,19 @@ namespace Libraries.Signals
     {
         bool GetGraphData(IAxis xAxis, ref GraphSampleProb[] data, AbortFlag asyncAbort);
     }
+
+    // data source for both table and graph views
+    public interface IDataSource : IDataSourceTable, IDataSourceGraph
+    {
+    }
+
+    // data source whose graph data also carries probability
+    public interface IDataSourceWithProb : IDataSource, IDataSourceGraphWithProb
+    {
+    }
+
+    // data source with probability in every point, in the graph and in the table
+    public interface IDataSourceWithProbPoint : IDataSourceWithProb, IDataSourceTableProb
+    {
+    }
 }

@@ -245,7 +245,7 @@ namespace Libraries.Signals
 
             _pointCountForFirstStore = pointsCntForFirstStore;
 
-            LoadReason reason = allowTestResume ? LoadReason.OpenAsResume : LoadReason.OpenAsImport;
+            LoadReason reason = allowTestResume ? LoadReason.OpenWrite : LoadReason.OpenRead;
 
             // create first indexer
             FileMapperCache.Inst.LockPageUnload();

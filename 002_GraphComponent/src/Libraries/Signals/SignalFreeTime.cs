@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using Libraries.Main;
 
 
 namespace Libraries.Signals
@@ -942,7 +941,7 @@ namespace Libraries.Signals
                         // counts as damage too.
                         if (double.IsNaN(curSample.Time) || double.IsInfinity(curSample.Time) || curSample.Time <= lastTime)
                         {
-                            throw new Exception(string.Format(Libraries.Localization.SignalLocalization.localiz_RstrWrn_PartlyDamagedIndexer.GetTranslation(), curPoint));
+                            throw new Exception(string.Format(SignalLocalization.localiz_RstrWrn_PartlyDamagedIndexer.GetTranslation(), curPoint));
                         }
                         lastTime = curSample.Time;
 
@@ -969,7 +968,7 @@ namespace Libraries.Signals
                             sample_i.MaxSample != combinedRanges[i2].MaxSample ||
                             sample_i.MinSample != combinedRanges[i2].MinSample)
                         {
-                            throw new Exception(string.Format(Libraries.Localization.SignalLocalization.localiz_RstrWrn_PartlyDamagedIndexer.GetTranslation(), curPoint));
+                            throw new Exception(string.Format(SignalLocalization.localiz_RstrWrn_PartlyDamagedIndexer.GetTranslation(), curPoint));
                         }
 
                         combinedRanges[i2 + 1].Union(ref sample_i);
@@ -1008,7 +1007,7 @@ namespace Libraries.Signals
             // deletes their files, so no partly filled store remains.
             if (PointsCnt > 0)
             {
-                logLine = Libraries.Localization.SignalLocalization.localiz_RstrErr_InvalidDestSignal.GetTranslation();
+                logLine = SignalLocalization.localiz_RstrErr_InvalidDestSignal.GetTranslation();
                 throw new Exception(logLine);
             }
 
@@ -1044,7 +1043,7 @@ namespace Libraries.Signals
             }
 
             if (result.SamplesAdded == 0 && !allowEmptyFile)
-                throw new Exception(Libraries.Localization.SignalLocalization.localiz_RstrErr_EmptySignalFile.GetTranslation());
+                throw new Exception(SignalLocalization.localiz_RstrErr_EmptySignalFile.GetTranslation());
 
             return result;
         }
@@ -1077,7 +1076,7 @@ namespace Libraries.Signals
                 // samples that can be read.
                 if (!ApplyStoredConfig(configData, ref configDataPos) || configDataPos != configData.Length)
                 {
-                    logLine = String.Format(Libraries.Localization.SignalLocalization.localiz_RstrErr_HeaderDamaged.GetTranslation(), this.Name);
+                    logLine = String.Format(SignalLocalization.localiz_RstrErr_HeaderDamaged.GetTranslation(), this.Name);
                 }
 
                 if (samplesCntAllowedToCopy == 0)
@@ -1173,13 +1172,13 @@ namespace Libraries.Signals
                 {
                     if (logLine.Length > 0)
                         logLine += "\r\n";
-                    logLine += String.Format(Libraries.Localization.SignalLocalization.localiz_RstrInf_SignalRestored.GetTranslation(), this.Name);
+                    logLine += String.Format(SignalLocalization.localiz_RstrInf_SignalRestored.GetTranslation(), this.Name);
                     if (sourceSamplesCnt != result.SamplesAdded)
                     {
                         if (sourceSamplesCnt > result.SamplesAdded)
-                            logLine += "(" + String.Format(Libraries.Localization.SignalLocalization.localiz_RstrInf_NotRestorablePointsInfo.GetTranslation(), sourceSamplesCnt - (long)result.SamplesAdded) + ")";
+                            logLine += "(" + String.Format(SignalLocalization.localiz_RstrInf_NotRestorablePointsInfo.GetTranslation(), sourceSamplesCnt - (long)result.SamplesAdded) + ")";
                         else
-                            logLine += "(" + String.Format(Libraries.Localization.SignalLocalization.localiz_RstrInf_AdditionalRestoredPointsInfo.GetTranslation(), (long)result.SamplesAdded - sourceSamplesCnt) + ")";
+                            logLine += "(" + String.Format(SignalLocalization.localiz_RstrInf_AdditionalRestoredPointsInfo.GetTranslation(), (long)result.SamplesAdded - sourceSamplesCnt) + ")";
                     }
                 }
             }

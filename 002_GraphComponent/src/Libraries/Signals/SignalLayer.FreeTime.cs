@@ -312,7 +312,7 @@ namespace Libraries.Signals
                 pointsBeforeFirstStore = _PointsCntBeforeFirstStore / 20L;
             bool bCreateAutoRes;
             SignalLayerIndexer newIndexer;
-            if (_storage.CurMode == StoragePlaceMode.Memory)
+            if (_storage.CurMode == FileMapperStorage.StorageModeEx.MemoryBased)
                 newIndexer = new SignalLayerIndexer("", this, LoadReason.CreateMemoryBased, 0, _fileAccessErrRegistrator, out bCreateAutoRes);
             else
                 newIndexer = new SignalLayerIndexer(this.FileNameMask, this, LoadReason.CreateNew, pointsBeforeFirstStore, _fileAccessErrRegistrator, out bCreateAutoRes);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Windows.Forms;
-using Libraries.ExceptionsHandler;
 
 namespace Libraries.Signals
 {
@@ -275,7 +274,7 @@ namespace Libraries.Signals
             bool tt;
             SignalLayerFixedFreqProbValIndexer nextLayerIndexer;
             // Memory layers make memory layers; otherwise the next layer gets its own file.
-            if (_storage.CurMode == FileMapperStorage.StorageModeEx.Memory)
+            if (_storage.CurMode == FileMapperStorage.StorageModeEx.MemoryBased)
                 nextLayerIndexer = new SignalLayerFixedFreqProbValIndexer("", this, LoadReason.CreateMemoryBased,
                     _lowLayerUsesProbSamples, 0, _fileAccessErrRegistrator, out tt);
             else // pointcnt only affects to create these

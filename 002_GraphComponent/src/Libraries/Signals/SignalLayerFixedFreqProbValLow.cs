@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Windows.Forms;
-using Libraries.ExceptionsHandler;
 
 
 namespace Libraries.Signals
@@ -202,7 +201,7 @@ namespace Libraries.Signals
 
             bool tt;
             SignalLayerFixedFreqProbValIndexer newLayer;
-            if (_storage.CurMode == FileMapperStorage.StorageModeEx.Memory)
+            if (_storage.CurMode == FileMapperStorage.StorageModeEx.MemoryBased)
                 newLayer = new SignalLayerFixedFreqProbValIndexer("", this, LoadReason.CreateMemoryBased,
                     true,
                     0, _fileAccessErrRegistrator, out tt);

@@ -162,7 +162,7 @@ namespace Libraries.Signals
                 return new DataRangeProb();
             }
 
-            DataRangeProb result = new DataRangeProb(ref new_point);
+            DataRangeProb result = new DataRangeProb(new_point);
             while (true)
             {
                 if (!iterator.GetNextPoint(ref new_point))
@@ -218,7 +218,7 @@ namespace Libraries.Signals
                 return new DataRange();
             }
 
-            DataRange result = new DataRange(ref new_point);
+            DataRange result = new DataRange(new_point);
             while (true)
             {
                 if (!iterator.GetNextPoint(ref new_point))
@@ -505,7 +505,7 @@ namespace Libraries.Signals
             bool pointsCntWasAutoRestored;
             SignalLayerFreeTime newIndexer;
 
-            if (_storage.CurMode == LoadReason.CreateMemoryBased)
+            if (_storage.CurMode == FileMapperStorage.StorageModeEx.MemoryBased)
             {
                 // In-memory indices supported only for in-memory data!
                 newIndexer = new SignalLayerIndexer("", this, LoadReason.CreateMemoryBased, 0, _fileAccessErrRegistrator, out pointsCntWasAutoRestored);
@@ -664,7 +664,7 @@ namespace Libraries.Signals
             bool pointsCntWasAutoRestored;
             SignalLayerFreeTime newIndexer;
 
-            if (Storage.CurMode == LoadReason.CreateMemoryBased)
+            if (Storage.CurMode == FileMapperStorage.StorageModeEx.MemoryBased)
             {
                 // In-memory indices supported only for in-memory data!
                 newIndexer = new SignalLayerProbValIndexer("", this, LoadReason.CreateMemoryBased,

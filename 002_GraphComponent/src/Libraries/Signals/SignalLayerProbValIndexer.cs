@@ -274,7 +274,7 @@ namespace Libraries.Signals
         pointsBeforeFirstStore = _PointsCntBeforeFirstStore / 20L; // для нижних слоёв - коэффициент уменьшения
       bool pointsCntWasAutoRestored;
       SignalLayerProbValIndexer lowerLevel;
-      if (_storage.CurMode == StorageType.Memory)
+      if (_storage.CurMode == FileMapperStorage.StorageModeEx.MemoryBased)
         lowerLevel = new SignalLayerProbValIndexer("", this, LoadReason.CreateMemoryBased, _lowLayerUsesProbSamples, 0, _fileAccessErrRegistrator, out pointsCntWasAutoRestored);
       else
         lowerLevel = new SignalLayerProbValIndexer(FileNameMask, this, LoadReason.CreateNew, _lowLayerUsesProbSamples, pointsBeforeFirstStore, _fileAccessErrRegistrator, out pointsCntWasAutoRestored);

@@ -376,7 +376,7 @@ namespace Libraries.Signals
             // level's preallocation, matching the 20:1 reduction per level.
             if (pointsCountBeforeFirstStoreOverride < 0) pointsCountBeforeFirstStoreOverride = _PointsCntBeforeFirstStore/20;
             bool pointsCntWasAutoRestored;
-            if (_storage.CurMode == FileMapperStorage.StorageMode.MemoryBased)
+            if (_storage.CurMode == FileMapperStorage.StorageModeEx.MemoryBased)
             {
                 return new SignalLayerProbValIndexer("", this, LoadReason.CreateMemoryBased, true, 0, _fileAccessErrRegistrator, out pointsCntWasAutoRestored);
             }

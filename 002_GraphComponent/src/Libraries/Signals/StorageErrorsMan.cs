@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using FileIntf;
+using static Libraries.Signals.FileIntf;
 
 namespace Libraries.Signals
 {

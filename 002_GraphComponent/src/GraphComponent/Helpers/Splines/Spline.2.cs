@@ -1,4 +1,5 @@
 using System;
+using Libraries;
 
 namespace GraphComponent.Helpers.Splines
 {

@@ -1,8 +1,9 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using Libraries.Themes;
 
-namespace GraphComponent
+namespace Libraries.Drawing
 {
     /// <summary>
     /// Encapsulate GDI/GDI+ rendering functionality
@@ -40,7 +41,25 @@ namespace GraphComponent
         /// <param name="str"></param>
         /// <param name="fnt"></param>
         /// <returns></returns>
-        public abstract SizeF MeasureString(string str, ThemeFont fnt);
+        public abstract SizeF MeasureString(string str, FontDescr fnt);
+        /// <summary>
+        /// Height in pixels of a text line in the specified font at the vertical resolution of
+        /// this buffer; a fractional height is rounded up when roundUp is set, else truncated
+        /// </summary>
+        public int GetFontHeight(FontDescr fnt, bool roundUp)
+        {
+            float height = FontCache.Global.Get(fnt).GetHeight(DpiY);
+            return roundUp ? (int)Math.Ceiling(height) : (int)height;
+        }
+        /// <summary>
+        /// New GDI+ buffer of the rectangle's size holding a copy of that part of this buffer
+        /// </summary>
+        public DrawBuffer GetPart(Rectangle rect)
+        {
+            DrawBufferGdiPlus part = new DrawBufferGdiPlus(rect.Size);
+            DrawTo(part.Graphics, new Rectangle(Point.Empty, rect.Size), rect);
+            return part;
+        }
         /// <summary>
         /// Horizontal resolution value
         /// </summary>
@@ -109,7 +128,7 @@ namespace GraphComponent
         /// <param name="y1">The y-coordinate of the first point.</param>
         /// <param name="x2">The x-coordinate of the second point.</param>
         /// <param name="y2">The y-coordinate of the second point.</param>
-        public abstract void DrawLine(IThemeColor col, int x1, int y1, int x2, int y2);
+        public abstract void DrawLine(PenDescr col, int x1, int y1, int x2, int y2);
 
         /// <summary>
         /// Draws a line connecting the two points specified by the coordinate pairs.
@@ -119,50 +138,50 @@ namespace GraphComponent
         /// <param name="y1">The y-coordinate of the first point.</param>
         /// <param name="x2">The x-coordinate of the second point.</param>
         /// <param name="y2">The y-coordinate of the second point.</param>
-        public abstract void DrawLine(IThemeColor col, float x1, float y1, float x2, float y2);
+        public abstract void DrawLine(PenDescr col, float x1, float y1, float x2, float y2);
 
         /// <summary>
         /// Draws a series of line segments that connect an array of points.
         /// </summary>
         /// <param name="col">Line color</param>
         /// <param name="points">Array of System.Drawing.Point structures that represent the points to connect.</param>
-        public abstract void DrawLines(IThemeColor col, Point[] points);
+        public abstract void DrawLines(PenDescr col, Point[] points);
 
         /// <summary>
         /// Draws a rectangle outline
         /// </summary>
         /// <param name="col">Border line color</param>
         /// <param name="rect"></param>
-        public abstract void DrawRectangle(IThemeColor col, Rectangle rect);
+        public abstract void DrawRectangle(PenDescr col, Rectangle rect);
 
         /// <summary>
-        /// Fills the interior of a rectangle with a IThemeColor and a IThemeColor specified by the 
-        /// IThemeBrush that has been set as the current fill.
+        /// Fills the interior of a rectangle with the brush
+        /// described by col.
         /// </summary>
         /// <param name="col"></param>
         /// <param name="rect">Rectangle to fill.</param>
-        public abstract void FillRectangle(IThemeColor col, Rectangle rect);
+        public abstract void FillRectangle(BrushDescr col, Rectangle rect);
         /// <summary>
-        /// Fills the interior of a rectangle with a IThemeColor and a IThemeColor specified by the 
-        /// IThemeBrush that has been set as the current fill.
+        /// Fills the interior of a rectangle with the brush
+        /// described by col.
         /// </summary>
         /// <param name="col"></param>
         /// <param name="rect">Rectangle to fill.</param>
-        public abstract void FillRectangle(IThemeColor col, RectangleF rect);
+        public abstract void FillRectangle(BrushDescr col, RectangleF rect);
 
         /// <summary>
         /// Draw outline only
         /// </summary>
         /// <param name="col"></param>
         /// <param name="rect"></param>
-        public abstract void DrawEllipse(IThemeColor col, Rectangle rect);
+        public abstract void DrawEllipse(PenDescr col, Rectangle rect);
 
         /// <summary>
         /// Draw outline only
         /// </summary>
         /// <param name="col"></param>
         /// <param name="rect"></param>
-        public abstract void DrawEllipse(IThemeColor col, RectangleF rect);
+        public abstract void DrawEllipse(PenDescr col, RectangleF rect);
         /// <summary>
         /// Draws an ellipse
         /// </summary>
@@ -175,7 +194,7 @@ namespace GraphComponent
         /// </param>
         /// <param name="width">Width of the rectangle that defines the bounds of the ellipse.</param>
         /// <param name="height">Height of the rectangle that defines the bounds of the ellipse.</param>
-        public void DrawEllipse(IThemeColor col, int x, int y, int width, int height)
+        public void DrawEllipse(PenDescr col, int x, int y, int width, int height)
         {
             // Convenience overload. It builds the bounding rectangle and forwards to the abstract
             // Rectangle version, passing width and height as given.
@@ -194,7 +213,7 @@ namespace GraphComponent
         /// </param>
         /// <param name="width">Width of the rectangle that defines the bounds of the ellipse.</param>
         /// <param name="height">Height of the rectangle that defines the bounds of the ellipse.</param>
-        public void DrawEllipse(IThemeColor col, float x, float y, float width, float height)
+        public void DrawEllipse(PenDescr col, float x, float y, float width, float height)
         {
             // Float variant; forwards to the RectangleF overload.
             DrawEllipse(col, new RectangleF(x, y, width, height));
@@ -212,7 +231,7 @@ namespace GraphComponent
         /// </param>
         /// <param name="width">Width of the rectangle that defines the bounds of the ellipse.</param>
         /// <param name="height">Height of the rectangle that defines the bounds of the ellipse.</param>
-        public void FillEllipse(IThemeColor col, int x, int y, int width, int height)
+        public void FillEllipse(BrushDescr col, int x, int y, int width, int height)
         {
             // Builds the bounding rectangle and forwards to the abstract Rectangle version.
             FillEllipse(col, new Rectangle(x, y, width, height));
@@ -230,7 +249,7 @@ namespace GraphComponent
         /// </param>
         /// <param name="width">Width of the rectangle that defines the bounds of the ellipse.</param>
         /// <param name="height">Height of the rectangle that defines the bounds of the ellipse.</param>
-        public void FillEllipse(IThemeColor col, float x, float y, float width, float height)
+        public void FillEllipse(BrushDescr col, float x, float y, float width, float height)
         {
             // Float variant; forwards to the RectangleF overload.
             FillEllipse(col, new RectangleF(x, y, width, height));
@@ -241,13 +260,13 @@ namespace GraphComponent
         /// </summary>
         /// <param name="col"></param>
         /// <param name="rect">Rectangle that defines the bounds of the ellipse.</param>
-        public abstract void FillEllipse(IThemeColor col, Rectangle rect);
+        public abstract void FillEllipse(BrushDescr col, Rectangle rect);
         /// <summary>
         /// Draws an filled ellipse
         /// </summary>
         /// <param name="col"></param>
         /// <param name="rect">Rectangle that defines the bounds of the ellipse.</param>
-        public abstract void FillEllipse(IThemeColor col, RectangleF rect);
+        public abstract void FillEllipse(BrushDescr col, RectangleF rect);
 
         /// <summary>
         /// Draw text at specified position using specified format rect
@@ -258,7 +277,7 @@ namespace GraphComponent
         /// <param name="x">Position</param>
         /// <param name="y">Position</param>
         /// <param name="format">Text formatting options.</param>
-        public abstract void DrawString(string str, ThemeFont fnt, IThemeColor col, int x, int y, StringFormat format);
+        public abstract void DrawString(string str, FontDescr fnt, BrushDescr col, int x, int y, StringFormat format);
 
         /// <summary>
         /// Draw text at specified position using specified format rect
@@ -268,7 +287,7 @@ namespace GraphComponent
         /// <param name="col">Color to use</param>
         /// <param name="x">Position</param>
         /// <param name="y">Position</param>
-        public abstract void DrawString(string str, ThemeFont fnt, IThemeColor col, int x, int y);
+        public abstract void DrawString(string str, FontDescr fnt, BrushDescr col, int x, int y);
 
         /// <summary>
         /// Draw text in specified rectangle using specified format rect
@@ -278,7 +297,7 @@ namespace GraphComponent
         /// <param name="col">Color to use</param>
         /// <param name="clip">Rectangular area to draw within</param>
         /// <param name="format">Text formatting options.</param>
-        public abstract void DrawString(string str, ThemeFont fnt, IThemeColor col, Rectangle clip, StringFormat format);
+        public abstract void DrawString(string str, FontDescr fnt, BrushDescr col, Rectangle clip, StringFormat format);
         /// <summary>
         /// Fills the interior of a polygon defined by an array of points specified by Point structures. 
         /// This method alternates the filling mode.
@@ -286,7 +305,7 @@ namespace GraphComponent
         /// <param name="col"></param>
         /// <param name="pts">Array of Point structures that represent the vertices of the polygon to fill.</param>
         /// <param name="mode">Determines how the interior of this path is determined.</param>
-        public abstract void FillPolygon(IThemeColor col, Point[] pts, FillMode mode);
+        public abstract void FillPolygon(BrushDescr col, Point[] pts, FillMode mode);
 
         /// <summary>
         /// Fills the interior of a polygon defined by an array of points specified by Point structures. 
@@ -295,7 +314,7 @@ namespace GraphComponent
         /// <param name="col"></param>
         /// <param name="pts">Array of Point structures that represent the vertices of the polygon to fill.</param>
         /// <param name="mode">Determines how the interior of this path is determined.</param>
-        public abstract void FillPolygon(IThemeColor col, PointF[] pts, FillMode mode);
+        public abstract void FillPolygon(BrushDescr col, PointF[] pts, FillMode mode);
 
         /// <summary>
         /// Fills the interior of a polygon defined by an array of points specified by Point structures. 
@@ -303,7 +322,7 @@ namespace GraphComponent
         /// </summary>
         /// <param name="col"></param>
         /// <param name="pts">Array of Point structures that represent the vertices of the polygon to fill.</param>
-        public void FillPolygon(IThemeColor col, Point[] pts)
+        public void FillPolygon(BrushDescr col, Point[] pts)
         {
             // With Alternate fill, a point is inside when a ray from it crosses the outline an odd
             // number of times. A five-pointed star drawn as one path therefore keeps its central
@@ -316,7 +335,7 @@ namespace GraphComponent
         /// </summary>
         /// <param name="col"></param>
         /// <param name="pts">Array of Point structures that represent the vertices of the polygon to fill.</param>
-        public void FillPolygon(IThemeColor col, PointF[] pts)
+        public void FillPolygon(BrushDescr col, PointF[] pts)
         {
             // Same default fill mode as the Point[] overload.
             FillPolygon(col, pts, FillMode.Alternate);
@@ -326,7 +345,7 @@ namespace GraphComponent
         /// </summary>
         /// <param name="col"></param>
         /// <param name="pts">Array of Point structures that represent the vertices of the polygon to draw.</param>
-        public abstract void DrawPolygon(IThemeColor col, Point[] pts);
+        public abstract void DrawPolygon(PenDescr col, Point[] pts);
 
         /// <summary>
         /// Fills the interior of a polygon defined by an array of points and draw border using
@@ -337,7 +356,7 @@ namespace GraphComponent
         /// <param name="colBorder">Border (outline) color</param>
         /// <param name="pts">Array of Point structures that represent the vertices of the polygon to fill.</param>
         /// <param name="mode">Determines how the interior of this path is determined.</param>
-        public void DrawAndFillPolygon(IThemeColor colFill, IThemeColor colBorder, Point[] pts)
+        public void DrawAndFillPolygon(BrushDescr colFill, PenDescr colBorder, Point[] pts)
         {
             // Uses the same Alternate default as FillPolygon.
             DrawAndFillPolygon(colFill, colBorder, pts, FillMode.Alternate);
@@ -351,7 +370,7 @@ namespace GraphComponent
         /// <param name="colBorder">Border (outline) color</param>
         /// <param name="pts">Array of Point structures that represent the vertices of the polygon to fill.</param>
         /// <param name="mode">Determines how the interior of this path is determined.</param>
-        public abstract void DrawAndFillPolygon(IThemeColor colFill, IThemeColor colBorder, Point[] pts, FillMode mode);
+        public abstract void DrawAndFillPolygon(BrushDescr colFill, PenDescr colBorder, Point[] pts, FillMode mode);
 
         /// <summary>
         /// Draws the specified Image at the specified location and with the specified size,
@@ -460,30 +479,30 @@ namespace GraphComponent
         /// <param name="col"></param>
         /// <param name="rect"></param>
         /// <returns></returns>
-        public void DrawRectangle(IThemeColor col, int x, int y, int width, int height)
+        public void DrawRectangle(PenDescr col, int x, int y, int width, int height)
         {
             // Builds the rectangle and forwards to the abstract overload.
             DrawRectangle(col, new Rectangle(x, y, width, height));
         }
 
         /// <summary>
-        /// Fills the interior of a rectangle with a IThemeColor and a IThemeColor specified by the 
-        /// IThemeBrush that has been set as the current fill.
+        /// Fills the interior of a rectangle with the brush
+        /// described by col.
         /// </summary>
         /// <param name="col"></param>
         /// <param name="rect">Rectangle to fill.</param>
-        public void FillRectangle(IThemeColor col, int x, int y, int width, int height)
+        public void FillRectangle(BrushDescr col, int x, int y, int width, int height)
         {
             // Builds the rectangle and forwards to the abstract Rectangle overload.
             FillRectangle(col, new Rectangle(x, y, width, height));
         }
         /// <summary>
-        /// Fills the interior of a rectangle with a IThemeColor and a IThemeColor specified by the 
-        /// IThemeBrush that has been set as the current fill.
+        /// Fills the interior of a rectangle with the brush
+        /// described by col.
         /// </summary>
         /// <param name="col"></param>
         /// <param name="rect">Rectangle to fill.</param>
-        public void FillRectangle(IThemeColor col, float x, float y, float width, float height)
+        public void FillRectangle(BrushDescr col, float x, float y, float width, float height)
         {
             // Float variant; forwards to the RectangleF overload.
             FillRectangle(col, new RectangleF(x, y, width, height));

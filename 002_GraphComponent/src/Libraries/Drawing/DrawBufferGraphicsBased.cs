@@ -1,8 +1,9 @@
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using Libraries.Themes;
 
-namespace GraphComponent
+namespace Libraries.Drawing
 {
     /// <summary>
     /// System.Drawing.Graphics based DrawBuffer
@@ -39,10 +40,10 @@ namespace GraphComponent
         /// <param name="str"></param>
         /// <param name="fnt"></param>
         /// <returns></returns>
-        public override SizeF MeasureString(string str, ThemeFont fnt)
+        public override SizeF MeasureString(string str, FontDescr fnt)
         {
             // Measuring needs a Graphics for font metrics, so it forces the surface to exist.
-            return this.Graphics.MeasureString(str, fnt.Font);
+            return this.Graphics.MeasureString(str, FontCache.Global.Get(fnt));
         }
 
 
@@ -138,86 +139,86 @@ namespace GraphComponent
             Graphics.SetClip(clip, mode);
         }
 
-        public override void FillRectangle(IThemeColor col, Rectangle rect)
+        public override void FillRectangle(BrushDescr col, Rectangle rect)
         {
-            // Fills use the theme color's Brush and outlines use its Pen; both come from the same
-            // IThemeColor.
-            Graphics.FillRectangle(col.Brush, rect);
+            // Fills take the brush and outlines the pen of the global caches, so each description
+            // is created only once.
+            Graphics.FillRectangle(BrushCache.Global.Get(col), rect);
         }
-        public override void FillRectangle(IThemeColor col, RectangleF rect)
+        public override void FillRectangle(BrushDescr col, RectangleF rect)
         {
-            Graphics.FillRectangle(col.Brush, rect);
+            Graphics.FillRectangle(BrushCache.Global.Get(col), rect);
         }
-        public override void DrawLine(IThemeColor col, int x1, int y1, int x2, int y2)
+        public override void DrawLine(PenDescr col, int x1, int y1, int x2, int y2)
         {
-            Graphics.DrawLine(col.Pen, x1, y1, x2, y2);
-        }
-
-        public override void DrawLine(IThemeColor col, float x1, float y1, float x2, float y2)
-        {
-            Graphics.DrawLine(col.Pen, x1, y1, x2, y2);
+            Graphics.DrawLine(PenCache.Global.Get(col), x1, y1, x2, y2);
         }
 
-        public override void DrawLines(IThemeColor col, Point[] points)
+        public override void DrawLine(PenDescr col, float x1, float y1, float x2, float y2)
         {
-            Graphics.DrawLines(col.Pen, points);
+            Graphics.DrawLine(PenCache.Global.Get(col), x1, y1, x2, y2);
         }
 
-        public override void DrawRectangle(IThemeColor col, Rectangle rect)
+        public override void DrawLines(PenDescr col, Point[] points)
         {
-            Graphics.DrawRectangle(col.Pen, rect);
+            Graphics.DrawLines(PenCache.Global.Get(col), points);
         }
 
-        public override void DrawEllipse(IThemeColor col, Rectangle rect)
+        public override void DrawRectangle(PenDescr col, Rectangle rect)
         {
-            Graphics.DrawEllipse(col.Pen, rect);
-        }
-        public override void DrawEllipse(IThemeColor col, RectangleF rect)
-        {
-            Graphics.DrawEllipse(col.Pen, rect);
+            Graphics.DrawRectangle(PenCache.Global.Get(col), rect);
         }
 
-        public override void FillEllipse(IThemeColor col, Rectangle rect)
+        public override void DrawEllipse(PenDescr col, Rectangle rect)
         {
-            Graphics.FillEllipse(col.Brush, rect);
+            Graphics.DrawEllipse(PenCache.Global.Get(col), rect);
         }
-        public override void FillEllipse(IThemeColor col, RectangleF rect)
+        public override void DrawEllipse(PenDescr col, RectangleF rect)
         {
-            Graphics.FillEllipse(col.Brush, rect);
-        }
-
-        public override void DrawString(string str, ThemeFont fnt, IThemeColor col, int x, int y, StringFormat format)
-        {
-            Graphics.DrawString(str, fnt.Font, col.Brush, x, y, format);
+            Graphics.DrawEllipse(PenCache.Global.Get(col), rect);
         }
 
-        public override void DrawString(string str, ThemeFont fnt, IThemeColor col, int x, int y)
+        public override void FillEllipse(BrushDescr col, Rectangle rect)
         {
-            Graphics.DrawString(str, fnt.Font, col.Brush, x, y);
+            Graphics.FillEllipse(BrushCache.Global.Get(col), rect);
+        }
+        public override void FillEllipse(BrushDescr col, RectangleF rect)
+        {
+            Graphics.FillEllipse(BrushCache.Global.Get(col), rect);
         }
 
-        public override void DrawString(string str, ThemeFont fnt, IThemeColor col, Rectangle clip, StringFormat format)
+        public override void DrawString(string str, FontDescr fnt, BrushDescr col, int x, int y, StringFormat format)
         {
-            Graphics.DrawString(str, fnt.Font, col.Brush, clip, format);
+            Graphics.DrawString(str, FontCache.Global.Get(fnt), BrushCache.Global.Get(col), x, y, format);
         }
-        public override void FillPolygon(IThemeColor col, Point[] pts, FillMode mode)
+
+        public override void DrawString(string str, FontDescr fnt, BrushDescr col, int x, int y)
         {
-            Graphics.FillPolygon(col.Brush, pts, mode);
+            Graphics.DrawString(str, FontCache.Global.Get(fnt), BrushCache.Global.Get(col), x, y);
         }
-        public override void FillPolygon(IThemeColor col, PointF[] pts, FillMode mode)
+
+        public override void DrawString(string str, FontDescr fnt, BrushDescr col, Rectangle clip, StringFormat format)
         {
-            Graphics.FillPolygon(col.Brush, pts, mode);
+            Graphics.DrawString(str, FontCache.Global.Get(fnt), BrushCache.Global.Get(col), clip, format);
         }
-        public override void DrawPolygon(IThemeColor col, Point[] pts)
+        public override void FillPolygon(BrushDescr col, Point[] pts, FillMode mode)
         {
-            Graphics.DrawPolygon(col.Pen, pts);
+            Graphics.FillPolygon(BrushCache.Global.Get(col), pts, mode);
         }
-        public override void DrawAndFillPolygon(IThemeColor colFill, IThemeColor colBorder, Point[] pts, FillMode mode)
+        public override void FillPolygon(BrushDescr col, PointF[] pts, FillMode mode)
+        {
+            Graphics.FillPolygon(BrushCache.Global.Get(col), pts, mode);
+        }
+        public override void DrawPolygon(PenDescr col, Point[] pts)
+        {
+            Graphics.DrawPolygon(PenCache.Global.Get(col), pts);
+        }
+        public override void DrawAndFillPolygon(BrushDescr colFill, PenDescr colBorder, Point[] pts, FillMode mode)
         {
             // The fill runs first, so the outline is drawn on top and stays fully visible along
             // the edge.
-            Graphics.FillPolygon(colFill.Brush, pts, mode);
-            Graphics.DrawPolygon(colBorder.Pen, pts);
+            Graphics.FillPolygon(BrushCache.Global.Get(colFill), pts, mode);
+            Graphics.DrawPolygon(PenCache.Global.Get(colBorder), pts);
         }
 
         public override void DrawImageUnscaledAndClipped(Image image, Rectangle rect)

@@ -1,12 +1,12 @@
 using System;
 
-namespace GraphComponent
+namespace Libraries
 {
     /// <summary>
     /// Struct that stores a data point
     /// </summary>
     [Serializable]
-    struct PointD : IComparable<PointD>
+    public struct PointD : IComparable<PointD>
     {
         /// <summary>
         /// X is the sort key: CompareTo orders points by X alone, so points with equal X and
@@ -58,6 +58,11 @@ namespace GraphComponent
         {
             // Any point with a NaN Y counts as a gap, whatever its X.
             return !Double.IsNaN(p.Y);
+        }
+
+        public static bool      IsDiscontinuity(PointD p)
+        {
+            return !IsContinuous(p);
         }
     }
 }

@@ -1,10 +1,10 @@
 using System.Collections.Generic;
 
-using GraphComponent.Helpers;
+using Libraries.Signals;
 
-namespace GraphComponent
+namespace GraphComponent.Table
 {
-	public interface IDataSourceMultiTable
+	public interface IDataSourceTableViewer
 	{
 		double GetTimeByRow(long rowIndex,
 			List<ColumnConfig> columns,

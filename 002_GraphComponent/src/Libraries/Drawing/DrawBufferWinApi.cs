@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using GraphComponent.Helpers.WinAPI;
 
-namespace GraphComponent
+namespace Libraries.Drawing
 {
     /// <summary>
     /// GDI implementation

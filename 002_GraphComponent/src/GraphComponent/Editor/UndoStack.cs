@@ -1,8 +1,12 @@
+using System;
 using System.Collections.Generic;
 
-namespace GraphComponent.Editor
+namespace GraphComponent.Editor.Undo
 {
-    class UndoEditStack
+    /// <summary>
+    /// Undo and redo history of a table editor; each step groups the operations of one user edit.
+    /// </summary>
+    public class UndoStack
     {
         readonly TableViewerControl _parentEditor;
         
@@ -26,9 +30,9 @@ namespace GraphComponent.Editor
             }
         }
 
-        Stack<UndoEditStep> _UndoActions = new Stack<UndoEditStep>(100);
-        Stack<UndoEditStep> _RedoActions = new Stack<UndoEditStep>(10);
-        UndoEditStep _curWriteStep;
+        Stack<UndoStep> _UndoActions = new Stack<UndoStep>(100);
+        Stack<UndoStep> _RedoActions = new Stack<UndoStep>(10);
+        UndoStep _curWriteStep;
 
         public int UndoCount { get { return _UndoActions.Count; } }
         public int RedoCount { get { return _RedoActions.Count; } }
@@ -36,12 +40,12 @@ namespace GraphComponent.Editor
         /// <summary>
         /// Registers itself as the editor's UndoStack.
         /// </summary>
-        public UndoEditStack(TableViewerControl editor)
+        public UndoStack(TableViewerControl editor)
         {
             _parentEditor = editor;
             _parentEditor.UndoStack = this;
         }
-        public bool RedoOperation(TableViewerControl editor)
+        public bool Redo()
         {
             if (_RedoActions.Count == 0)
             {
@@ -49,10 +53,10 @@ namespace GraphComponent.Editor
             }
             bool result = true;
             _ForbidUndoCollect();
-            UndoEditStep stepToRedo = _RedoActions.Pop();
+            UndoStep stepToRedo = _RedoActions.Pop();
             // On failure both stacks are cleared, because the history no longer matches the
             // signals.
-            if (!stepToRedo.DoOperation(editor))
+            if (!stepToRedo.DoOperation(_parentEditor))
             {
                 //the edit step cannot be used anymore as the underlying signals were changed 
                 _RedoActions.Clear();
@@ -64,13 +68,13 @@ namespace GraphComponent.Editor
                 _UndoActions.Push(stepToRedo);
             }
             _AdmitUndoCollect();
-            if (OnStackChanged != null)
+            if (Changed != null)
             {
-                OnStackChanged();
+                Changed(this, EventArgs.Empty);
             }
             return result;
         }
-        public bool UndoOperation(TableViewerControl editor)
+        public bool Undo()
         {
             if (_UndoActions.Count == 0)
             {
@@ -78,8 +82,8 @@ namespace GraphComponent.Editor
             }
             bool result = true;
             _ForbidUndoCollect();
-            UndoEditStep stepToUndo = _UndoActions.Pop();
-            if (!stepToUndo.UndoOperation(editor))
+            UndoStep stepToUndo = _UndoActions.Pop();
+            if (!stepToUndo.UndoOperation(_parentEditor))
             {
                 //the edit step cannot be used anymore as the underlying signals were changed 
                 _RedoActions.Clear();
@@ -91,9 +95,9 @@ namespace GraphComponent.Editor
                 _RedoActions.Push(stepToUndo);
             }
             _AdmitUndoCollect();
-            if (OnStackChanged != null)
+            if (Changed != null)
             {
-                OnStackChanged();
+                Changed(this, EventArgs.Empty);
             }
             return result;
         }
@@ -103,7 +107,7 @@ namespace GraphComponent.Editor
         /// Nested starts are counted. Only the outermost start opens a step and records the
         /// starting selection.
         /// </summary>
-        public void StartEditStep()
+        public void StartStep()
         {
             _EditOpersStarted++;
             if (_EditOpersStarted > 1)
@@ -114,13 +118,11 @@ namespace GraphComponent.Editor
             {
                 return;
             }
-            EditTableSelection startSelection = new EditTableSelection();
-            _parentEditor.GetSelection(out startSelection.Time, out startSelection.Row, out startSelection.Column);
-            _curWriteStep = new UndoEditStep(startSelection);
+            _curWriteStep = new UndoStep(_parentEditor.GetSelection());
             // A new edit discards everything that could have been redone.
             _RedoActions.Clear();
         }
-        public void EndEditStep()
+        public void EndStep()
         {
             // An end without a matching start is ignored.
             if (_EditOpersStarted <= 0)
@@ -141,24 +143,22 @@ namespace GraphComponent.Editor
             {
                 return;
             }
-            EditTableSelection endSelection = new EditTableSelection();
-            _parentEditor.GetSelection(out endSelection.Time, out endSelection.Row, out endSelection.Column);
-            _curWriteStep.FinalizeCollection(endSelection);
+            _curWriteStep.FinalizeCollection(_parentEditor.GetSelection());
             // A step with no recorded operations is dropped and never reaches the undo stack.
             if (_curWriteStep.OpersCnt > 0)
             {
                 _UndoActions.Push(_curWriteStep);
             }
             _curWriteStep = null;
-            if (OnStackChanged != null)
+            if (Changed != null)
             {
-                OnStackChanged();
+                Changed(this, EventArgs.Empty);
             }
         }
         /// <summary>
         /// Operations added outside an open step, or while recording is blocked, are discarded.
         /// </summary>
-        public void AddUndoOperation(UndoEditOperation oper)
+        public void Add(UndoOperation oper)
         {
             if (_ForbidsUndoCollectCnt > 0)
             {
@@ -171,21 +171,6 @@ namespace GraphComponent.Editor
             _curWriteStep.AddUndoOperation(oper);
         }
 
-        public delegate void AbstractEvent();
-        public event AbstractEvent OnStackChanged;
-        internal class EditTableSelection
-        {
-            public double Time = double.NaN;
-            public long Row = -1;
-            public int Column = -1;
-            public bool IsInitialized
-            {
-                get
-                {
-                    // True once any of the three fields differs from its unset default.
-                    return (!double.IsNaN(Time)) || (Row != -1) || (Column != -1);
-                }
-            }
-        }
+        public event EventHandler Changed;
     }
 }

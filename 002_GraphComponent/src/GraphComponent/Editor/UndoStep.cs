@@ -1,25 +1,22 @@
 using System.Collections.Generic;
-using System.Linq;
 
-using GraphComponent.Editor;
-
-namespace GraphComponent.Editor
+namespace GraphComponent.Editor.Undo
 {
     //one sample editing can require multiple signals editing
     //to make the whole operation one step in undo stack we create this structure
-    internal class UndoEditStep
+    internal class UndoStep
     {
         /// <summary>
         /// One step per user edit; it may hold several operations when the edit touches several
         /// signals.
         /// </summary>
-        List<UndoEditOperation> _Operations = new List<UndoEditOperation>(10);
+        List<UndoOperation> _Operations = new List<UndoOperation>(10);
         public int OpersCnt { get { return _Operations.Count; } }
 
-        UndoEditStack.EditTableSelection _BeforeSel;
-        UndoEditStack.EditTableSelection _AfterSel = new UndoEditStack.EditTableSelection();
+        TableViewerControl.Selection _BeforeSel;
+        TableViewerControl.Selection _AfterSel = new TableViewerControl.Selection();
 
-        public UndoEditStep(UndoEditStack.EditTableSelection selectionBefore)
+        public UndoStep(TableViewerControl.Selection selectionBefore)
         {
             _BeforeSel = selectionBefore;
         }
@@ -31,14 +28,11 @@ namespace GraphComponent.Editor
             // stops the replay at once, so later operations are not applied and the selection is
             // not restored.
             for (int i = 0; i < _Operations.Count; i++)
-                if (!_Operations[i].DoOperation(editor))
+                if (!_Operations[i].Do())
                     return false;
 
-            // A NaN time means the selection is addressed by row index instead of by time.
-            if (!double.IsNaN(_AfterSel.Time))
-                editor.SetSelection(_AfterSel.Time, _AfterSel.Column);
-            else
-                editor.SetSelection(_AfterSel.Row, _AfterSel.Column);
+            // The selection is addressed by time, or by row index when its time is NaN.
+            editor.SetSelection(_AfterSel);
             return true;
         }
 
@@ -48,17 +42,14 @@ namespace GraphComponent.Editor
             // Undo runs in reverse order so each operation sees the state its own later operations
             // left behind.
             for (int i = _Operations.Count - 1; i >= 0; i--)
-                if (!_Operations[i].UndoOperation(editor))
+                if (!_Operations[i].Undo())
                     return false;
 
-            if (!double.IsNaN(_BeforeSel.Time))
-                editor.SetSelection(_BeforeSel.Time, _BeforeSel.Column);
-            else
-                editor.SetSelection(_BeforeSel.Row, _BeforeSel.Column);
+            editor.SetSelection(_BeforeSel);
             return true;
         }
 
-        public void AddUndoOperation(UndoEditOperation operation)
+        public void AddUndoOperation(UndoOperation operation)
         {
             // Once the after-selection is set the step is closed, and further operations are
             // dropped rather than mixed into a finished step.
@@ -68,7 +59,7 @@ namespace GraphComponent.Editor
             _Operations.Add(operation);
         }
 
-        public void FinalizeCollection(UndoEditStack.EditTableSelection selectionAfter)
+        public void FinalizeCollection(TableViewerControl.Selection selectionAfter)
         {
             _AfterSel = selectionAfter;
         }

@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using GraphComponent.Helpers.WinAPI;
 
-namespace GraphComponent
+namespace Libraries.Drawing
 {
     /// <summary>
     /// Caching RAZOR-style drawing

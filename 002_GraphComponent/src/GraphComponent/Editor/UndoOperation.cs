@@ -1,47 +1,48 @@
-using GraphComponent.Signal;
 using System.Collections.Generic;
+using Libraries.Signals;
+using GraphComponent.Signals;
 
-namespace GraphComponent.Editor
+namespace GraphComponent.Editor.Undo
 {
     /// <summary>
     /// One reversible edit. Both methods return false when the target no longer matches the state
     /// the step expects, and the caller then drops the history.
     /// </summary>
-    abstract class UndoEditOperation
+    public abstract class UndoOperation
     {
-        abstract public bool DoOperation(TableViewerControl editor);
-        abstract public bool UndoOperation(TableViewerControl editor);
+        abstract public bool Do();
+        abstract public bool Undo();
     }
     /// <summary>
     /// Swaps Do and Undo of the wrapped operation, so an inverse edit can be recorded by reusing an
     /// existing one.
     /// </summary>
-    class UndoEditOperationReverter : UndoEditOperation
+    class UndoOperationReverter : UndoOperation
     {
-        readonly UndoEditOperation _internalOperation;
-        public UndoEditOperationReverter (UndoEditOperation internalOperation)
+        readonly UndoOperation _internalOperation;
+        public UndoOperationReverter (UndoOperation internalOperation)
         {
             _internalOperation = internalOperation;
         }
-        public override bool DoOperation(TableViewerControl editor)
+        public override bool Do()
         {
-            return _internalOperation.UndoOperation(editor);
+            return _internalOperation.Undo();
         }
-        public override bool UndoOperation(TableViewerControl editor)
+        public override bool Undo()
         {
-            return _internalOperation.DoOperation(editor);
+            return _internalOperation.Do();
         }
     }
     /// <summary>
     /// Change of the single sample at _time. NaN on either side means that no sample exists there.
     /// </summary>
-    class UndoOp_ValueEdit : UndoEditOperation
+    class UndoOperation_ValueChange : UndoOperation
     {
         readonly float _valueBefore;
         readonly float _valueAfter;
         readonly double _time;
         readonly SignalSimpleSorted _baseSignal;
-        public UndoOp_ValueEdit(SignalSimpleSorted baseSignal, double time, float oldValue, float newValue)
+        public UndoOperation_ValueChange(SignalSimpleSorted baseSignal, double time, float oldValue, float newValue)
         {
             _baseSignal = baseSignal;
             _time = time;
@@ -64,7 +65,7 @@ namespace GraphComponent.Editor
             }
         }
 
-        public override bool DoOperation(TableViewerControl editor)
+        public override bool Do()
         {
             float curValue;
             // Redo applies only if the signal still holds the before state: either no sample while
@@ -86,16 +87,16 @@ namespace GraphComponent.Editor
             // NaN as the after state turns the edit into a removal of the sample.
             if (!float.IsNaN(_valueAfter))
             {
-                _baseSignal.InsertPoint(new DataSample(_time, _valueAfter));
+                _baseSignal.InsertPoint(new DataSample(_time, _valueAfter), null);
             }
             else
             {
-                _baseSignal.RemoveSample(_time);
+                _baseSignal.RemoveSample(_time, null);
             }
             return true;
         }
 
-        public override bool UndoOperation(TableViewerControl editor)
+        public override bool Undo()
         {
             float curValue;
             // Mirror check against the after state before restoring.
@@ -115,11 +116,11 @@ namespace GraphComponent.Editor
             }
             if (!float.IsNaN(_valueBefore))
             {
-                return _baseSignal.InsertPoint(new DataSample(_time, _valueBefore));
+                return _baseSignal.InsertPoint(new DataSample(_time, _valueBefore), null);
             }
             else
             {
-                _baseSignal.RemoveSample(_time);
+                _baseSignal.RemoveSample(_time, null);
                 return true;
             }
         }
@@ -128,12 +129,12 @@ namespace GraphComponent.Editor
     /// Replacement of the whole sample list. An empty list is stored as null, meaning an empty
     /// signal.
     /// </summary>
-    class UndoOp_WholeChanged : UndoEditOperation
+    class UndoOperation_EntireChange : UndoOperation
     {
         readonly List<DataSample> _valueBefore;
         readonly List<DataSample> _valueAfter;
         readonly SignalSimpleSorted _baseSignal;
-        public UndoOp_WholeChanged(SignalSimpleSorted baseSignal, List<DataSample> oldValue, List<DataSample> newValue)
+        public UndoOperation_EntireChange(SignalSimpleSorted baseSignal, List<DataSample> oldValue, List<DataSample> newValue)
         {
             _baseSignal = baseSignal;
             if ((oldValue == null) || (oldValue.Count == 0))
@@ -156,7 +157,7 @@ namespace GraphComponent.Editor
             }
         }
 
-        public override bool DoOperation(TableViewerControl editor)
+        public override bool Do()
         {
             // Only the point count is checked against the expected state, not the sample values.
             bool hadValue = _baseSignal.PointsCnt != 0;
@@ -178,14 +179,14 @@ namespace GraphComponent.Editor
                     return false;
                 }
             }
-            _baseSignal.Clear(false);
+            _baseSignal.Clear(false, null);
             if (_valueAfter != null)
             {
                 _baseSignal.AddSamples(_valueAfter);
             }
             return true;
         }
-        public override bool UndoOperation(TableViewerControl editor)
+        public override bool Undo()
         {
             bool hadValue = _baseSignal.PointsCnt != 0;
             if (hadValue)
@@ -207,7 +208,7 @@ namespace GraphComponent.Editor
                 }
             }
 
-            _baseSignal.Clear(false);
+            _baseSignal.Clear(false, null);
             if (_valueBefore != null)
             {
                 _baseSignal.AddSamples(_valueBefore);
@@ -215,7 +216,7 @@ namespace GraphComponent.Editor
             return true;
         }
     }
-    class UndoOp_PartlyChanged : UndoEditOperation
+    class UndoOperation_PartChange : UndoOperation
     {
         readonly List<DataSample> _valueBefore;
         readonly List<DataSample> _valueAfter;
@@ -227,7 +228,7 @@ namespace GraphComponent.Editor
         /// Must be built before the edit is applied, because the current PointsCnt is taken as the
         /// before count. For example, with 10 points and 3 replaced by 5, the after count is 12.
         /// </summary>
-        public UndoOp_PartlyChanged(SignalSimpleSorted baseSignal, int editPosition, List<DataSample> oldValue, List<DataSample> newValue)
+        public UndoOperation_PartChange(SignalSimpleSorted baseSignal, int editPosition, List<DataSample> oldValue, List<DataSample> newValue)
         {
             _baseSignal = baseSignal;
             _editPosition = editPosition;
@@ -253,7 +254,7 @@ namespace GraphComponent.Editor
             }
         }
 
-        public override bool DoOperation(TableViewerControl editor)
+        public override bool Do()
         {
             // Refuse if the count no longer matches. This is checked before anything is touched.
             if (_pointsCntBefore != _baseSignal.PointsCnt)
@@ -264,11 +265,11 @@ namespace GraphComponent.Editor
             {
                 // Removal comes before insertion so that _editPosition still indexes the original
                 // samples.
-                _baseSignal.RemoveSamples(_editPosition, _valueBefore.Count);
+                _baseSignal.RemoveSamples(_editPosition, _valueBefore.Count, null);
             }
             if (_valueAfter != null)
             {
-                _baseSignal.InsertSamples(_valueAfter);
+                _baseSignal.InsertSamples(_valueAfter, null);
             }
             // This check runs after the signal has already been changed, so false here does not
             // mean the signal is untouched.
@@ -278,7 +279,7 @@ namespace GraphComponent.Editor
             }
             return true;
         }
-        public override bool UndoOperation(TableViewerControl editor)
+        public override bool Undo()
         {
             if (_pointsCntAfter != _baseSignal.PointsCnt)
             {
@@ -286,11 +287,11 @@ namespace GraphComponent.Editor
             }
             if (_valueAfter != null)
             {
-                _baseSignal.RemoveSamples(_editPosition, _valueAfter.Count);
+                _baseSignal.RemoveSamples(_editPosition, _valueAfter.Count, null);
             }
             if (_valueBefore != null)
             {
-                _baseSignal.InsertSamples(_valueBefore);
+                _baseSignal.InsertSamples(_valueBefore, null);
             }
             if (_pointsCntBefore != _baseSignal.PointsCnt)
             {
@@ -303,24 +304,50 @@ namespace GraphComponent.Editor
     /// Undo sets the opposite of the new visibility, which assumes the column was in the other
     /// state before.
     /// </summary>
-    class UndoOp_VisibilityChange : UndoEditOperation
+    class UndoOperation_VisibilityChange : UndoOperation
     {
         readonly bool _valueAfter;
         readonly ColumnConfig _column;
-        readonly int _position;
-        public UndoOp_VisibilityChange(ColumnConfig column, bool bNewVisibility, int position)
+        readonly TableViewerControl _editor;
+        public UndoOperation_VisibilityChange(TableViewerControl editor, ColumnConfig column, bool bNewVisibility)
         {
+            _editor = editor;
             _column = column;
             _valueAfter = bNewVisibility;
-            _position = position;
         }
-        public override bool DoOperation(TableViewerControl editor)
+        public override bool Do()
         {
-            return editor.ShowHideColumn(_column, _valueAfter, _position);
+            return _editor.ShowHideColumn(_column, _valueAfter, false);
         }
-        public override bool UndoOperation(TableViewerControl editor)
+        public override bool Undo()
         {
-            return editor.ShowHideColumn(_column, !_valueAfter, _position);
+            return _editor.ShowHideColumn(_column, !_valueAfter, false);
+        }
+    }
+    /// <summary>
+    /// Shift of the samples between minTime and maxTime; the samples it overwrote are restored by
+    /// the operations recorded before it.
+    /// </summary>
+    class UndoOperation_MovePoints : UndoOperation
+    {
+        readonly SignalSimpleSorted _baseSignal;
+        readonly double _minTime;
+        readonly double _maxTime;
+        readonly double _shift;
+        public UndoOperation_MovePoints(SignalSimpleSorted baseSignal, double minTime, double maxTime, double shift)
+        {
+            _baseSignal = baseSignal;
+            _minTime = minTime;
+            _maxTime = maxTime;
+            _shift = shift;
+        }
+        public override bool Do()
+        {
+            return _baseSignal.MovePoints(_minTime, _maxTime, _shift, null);
+        }
+        public override bool Undo()
+        {
+            return _baseSignal.MovePoints(_minTime + _shift, _maxTime + _shift, -_shift, null);
         }
     }
 }

@@ -1,4 +1,4 @@
-namespace GraphComponent {
+namespace Libraries.Drawing {
 
 	using System;
 	using System.ComponentModel;
@@ -87,7 +87,8 @@ namespace GraphComponent {
 				if (_drawBuffer == null) {
 					// Created at the current ClientSize. A type value not handled here leaves the
 					// buffer null.
-					if (_drawType == DrawBufferType.GdiPlus) {
+					// gdi32 exists only on Windows: elsewhere every panel draws with GDI+.
+					if (_drawType == DrawBufferType.GDIPlus || Environment.OSVersion.Platform != PlatformID.Win32NT) {
 						_drawBuffer = new DrawBufferGdiPlus(ClientSize);
 					} else if (_drawType == DrawBufferType.WinApi) {
 						_drawBuffer = new DrawBufferWinApi(ClientSize);

@@ -1,6 +1,6 @@
 using System.Drawing;
 
-namespace GraphComponent
+namespace Libraries.Drawing
 {
     /// <summary>
     /// Cached graphics for GDI+.

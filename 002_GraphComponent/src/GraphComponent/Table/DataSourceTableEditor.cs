@@ -1,22 +1,22 @@
 using System.Collections.Generic;
-using System.Linq;
 
-using GraphComponent.Signal;
-using GraphComponent.MainControl;
-using GraphComponent.Editor;
+using Libraries;
+using Libraries.Signals;
+using GraphComponent.Signals;
+using GraphComponent.Editor.Undo;
 
 namespace GraphComponent.Table
 {
-    //Representation of basic data of the editor, in format that can be read by BasicGraphViewer
+    //Representation of basic data of the editor, in format that can be read by TableViewerControl
     //Supports adding, moving or removing samples.
-    //Each operation creates UndoEditStep object and stores it to UndoStack
-    internal class DataSourceMultiTableForEditor : DataSourceMultiTableImpl
+    //Each operation creates an undo step and stores it to UndoStack
+    public class DataSourceTableEditor : DataSourceTableViewer
     {
         ColumnConfig _columnEmptyPoints;
         public readonly SignalSimpleSorted SignalForEmptyPoints = new SignalSimpleSorted();
-        internal UndoEditStack UndoStack;
+        internal UndoStack UndoStack;
 
-        public DataSourceMultiTableForEditor()
+        public DataSourceTableEditor()
             : base(null, "")
         {
             SignalForEmptyPoints.OnDataChanged += _signalEmptyPoints_OnDataChanged;
@@ -154,7 +154,7 @@ namespace GraphComponent.Table
 
             //create edit edition step
             if (UndoStack != null)
-                UndoStack.StartEditStep();
+                UndoStack.StartStep();
 
             // The marker at the old time goes in every case; the line either moves as a marker or
             // is carried by real values.
@@ -174,7 +174,7 @@ namespace GraphComponent.Table
             }
 
             if (UndoStack != null)
-                UndoStack.EndEditStep();
+                UndoStack.EndStep();
             return true;
         }
 
@@ -201,12 +201,12 @@ namespace GraphComponent.Table
 
             //create edit edition step
             if (UndoStack != null)
-                UndoStack.StartEditStep();
+                UndoStack.StartStep();
             signal.InsertPoint(new DataSample(time, value), UndoStack);
             // Once a real value exists at this time, the empty marker is no longer needed.
             SignalForEmptyPoints.RemoveSample(time, UndoStack);
             if (UndoStack != null)
-                UndoStack.EndEditStep();
+                UndoStack.EndStep();
         }
 
         public void RemovePointValue(double time, List<ColumnConfig> columns, int sigIndex)
@@ -220,7 +220,7 @@ namespace GraphComponent.Table
 
             //create edit edition step
             if (UndoStack != null)
-                UndoStack.StartEditStep();
+                UndoStack.StartStep();
 
             signal.RemoveSample(time, UndoStack);
 
@@ -232,7 +232,7 @@ namespace GraphComponent.Table
                     long rawIndex = config2.DataSource.FindPointByX(time);
                     // FindPointByX may return the nearest point, so the time is compared exactly
                     // to confirm a value at this time.
-                    if (rawIndex >= 0 && rawIndex < config2.DataSource.PointsCnt && config2.DataSource.GetPointTime(rawIndex) == time)
+                    if (rawIndex >= 0 && rawIndex < config2.DataSource.PointsCnt && config2.DataSource.GetPointTime(rawIndex, false) == time)
                     {
                         bHasExistingValueInTime = true;
                         break;
@@ -244,7 +244,7 @@ namespace GraphComponent.Table
 
             //close edit edition step
             if (UndoStack != null)
-                UndoStack.EndEditStep();
+                UndoStack.EndStep();
         }
 
         public void RemoveLine(double time, List<ColumnConfig> columns)
@@ -256,7 +256,7 @@ namespace GraphComponent.Table
         {
             //create edit edition step
             if (UndoStack != null)
-                UndoStack.StartEditStep();
+                UndoStack.StartStep();
 
             foreach (ColumnConfig config in columns)
                 if (config.DataSource != null)
@@ -270,7 +270,7 @@ namespace GraphComponent.Table
 
             //close edit edition step
             if (UndoStack != null)
-                UndoStack.EndEditStep();
+                UndoStack.EndStep();
         }
 
         public event SignalAbstractEventDelegate OnDataChanged;
