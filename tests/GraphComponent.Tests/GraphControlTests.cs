@@ -1,0 +1,37 @@
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using Libraries.Signals;
+using Libraries.Themes;
+using Xunit;
+
+namespace GraphComponent.Tests
+{
+	public class GraphControlTests
+	{
+		private static readonly Color CurveColor = Color.FromArgb(255, 0, 160, 0);
+
+		private static bool HasColor(Bitmap bmp, Color color)
+		{
+			for (int y = 0; y < bmp.Height; y++)
+				for (int x = 0; x < bmp.Width; x++)
+					if (bmp.GetPixel(x, y).ToArgb() == color.ToArgb())
+						return true;
+			return false;
+		}
+
+		[Fact]
+		public void ExportedImageShowsThePlottedCurve()
+		{
+			using (var signal = SignalFixedFreq.CreateNewSignalMemoryBased("sine", "g"))
+			using (var graph = new GraphControl())
+			{
+				signal.AddSamples(0, 0.001, Enumerable.Range(0, 200).Select(i => new DataSampleFix((float)System.Math.Sin(i / 20.0))).ToList());
+				graph.AddGraph(new SimpleGraph(new PlotterY_t(signal, new ThemePen(CurveColor)), "sine", "V") { Visible = true }, null);
+				graph.FitToWindow();
+				using (Bitmap image = graph.GetGraphAsImage(new Size(400, 300), graph.Theme))
+					Assert.True(HasColor(image, CurveColor));
+			}
+		}
+	}
+}
