@@ -8,7 +8,6 @@ namespace GeneratorsLib
     /// Pack=8 for COM interop.
     /// </summary>
     [Guid("35B77DFA-1153-4248-8149-16AEB6F339C5")]
-    [TypeIdentifier("b168949b-a27c-45f4-9244-946936a09054", "GeneratorsLib.CalibrationData")]
     [StructLayout(LayoutKind.Sequential, Pack=8)]
     public struct CalibrationData
     {

@@ -8,7 +8,6 @@ namespace GeneratorsLib
     /// marshalled layout.
     /// </summary>
     [Guid("E956FC99-6222-48BE-88DE-F71AEE1FA2BB")]
-    [TypeIdentifier("b168949b-a27c-45f4-9244-946936a09054", "GeneratorsLib.ChannelConfig")]
     [StructLayout(LayoutKind.Sequential, Pack=8)]
     public struct ChannelConfig
     {

@@ -8,7 +8,6 @@ namespace GeneratorsLib
     /// sources and limits.
     /// </summary>
     [Guid("C780ED68-F58E-4147-A064-249A104116CA")]
-    [TypeIdentifier("b168949b-a27c-45f4-9244-946936a09054", "GeneratorsLib.ChannelInfo")]
     [StructLayout(LayoutKind.Sequential, Pack=8)]
     public struct ChannelInfo
     {

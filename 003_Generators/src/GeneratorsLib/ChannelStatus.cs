@@ -7,7 +7,6 @@ namespace GeneratorsLib
     /// Channel run states; numeric values must match the driver.
     /// </summary>
     [Guid("B84C4962-EFC7-4528-B76E-3E8586B49CBE")]
-    [TypeIdentifier("b168949b-a27c-45f4-9244-946936a09054", "GeneratorsLib.ChannelStatus")]
     public enum ChannelStatus
     {
         StartedStatus = 0,

@@ -7,7 +7,6 @@ namespace GeneratorsLib
     /// Output voltage ranges; numeric values must match the driver, and NotRange is 0.
     /// </summary>
     [Guid("0C2DD969-3720-4FEA-9833-54125B65987A")]
-    [TypeIdentifier("b168949b-a27c-45f4-9244-946936a09054", "GeneratorsLib.DacRange")]
     public enum DacRange
     {
         NotRange = 0,

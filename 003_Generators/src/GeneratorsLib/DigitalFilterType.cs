@@ -7,7 +7,6 @@ namespace GeneratorsLib
     /// Digital filter kinds; values must match the driver.
     /// </summary>
     [Guid("FDA87050-2817-4E17-9299-5BB0F2E027AD")]
-    [TypeIdentifier("b168949b-a27c-45f4-9244-946936a09054", "GeneratorsLib.DigitalFilterType")]
     public enum DigitalFilterType
     {
         None = 0,

@@ -7,7 +7,6 @@ namespace GeneratorsLib
     /// External sync level and mode, laid out for COM interop.
     /// </summary>
     [Guid("B7A5FCA4-B9BF-427B-BE3E-7A1F2104AB08")]
-    [TypeIdentifier("b168949b-a27c-45f4-9244-946936a09054", "GeneratorsLib.ExtSyncConfig")]
     [StructLayout(LayoutKind.Sequential, Pack=8)]
     public struct ExtSyncConfig
     {

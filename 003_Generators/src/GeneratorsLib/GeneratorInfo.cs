@@ -7,7 +7,6 @@ namespace GeneratorsLib
     /// Whole-generator capabilities; nested records are embedded by value in the marshalled layout.
     /// </summary>
     [Guid("9476207F-5F30-48F1-A577-2AE1893CED87")]
-    [TypeIdentifier("b168949b-a27c-45f4-9244-946936a09054", "GeneratorsLib.GeneratorInfo")]
     [StructLayout(LayoutKind.Sequential, Pack=8)]
     public struct GeneratorInfo
     {

@@ -8,11 +8,6 @@ namespace GeneratorsLib
   using System.Runtime.InteropServices;
   using Microsoft.Win32;
 
-  /// <summary>
-  /// Embedded interop type: the scope GUID and type name must match the type library's, or the
-  /// runtime cannot treat this copy as the same type as copies embedded in other assemblies.
-  /// </summary>
-  [TypeIdentifierAttribute("b168949b-a27c-45f4-9244-946936a09054", "GeneratorsLib.InterpolateType")]
   [GuidAttribute("4D4D72F5-827C-4C78-8413-4F6C206C03E7")]
   public enum InterpolateType
   {
@@ -28,7 +23,6 @@ namespace GeneratorsLib
     AkimSplain=5,
   }
 
-  [TypeIdentifierAttribute("b168949b-a27c-45f4-9244-946936a09054", "GeneratorsLib.LogicLevel")]
   [GuidAttribute("34D31493-1E91-4121-B802-867043CAE108")]
   public enum LogicLevel
   {
@@ -36,7 +30,6 @@ namespace GeneratorsLib
     Active_HI=1,
   }
 
-  [TypeIdentifierAttribute("b168949b-a27c-45f4-9244-946936a09054", "GeneratorsLib.LowPassFilter")]
   [GuidAttribute("0008B301-0601-4B1A-8B4C-2123BC9DAC27")]
   public enum LowPassFilter
   {
@@ -49,7 +42,6 @@ namespace GeneratorsLib
   /// Fields are marshalled in declaration order with 8-byte packing, so order, types and packing
   /// must match the native struct byte for byte.
   /// </summary>
-  [TypeIdentifierAttribute("b168949b-a27c-45f4-9244-946936a09054", "GeneratorsLib.RangeParams")]
   [StructLayout(LayoutKind.Sequential, Pack=8)]
   [GuidAttribute("DA35ECDE-7134-4863-B624-DB5138695460")]
   public struct RangeParams
@@ -65,7 +57,6 @@ namespace GeneratorsLib
     public Double MinOffset;
   }
 
-  [TypeIdentifierAttribute("b168949b-a27c-45f4-9244-946936a09054", "GeneratorsLib.SignalSlope")]
   [GuidAttribute("3BF3824F-9C1E-4F07-922C-75D453E507E9")]
   public enum SignalSlope
   {
@@ -73,7 +64,6 @@ namespace GeneratorsLib
     FallingSlope=1,
   }
 
-  [TypeIdentifierAttribute("b168949b-a27c-45f4-9244-946936a09054", "GeneratorsLib.StartSource")]
   [GuidAttribute("E652BBA7-AB27-4761-B443-C0C2606F75FC")]
   public enum StartSource
   {
@@ -83,13 +73,13 @@ namespace GeneratorsLib
     SyncLine2Start=3,
     AnotherChanStart=4,
     TriggerStart=5,
+    Busy=6,
   }
 
   /// <summary>
   /// Pack=2 with sixteen Int16 fields gives a 32-byte block with no padding; widening any field to
   /// a .NET bool or int changes the layout the server writes into.
   /// </summary>
-  [TypeIdentifierAttribute("b168949b-a27c-45f4-9244-946936a09054", "GeneratorsLib.SupportingChangeTools")]
   [StructLayout(LayoutKind.Sequential, Pack=2)]
   [GuidAttribute("1E571F76-2835-4D46-8615-3C3CDE343249")]
   public struct SupportingChangeTools
@@ -116,7 +106,6 @@ namespace GeneratorsLib
     public Int16 isDacOutRangeSupport;
   }
 
-  [TypeIdentifierAttribute("b168949b-a27c-45f4-9244-946936a09054", "GeneratorsLib.SyncInfo")]
   [StructLayout(LayoutKind.Sequential, Pack=8)]
   [GuidAttribute("2A203D6E-13E5-4AE7-9B51-4A851234E558")]
   public struct SyncInfo
@@ -125,7 +114,6 @@ namespace GeneratorsLib
     public Double maxSyncLevel;
   }
 
-  [TypeIdentifierAttribute("b168949b-a27c-45f4-9244-946936a09054", "GeneratorsLib.SyncMode")]
   [GuidAttribute("B3C00CDC-E66C-47D7-BE85-6581C352FF36")]
   public enum SyncMode
   {
@@ -138,7 +126,6 @@ namespace GeneratorsLib
   /// <summary>
   /// All three fields are doubles, so the struct is 24 bytes regardless of packing.
   /// </summary>
-  [TypeIdentifierAttribute("b168949b-a27c-45f4-9244-946936a09054", "GeneratorsLib.TrapezParams")]
   [StructLayout(LayoutKind.Sequential, Pack=8)]
   [GuidAttribute("DED58143-8DD0-40EF-8AC2-96DF6690CF52")]
   public struct TrapezParams
@@ -152,7 +139,6 @@ namespace GeneratorsLib
   /// Three 4-byte fields come first (polarity, source, channel), then slope; with Pack=8 the first
   /// double lands at offset 16.
   /// </summary>
-  [TypeIdentifierAttribute("b168949b-a27c-45f4-9244-946936a09054", "GeneratorsLib.TriggerConfig")]
   [StructLayout(LayoutKind.Sequential, Pack=8)]
   [GuidAttribute("2B7F0077-C238-4CA1-B695-8B9D95BBFD33")]
   public struct TriggerConfig
@@ -166,7 +152,6 @@ namespace GeneratorsLib
     public Double period;
   }
 
-  [TypeIdentifierAttribute("b168949b-a27c-45f4-9244-946936a09054", "GeneratorsLib.TriggerInfo")]
   [StructLayout(LayoutKind.Sequential, Pack=8)]
   [GuidAttribute("430FADE7-2B42-466E-9825-8B2C906F4B58")]
   public struct TriggerInfo
@@ -180,7 +165,6 @@ namespace GeneratorsLib
     public Double minTriggerPulseDelta;
   }
 
-  [TypeIdentifierAttribute("b168949b-a27c-45f4-9244-946936a09054", "GeneratorsLib.TriggerSource")]
   [GuidAttribute("C52A4243-E99D-406A-93C5-E0F22CEAC90F")]
   public enum TriggerSource
   {
@@ -191,7 +175,6 @@ namespace GeneratorsLib
     PulseGenTriggerSource=4,
   }
 
-  [TypeIdentifierAttribute("b168949b-a27c-45f4-9244-946936a09054", "GeneratorsLib.WaveformType")]
   [GuidAttribute("4C4C34D8-413D-4213-AED9-03E8502D1FA8")]
   public enum WaveformType
   {
@@ -213,7 +196,6 @@ namespace GeneratorsLib
   [ComImport()]
   [GuidAttribute("AA40E40C-A675-414C-BFFC-75F71BF56A22")]
   [InterfaceTypeAttribute(ComInterfaceType.InterfaceIsDual)]
-  [TypeIdentifierAttribute()]
   public interface IGeneratorChannel
   {
     [DispId(1610678272)]
@@ -339,7 +321,6 @@ namespace GeneratorsLib
   [ComImport()]
   [GuidAttribute("9BD9C1FA-A2A0-4C0A-8BBA-205711F82CB8")]
   [InterfaceTypeAttribute(ComInterfaceType.InterfaceIsDual)]
-  [TypeIdentifierAttribute()]
   public interface IGeneratorsFactory
   {
     /// <summary>
@@ -356,7 +337,6 @@ namespace GeneratorsLib
   [ComImport()]
   [GuidAttribute("D883BBC1-73F2-4836-81CF-8B1D3633106D")]
   [InterfaceTypeAttribute(ComInterfaceType.InterfaceIsDual)]
-  [TypeIdentifierAttribute()]
   public interface IMeandrForm : GeneratorsLib.IWaveform
   {
     /// <summary>
@@ -383,7 +363,6 @@ namespace GeneratorsLib
   [ComImport()]
   [GuidAttribute("0D5061EF-C172-4A3E-BCCF-925E2EBCFF69")]
   [InterfaceTypeAttribute(ComInterfaceType.InterfaceIsDual)]
-  [TypeIdentifierAttribute()]
   public interface INoiseForm : GeneratorsLib.IWaveform
   {
     [DispId(1610678273)]
@@ -394,7 +373,6 @@ namespace GeneratorsLib
   [ComImport()]
   [GuidAttribute("26238E07-093D-4230-A7EA-49B501B52693")]
   [InterfaceTypeAttribute(ComInterfaceType.InterfaceIsDual)]
-  [TypeIdentifierAttribute()]
   public interface ISinusForm : GeneratorsLib.IWaveform
   {
     [DispId(1610678273)]
@@ -411,7 +389,6 @@ namespace GeneratorsLib
   [ComImport()]
   [GuidAttribute("D43B5A71-AC34-46C1-88FD-85B745C6E32A")]
   [InterfaceTypeAttribute(ComInterfaceType.InterfaceIsDual)]
-  [TypeIdentifierAttribute()]
   public interface ITrapezForm : GeneratorsLib.IWaveform
   {
     [DispId(1610678273)]
@@ -444,7 +421,6 @@ namespace GeneratorsLib
   [ComImport()]
   [GuidAttribute("5C076EA6-2F42-4C39-95CB-244CA9720368")]
   [InterfaceTypeAttribute(ComInterfaceType.InterfaceIsDual)]
-  [TypeIdentifierAttribute()]
   public interface ITrigger
   {
     Boolean GetEnabled();
@@ -459,7 +435,6 @@ namespace GeneratorsLib
   [ComImport()]
   [GuidAttribute("293A64CF-3991-4B2C-9ACD-81939200EDB9")]
   [InterfaceTypeAttribute(ComInterfaceType.InterfaceIsDual)]
-  [TypeIdentifierAttribute()]
   public interface IWaveform
   {
     /// <summary>

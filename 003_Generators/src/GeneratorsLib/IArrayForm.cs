@@ -9,7 +9,6 @@ namespace GeneratorsLib
     [ComImport]
     [Guid("7F2B3C1F-AFC4-4542-9771-58EB94510A0E")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [TypeIdentifier()]
     public interface IArrayForm : IWaveform
     {
         [DispId(1610678273)]

@@ -9,7 +9,6 @@ namespace GeneratorsLib
     [ComImport]
     [Guid("2E297BA1-4434-4FBB-B761-6C703D968B6E")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [TypeIdentifier()]
     public interface IExponentForm : IWaveform
     {
         [DispId(1610678273)]

@@ -9,7 +9,6 @@ namespace GeneratorsLib
     [ComImport]
     [Guid("B2B8005B-78E2-431C-A7B5-76B375BBA8A3")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [TypeIdentifier()]
     public interface IExternalSync
     {
         SyncMode GetSyncMode();

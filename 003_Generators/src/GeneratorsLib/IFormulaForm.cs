@@ -9,7 +9,6 @@ namespace GeneratorsLib
     [ComImport]
     [Guid("73C8E17B-D4EE-47B2-AED4-3F0B51DF785E")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [TypeIdentifier()]
     public interface IFormulaForm : IWaveform
     {
         [DispId(1610678273)]

@@ -9,7 +9,6 @@ namespace GeneratorsLib
     [ComImport]
     [Guid("5C1059F1-2BFB-4478-9DF4-17BC5703D91E")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [TypeIdentifier()]
     public interface IFreqCounter
     {
         void Start();

@@ -10,7 +10,6 @@ namespace GeneratorsLib
     [ComImport]
     [Guid("97F367D3-A2C4-42DE-8708-645C52D074CF")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [TypeIdentifier()]
     public interface IGenerator
     {
         [DispId(1610678272)]
