@@ -105,12 +105,11 @@ namespace Generators
 				// If the load returns null, the current bundle is kept.
 				_config = Bundle.Load(fileName) ?? _config;
 
-				Bundle generators = new Bundle();
 				foreach (Generator generator in DeviceManager.Generators)
 				{
 					if (generator.Disposed == false)
 					{
-						generator.LoadSettings(generators.GetBundle(generator.Type.ToString()));
+						generator.LoadSettings(_config.GetBundle(generator.Type.ToString()));
 					}
 				}
 

@@ -126,8 +126,8 @@ namespace Generators.Configuration
         }
 
         /// <summary>
-        /// Allows this assembly's types and a fixed set of core library types, checking array
-        /// elements and generic arguments recursively.
+        /// Allows the types of this assembly and of GeneratorsLib and a fixed set of core library
+        /// types, checking array elements and generic arguments recursively.
         /// </summary>
         private static bool IsAllowedType(Type type)
         {
@@ -136,7 +136,7 @@ namespace Generators.Configuration
             if (type.IsGenericType && !type.IsGenericTypeDefinition)
                 return IsAllowedType(type.GetGenericTypeDefinition()) &&
                        type.GetGenericArguments().All(t => IsAllowedType(t));
-            if (type.Assembly == typeof(Bundle).Assembly)
+            if (type.Assembly == typeof(Bundle).Assembly || type.Assembly == typeof(GeneratorsLib.IGenerator).Assembly)
                 return true;
             return type.Assembly == typeof(object).Assembly &&
                    (type.IsPrimitive || type.IsEnum || type == typeof(object) || type == typeof(string) ||

@@ -37,11 +37,13 @@ namespace Generators.Device
 
         #region Innocvations
 
-        private ClockOutput _clockOutputControl;
+        // A ClockOutput; held as object so that the device layer loads without the WPF
+        // assemblies, as under Mono, where its tests run.
+        private object _clockOutputControl;
 
         public void UpdateClockOutputControl()
         {
-            _clockOutputControl?.UpdateControl();
+            (_clockOutputControl as ClockOutput)?.UpdateControl();
         }
 
         public ClockOutput GetClockOutput()
@@ -51,7 +53,7 @@ namespace Generators.Device
             {
                 _clockOutputControl=new ClockOutput(_generator);
             }
-            return _clockOutputControl;
+            return (ClockOutput)_clockOutputControl;
         }
 
         public WaveformType[] SupportedWaveforms => ChannlInfo.SupportWaveformTypes;
@@ -481,7 +483,7 @@ namespace Generators.Device
 
         public double[] GetResultSignal(bool clip)
         {
-            return _device.GetResultSignal(clip);
+            return (double[])_device.GetResultSignal(clip);
         }
 
 		public bool CanStart(ChannelStatus status)

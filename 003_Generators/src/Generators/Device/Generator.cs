@@ -56,7 +56,7 @@ namespace Generators.Device
         public int SerialNumber => _device.GetHardID();
         public bool Disposed { get; private set; }
         public bool TriggerOutSupport => Convert.ToBoolean(Info.isTriggerOutSupport);
-        public bool TriggerInSupport => Convert.ToBoolean(Info.isTriggerOutSupport);
+        public bool TriggerInSupport => Convert.ToBoolean(Info.isTriggerInSupport);
 
         public GeneratorInfo Info => _device.GetGeneratorInfo();
         public TriggerIn TriggerIn => _triggerIn;

@@ -47,9 +47,10 @@ namespace Generators.View
 				_freqCounter = value.FreqCounter;
 				DeviceInfoControl.Text = value.Name;
 				MainPanel.Visibility = Visibility.Visible;
-				// The selection is checked again for the new device; the timers are started
-				// elsewhere.
+				// The selection is checked again for the new device, and the readings start.
 				UpdateMode();
+				_statusTimer.Start();
+				_updateTimer.Start();
 			}
 		}
 

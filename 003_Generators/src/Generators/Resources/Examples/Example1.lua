@@ -1,0 +1,2 @@
+-- Sine
+return math.sin(2 * math.pi * x)

@@ -1,0 +1,2 @@
+-- Sawtooth
+return 2 * x - 1

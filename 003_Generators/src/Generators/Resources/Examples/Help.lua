@@ -1,0 +1,6 @@
+-- A formula is a Lua chunk that gives one period of the signal.
+-- The global x is the point of the period, from 0 to 1;
+-- the chunk returns the value there, from -1 to 1, which the
+-- amplitude and the offset of the channel scale and shift.
+-- The math library may be used: math.sin, math.cos, math.exp,
+-- math.abs, math.sqrt, math.floor, math.pi and the rest.
