@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using Libraries.Signals;
@@ -11,15 +10,6 @@ namespace GraphComponent.Tests
 	{
 		private static readonly Color CurveColor = Color.FromArgb(255, 0, 160, 0);
 
-		private static bool HasColor(Bitmap bmp, Color color)
-		{
-			for (int y = 0; y < bmp.Height; y++)
-				for (int x = 0; x < bmp.Width; x++)
-					if (bmp.GetPixel(x, y).ToArgb() == color.ToArgb())
-						return true;
-			return false;
-		}
-
 		[Fact]
 		public void ExportedImageShowsThePlottedCurve()
 		{
@@ -30,7 +20,7 @@ namespace GraphComponent.Tests
 				graph.AddGraph(new SimpleGraph(new PlotterY_t(signal, new ThemePen(CurveColor)), "sine", "V") { Visible = true }, null);
 				graph.FitToWindow();
 				using (Bitmap image = graph.GetGraphAsImage(new Size(400, 300), graph.Theme))
-					Assert.True(HasColor(image, CurveColor));
+					Assert.True(Host.Count(image, CurveColor) > 0);
 			}
 		}
 	}

@@ -36,6 +36,19 @@ namespace GraphComponent.Tests
 		}
 
 		[Fact]
+		public void ThemeElementsAreReadBackEqual()
+		{
+			var pen = new ThemePen("p", "Pen", Color.FromArgb(255, 10, 20, 30), 2, DashStyle.Dash);
+			var brush = new ThemeBrush("b", "Brush", Color.FromArgb(128, 0, 0, 255));
+			var font = new ThemeFont("f", "Font", "Arial", 9, FontStyle.Bold);
+			Assert.Equal(pen.Info, ((ThemePen)Read(Write(pen))).Info);
+			Assert.Equal(brush.Info, ((ThemeBrush)Read(Write(brush))).Info);
+			var readFont = (ThemeFont)Read(Write(font));
+			Assert.Equal("f", readFont.ID);
+			Assert.Equal(font.Info, readFont.Info);
+		}
+
+		[Fact]
 		public void DamagedBlockFailsItsCrcCheck()
 		{
 			byte[] data = Write(new PenDescr(Color.FromArgb(255, 200, 10, 20), 2, DashStyle.Dash));

@@ -356,7 +356,7 @@ namespace GraphComponent
 				track_left_right = new RangeD(data_rect.Left, data_rect.Right);
 			// The tracker result tells which edge the view followed. The probe is dragged along
 			// only when it has fallen off that edge, or re-centred when both edges moved.
-			var seek_result = _xAxis.Tracker.Track(track_left_right);
+			var seek_result = _trackX ? _xAxis.Tracker.Track(track_left_right) : AxisTracker.Result.NoTrack;
 
 			if (Check.Valid(_sightPoint))
 			{

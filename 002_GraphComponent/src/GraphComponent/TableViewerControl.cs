@@ -713,7 +713,8 @@ namespace GraphComponent
             TableScreenData.TextLine line = _data.GetLineInfo(e.RowIndex);
             // A row with no time (a freshly inserted one) accepts only the time cell first; focus
             // moves there and other cells are refused.
-            if (string.IsNullOrEmpty(line.cells[_timeColumn.Index].text))
+            // The cells of a line leave out the row number column.
+            if (string.IsNullOrEmpty(line.cells[ShowRowNumbers ? _timeColumn.Index - 1 : _timeColumn.Index].text))
             {
                 // Первый шаг - ввод времени. Редактирование остальных данных невозможно, т.к. запрещено создавать сигналы.
                 _grid.CurrentCell = _grid[_timeColumn.Index, e.RowIndex];
@@ -780,8 +781,10 @@ namespace GraphComponent
                         {
                             // Перейти на другое время, чтобы таблица обновилась.
                             SetActiveRowByTime(time);
-                            // Leaving on No returns before EndStep, so the undo step opened above
-                            // remains open.
+                            // The step opened above is closed; with no operation in it, it is
+                            // dropped.
+                            if (UndoStack != null)
+                                UndoStack.EndStep();
                             return;
                         }
 

@@ -179,7 +179,8 @@ namespace GraphComponent.Editor.Undo
                     return false;
                 }
             }
-            _baseSignal.Clear(false, null);
+            // With nothing to add back, the clear itself tells the views of the change.
+            _baseSignal.Clear(_valueAfter == null, null);
             if (_valueAfter != null)
             {
                 _baseSignal.AddSamples(_valueAfter);
@@ -208,7 +209,7 @@ namespace GraphComponent.Editor.Undo
                 }
             }
 
-            _baseSignal.Clear(false, null);
+            _baseSignal.Clear(_valueBefore == null, null);
             if (_valueBefore != null)
             {
                 _baseSignal.AddSamples(_valueBefore);

@@ -80,7 +80,7 @@ namespace Libraries.Themes
 		/// @cond UNDOCUMENTED
 		#region ISerializer Members
 		const int Version=1;
-		protected ThemeBrush(){}
+		protected ThemeBrush(){Info=new BrushDescr(Color.Empty);}
 		public override int GetVersion()
 		{
 			return Version;

@@ -44,6 +44,7 @@ namespace Libraries.Themes {
             int propsSize         = Serializer.GetSize(Version);   // version info
             propsSize           += Serializer.GetSize(_id);
             propsSize           += Serializer.GetSize(_name);
+            propsSize           += Serializer.GetSize(false);   // obsolete
             return propsSize;
         }
 
@@ -54,6 +55,7 @@ namespace Libraries.Themes {
             s.Write((int)ThemeElement.Version);
             s.Write(_id);
             s.Write(_name);
+            s.Write(false); // obsolete
         }
 
         public virtual void DeserializeProperties(Deserializer s) {
@@ -62,8 +64,8 @@ namespace Libraries.Themes {
             if (version < 1) return;
             _id = s.ReadString();
             _name = s.ReadString();
-            // This boolean is still present in stored data, so it has to be read to keep the
-            // stream aligned for subclass fields, even though SerializeProperties never writes it.
+            // This boolean is still present in stored data, so it is written and read to keep the
+            // stream aligned for subclass fields.
             var unusedData = s.ReadBoolean(); // obsolete
         }
 

@@ -124,7 +124,7 @@ namespace Libraries.Themes
 		/// @cond UNDOCUMENTED
 		#region ISerializer Members
 		const int Version=1;
-		protected ThemeFont(){}
+		protected ThemeFont(){Info=DefaultFont.Clone();}
 		public override int GetVersion()
 		{
 			return Version;

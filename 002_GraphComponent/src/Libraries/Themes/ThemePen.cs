@@ -100,7 +100,7 @@ namespace Libraries.Themes
 		/// @cond UNDOCUMENTED
 		#region ISerializer Members
 		const int Version=1;
-		protected ThemePen(){}
+		protected ThemePen(){Info=new PenDescr(Color.Empty);}
 		public override int GetVersion()
 		{
 			return Version;

@@ -1,0 +1,209 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Windows.Forms;
+using GraphComponent.Editor.Undo;
+using GraphComponent.Signals;
+using GraphComponent.Table;
+using Libraries;
+using Libraries.Signals;
+using Xunit;
+
+namespace GraphComponent.Tests
+{
+	public class TableTests
+	{
+		private static readonly ValueFormater Format = new SimpleFormater("0.###", NumberFormatInfo.InvariantInfo);
+
+		private static T Find<T>(Control root) where T : Control
+		{
+			foreach (Control c in root.Controls)
+			{
+				var found = c as T ?? Find<T>(c);
+				if (found != null)
+					return found;
+			}
+			return null;
+		}
+
+		// the table loads its rows while it paints
+		private static bool Pump(DataGridView grid, Func<bool> done, double seconds = 4)
+		{
+			var end = DateTime.Now.AddSeconds(seconds);
+			do
+			{
+				grid.Invalidate();
+				grid.Update();
+				Application.DoEvents();
+				if (done())
+					return true;
+				System.Threading.Thread.Sleep(10);
+			} while (DateTime.Now < end);
+			return done();
+		}
+
+		private static string Cell(DataGridView grid, int c, int r)
+		{
+			return r < grid.RowCount ? Convert.ToString(grid[c, r].Value) : null;
+		}
+
+		private static bool Edit(DataGridView grid, int c, int r, string text)
+		{
+			grid.CurrentCell = grid[c, r];
+			if (!grid.BeginEdit(true))
+				return false;
+			grid.EditingControl.Text = text;
+			grid.NotifyCurrentCellDirty(true);
+			return grid.EndEdit();
+		}
+
+		private static string Samples(SignalSimpleSorted s)
+		{
+			DataSample[] d = null;
+			s.GetTableData(0, (int)s.PointsCnt, ref d);
+			return string.Join(" ", d.Select(p => p.Time.ToString(CultureInfo.InvariantCulture) + ":" + p.Value.ToString(CultureInfo.InvariantCulture)));
+		}
+
+		private static TableViewerControl Table(Form form, IDataSourceTableViewer data, params IDataSourceTable[] sources)
+		{
+			var table = new TableViewerControl { Dock = DockStyle.Fill };
+			form.Controls.Add(table);
+			table.AddTimeColumn(ColumnConfig.CreateTimeColumn("t", "s", Format), "0", true, false);
+			for (int i = 0; i < sources.Length; i++)
+				table.AddColumn(new ColumnConfig(sources[i], ((char)('A' + i)).ToString(), "V", "", Format, false, true, ColumnConfig.Interpolation.None), (i + 1).ToString(), true, false);
+			table.GetTableData = data;
+			return table;
+		}
+
+		[Fact]
+		public void ViewerShowsTheSamplesOfItsColumns()
+		{
+			using (var a = Host.Signal(i => 10 + i, 3, 1))
+			using (var b = SignalFixedFreq.CreateNewSignalMemoryBased("b", "g"))
+			using (var form = new Form { Width = 600, Height = 400 })
+			{
+				b.AddSamples(0.5, 1, new List<DataSampleFix> { new DataSampleFix(20), new DataSampleFix(21) });
+				var grid = Find<DataGridView>(Table(form, new DataSourceTableViewer(null, ""), a, b));
+				form.Show();
+				Assert.True(Pump(grid, () => Cell(grid, 0, 4) == "2"));
+				Assert.Equal(new[] { "t, s", "A, V", "B, V" }, grid.Columns.Cast<DataGridViewColumn>().Select(c => c.HeaderText));
+				Assert.Equal(new[] { "0|10|", "0.5||20", "1|11|", "1.5||21", "2|12|" },
+					Enumerable.Range(0, 5).Select(r => string.Join("|", Enumerable.Range(0, 3).Select(c => Cell(grid, c, r)))));
+			}
+		}
+
+		private sealed class Editor : IDisposable
+		{
+			public readonly Form Form = new Form { Width = 900, Height = 500 };
+			public readonly GraphEditorControl Control = new GraphEditorControl { Dock = DockStyle.Fill };
+			public readonly TableViewerControl Table;
+			public readonly DataGridView Grid;
+			public readonly UndoStack Undo;
+			public readonly SignalSimpleSorted[] Signals;
+
+			public Editor()
+			{
+				Form.Controls.Add(Control);
+				Control.SetData("t", "s", new[]
+				{
+					new SimpleEditableGraph { Name = "A", SortKey = "1", Enabled = true, Precision = 0.01, Points = new[] { new PointD(0, 1), new PointD(1, 2), new PointD(2, 3), new PointD(3, 4) } },
+					new SimpleEditableGraph { Name = "B", SortKey = "2", Enabled = true, Precision = 0.01, Points = new[] { new PointD(0, 10), new PointD(2, 30) } },
+				});
+				Form.Show();
+				Table = Find<TableViewerControl>(Control);
+				Grid = Find<DataGridView>(Table);
+				Undo = (UndoStack)Host.Field(Table, "UndoStack");
+				Signals = (SignalSimpleSorted[])Host.Field(Control, "_signals");
+				Assert.True(Pump(Grid, () => Cell(Grid, 0, 3) == "03.00000"));
+			}
+
+			public string State => Samples(Signals[0]) + " | " + Samples(Signals[1]);
+			public void Refresh() { Pump(Grid, () => false, 0.25); }
+			public void Dispose() { Form.Dispose(); }
+		}
+
+		[Fact]
+		public void EditorEditsAndUndoesAndRedoes()
+		{
+			using (var e = new Editor())
+			{
+				string before = e.State;
+				Assert.True(Edit(e.Grid, 1, 1, "7.5"));
+				e.Refresh();
+				Assert.True(Edit(e.Grid, 0, 3, "5"));
+				e.Refresh();
+				e.Table.DeleteRow(0);
+				e.Refresh();
+				string after = e.State;
+				Assert.Equal("1:7.5 2:3 5:4 | 2:30", after);
+				while (e.Undo.Undo())
+					e.Refresh();
+				Assert.Equal(before, e.State);
+				while (e.Undo.Redo())
+					e.Refresh();
+				Assert.Equal(after, e.State);
+			}
+		}
+
+		[Fact]
+		public void DeclinedOverwriteKeepsTheUndoRecording()
+		{
+			using (var e = new Editor())
+			using (var answer = new Timer { Interval = 50 })
+			{
+				answer.Tick += (s, a) =>
+				{
+					foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList())
+					{
+						f.DialogResult = DialogResult.No;
+						f.Close();
+					}
+				};
+				answer.Start();
+				// moving time 0 onto time 2, where A has another value, asks first
+				Edit(e.Grid, 0, 0, "2");
+				answer.Stop();
+				e.Refresh();
+				Assert.True(Edit(e.Grid, 1, 1, "7.5"));
+				Assert.Equal(1, e.Undo.UndoCount);
+			}
+		}
+
+		[Fact]
+		public void RedoOfAClearTellsTheViews()
+		{
+			using (var e = new Editor())
+			{
+				// "New" clears the signals in one undo step
+				((ToolStripButton)Host.Field(e.Control, "_tsbNew")).PerformClick();
+				int changes = 0;
+				e.Signals[0].OnDataChanged += () => changes++;
+				Assert.True(e.Undo.Undo());
+				Assert.True(e.Undo.Redo());
+				Assert.Equal(2, changes);
+			}
+		}
+
+		[Fact]
+		public void CellsCanBeEditedWithRowNumbersShown()
+		{
+			var a = new SignalSimpleSorted();
+			var b = new SignalSimpleSorted();
+			a.AddSamples(new List<DataSample> { new DataSample(0, 1), new DataSample(2, 3) });
+			b.AddSamples(new List<DataSample> { new DataSample(1, 20), new DataSample(2, 30) });
+			using (var form = new Form { Width = 600, Height = 400 })
+			{
+				var table = Table(form, new DataSourceTableEditor(), a, b);
+				table.ShowRowNumbers = true;
+				table.ReadOnly = false;
+				var grid = Find<DataGridView>(table);
+				form.Show();
+				Assert.True(Pump(grid, () => Cell(grid, 3, 1) == "20"));
+				// the row at time 1 has no value of A
+				Assert.True(Edit(grid, 3, 1, "25"));
+				Assert.Equal("1:25 2:30", Samples(b));
+			}
+		}
+	}
+}
