@@ -46,10 +46,10 @@ namespace Calibrator
             ChanMinBox.Text = cd.minV.ToString("G6", CultureInfo.InvariantCulture);
             ChanMaxBox.Text = cd.maxV.ToString("G6", CultureInfo.InvariantCulture);
 
-            // The voltage range is the overlap of the calibrated range and the generator limits,
+            // The voltage range is the overlap of the calibrated range and the channel's limits,
             // e.g. calibrated -4.8..5.1 with limits -5..5 gives -4.8..5.
-            VoltageBox.Minimum = Math.Max(cd.minV, _channel.Generator.Info.minAmplitude);
-            VoltageBox.Maximum = Math.Min(cd.maxV, _channel.Generator.Info.maxAmplitude);
+            VoltageBox.Minimum = Math.Max(cd.minV, _channel.ChannlInfo.MinAmplitude);
+            VoltageBox.Maximum = Math.Min(cd.maxV, _channel.ChannlInfo.MaxAmplitude);
             VoltageBox_OnValueChanged(this, EventArgs.Empty);
         }
 
@@ -90,12 +90,12 @@ namespace Calibrator
 
                 // Upper limits are applied first and lower limits last, so a lower limit wins when
                 // the bounds conflict: maxV 2 with minAmplitude 3 yields 3.
-                if (vol > _channel.Generator.Info.maxAmplitude)
-                    vol = _channel.Generator.Info.maxAmplitude;
+                if (vol > _channel.ChannlInfo.MaxAmplitude)
+                    vol = _channel.ChannlInfo.MaxAmplitude;
                 if (vol > cal.maxV)
                     vol = cal.maxV;
-                if (vol < _channel.Generator.Info.minAmplitude)
-                    vol = _channel.Generator.Info.minAmplitude;
+                if (vol < _channel.ChannlInfo.MinAmplitude)
+                    vol = _channel.ChannlInfo.MinAmplitude;
                 if (vol < cal.minV)
                     vol = cal.minV;
 
@@ -154,7 +154,7 @@ namespace Calibrator
                         // A COMException is logged and reported, and the progress dialog is still
                         // closed.
                         ApplicationLog.Warning("Calibration failed", exc);
-                        MessageBox.Show(Resources.Channel_CalibrationError);
+                        MessageBox.Show(Generators.Properties.Resources.Channel_CalibrationError);
                     }
                     progress.Close();
                 }));

@@ -94,12 +94,12 @@ namespace Calibrator
 
         public void UpdateCalibrationInfo()
         {
-            CalibrationData cd = _direct.GetExternalSyncCalibration(SyncMode.SyncModeAC);
+            CalibrationData cd = _direct.GetExternalSyncCalibration(SyncMode.AC);
             SyncACGainBox.Text = cd.gain.ToString("G6", CultureInfo.InvariantCulture);
             SyncACOffsetBox.Text = cd.offset.ToString("G6", CultureInfo.InvariantCulture);
             SyncACMinBox.Text = cd.minV.ToString("G6", CultureInfo.InvariantCulture);
             SyncACMaxBox.Text = cd.maxV.ToString("G6", CultureInfo.InvariantCulture);
-            cd = _direct.GetExternalSyncCalibration(SyncMode.SyncModeDC);
+            cd = _direct.GetExternalSyncCalibration(SyncMode.DC);
             SyncDCGainBox.Text = cd.gain.ToString("G6", CultureInfo.InvariantCulture);
             SyncDCOffsetBox.Text = cd.offset.ToString("G6", CultureInfo.InvariantCulture);
             SyncDCMinBox.Text = cd.minV.ToString("G6", CultureInfo.InvariantCulture);

@@ -398,7 +398,7 @@ namespace Generators.Device
 				// the generator is disposed and closed.
 				_statusTimer.Stop();
 				_generator.Dispose();
-				App.CurrentApp.DeviceManager.CloseGenerator(_generator);
+				_generator.Manager?.CloseGenerator(_generator);
 
 				App.BackgroundInvoke(
 					() =>

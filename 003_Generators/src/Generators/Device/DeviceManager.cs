@@ -59,7 +59,7 @@ namespace Generators.Device
                     if (device == null || _generators.Any(g => g.Type == type && g.SerialNumber == device.GetHardID()))
                         continue;
                     device.Initialize();
-                    _generators.Add(new Generator(device));
+                    _generators.Add(new Generator(device) { Manager = this });
                 }
                 catch (COMException ex)
                 {

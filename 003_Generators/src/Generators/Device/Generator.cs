@@ -55,6 +55,8 @@ namespace Generators.Device
             + (_device.GetGeneratorType() != GeneratorType.TripleChannelDds ? "." + SerialNumber.ToString("000", CultureInfo.InvariantCulture) : "");
         public int SerialNumber => _device.GetHardID();
         public bool Disposed { get; private set; }
+        /// <summary>The device manager that opened the generator, if any.</summary>
+        internal DeviceManager Manager { get; set; }
         public bool TriggerOutSupport => Convert.ToBoolean(Info.isTriggerOutSupport);
         public bool TriggerInSupport => Convert.ToBoolean(Info.isTriggerInSupport);
 

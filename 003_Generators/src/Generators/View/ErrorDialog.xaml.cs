@@ -13,7 +13,7 @@ namespace Generators.View
         {
             InitializeComponent();
             
-            var mainWindow = App.CurrentApp.MainWindow;
+            var mainWindow = Application.Current.MainWindow;
             if (mainWindow != null && mainWindow.IsVisible)
             {
                 Owner = mainWindow;
