@@ -95,6 +95,11 @@ namespace GraphComponent.Tests
 				for (int i = 0; i < 5; i++)
 					g.ApplyXZoom(2);
 				Assert.Equal(fitted * 4, g.XAxis.Length / (g.XAxis.MaxValue - g.XAxis.MinValue), 3);
+				// zooming out stops at the least zoom before the data fit the window
+				g.XAxis.MinZoom = fitted * 2;
+				for (int i = 0; i < 5; i++)
+					g.ApplyXZoom(0.5);
+				Assert.Equal(fitted * 2, g.XAxis.Length / (g.XAxis.MaxValue - g.XAxis.MinValue), 3);
 			}
 		}
 
