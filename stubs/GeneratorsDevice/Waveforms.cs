@@ -125,6 +125,8 @@ namespace GeneratorsDevice
     /// </summary>
     public class FormulaForm : Waveform, IFormulaForm
     {
+        // one interpreter for all formulas; each evaluation gets its own environment
+        private static readonly Script Lua = new Script();
         private string _formula = "return math.sin(2 * math.pi * x)";
         public FormulaForm() : base(WaveformType.Formula) { }
         public void SetFormula(string value) { _formula = value; }
@@ -137,10 +139,12 @@ namespace GeneratorsDevice
         {
             try
             {
-                var script = new Script();
-                script.Globals["x"] = value;
+                var environment = new Table(Lua);
+                environment["x"] = value;
+                environment.MetaTable = new Table(Lua);
+                environment.MetaTable["__index"] = Lua.Globals;
                 outError = "no errors";
-                return script.DoString(_formula).CastToNumber() ?? 0;
+                return Lua.DoString(_formula, environment).CastToNumber() ?? 0;
             }
             catch (InterpreterException ex)
             {
