@@ -133,8 +133,9 @@ namespace Xceed.Wpf.AvalonDock
             LayoutItem item;
             if (!_items.TryGetValue(content, out item))
             {
-                item = new LayoutItem(content) { Style = LayoutItemContainerStyle };
+                item = new LayoutItem(content);
                 _items[content] = item;
+                item.Style = LayoutItemContainerStyle;
             }
             return item;
         }
@@ -148,6 +149,8 @@ namespace Xceed.Wpf.AvalonDock
 
         private void Refresh()
         {
+            if (_refreshing)
+                return;
             _refreshing = true;
             foreach (TabItem tab in _documents.Items)
                 tab.Content = null;
@@ -176,6 +179,12 @@ namespace Xceed.Wpf.AvalonDock
             _refreshing = false;
             if (_documents.SelectedItem == null && _documents.Items.Count > 0)
                 _documents.SelectedIndex = 0;
+            // the active document has left the layout: the selected one, or none, takes its place
+            if (_layout.LastFocusedDocument != null && !_layout.Descendents().Contains(_layout.LastFocusedDocument))
+            {
+                _layout.LastFocusedDocument = null;
+                Activate((_documents.SelectedItem as TabItem)?.Tag as LayoutContent);
+            }
         }
     }
 }

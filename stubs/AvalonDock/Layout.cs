@@ -115,6 +115,8 @@ namespace Xceed.Wpf.AvalonDock.Layout
             get { return _title; }
             set
             {
+                if (_title == value)
+                    return;
                 _title = value;
                 Changed();
             }

@@ -135,7 +135,17 @@ namespace GeneratorsDevice
         }
 
         public void SetGain(double gainValue) { _gain = gainValue; }
-        public void SetOffset(double zeroLevelValue) { _offset = zeroLevelValue; }
+        public void SetOffset(double zeroLevelValue)
+        {
+            _offset = zeroLevelValue;
+            DirectVoltage = null;
+        }
+
+        // a voltage set through the direct control; setting the offset ends it
+        internal double? DirectVoltage { get; set; }
+
+        // the voltage at the output: the offset through the channel's calibration, then the DAC's error
+        internal double Output => (_offset * Calibration.gain + Calibration.offset) * DacGainError + DacOffsetError;
         public void SetFrequency(double frequencyValue) { _frequency = frequencyValue; }
         public double GetGain() { return _gain; }
         public double GetOffset() { return _offset; }

@@ -189,7 +189,6 @@ namespace GeneratorsDevice
     {
         public const double AdcGainError = 0.98, AdcOffsetError = 0.01;
         private readonly VirtualChannel[] _channels;
-        private readonly Dictionary<uint, double> _directVoltage = new Dictionary<uint, double>();
         private readonly Dictionary<uint, CalibrationData> _adc = new Dictionary<uint, CalibrationData>();
         private readonly Dictionary<uint, List<KeyValuePair<double, double>>> _adcPoints = new Dictionary<uint, List<KeyValuePair<double, double>>>();
         private readonly Dictionary<SyncMode, CalibrationData> _sync = new Dictionary<SyncMode, CalibrationData>();
@@ -206,9 +205,8 @@ namespace GeneratorsDevice
         // what the ADC reads before its calibration is applied
         private double Raw(uint channel)
         {
-            double voltage;
-            if (!_directVoltage.TryGetValue(channel, out voltage))
-                voltage = _channels[channel].Enabled ? _channels[channel].GetOffset() : 0;
+            var output = _channels[channel];
+            double voltage = output.DirectVoltage ?? (output.Enabled ? output.Output : 0);
             return voltage * AdcGainError + AdcOffsetError;
         }
 
@@ -217,7 +215,7 @@ namespace GeneratorsDevice
             return Raw(channel) * _adc[channel].gain + _adc[channel].offset;
         }
 
-        public void SetVoltage(uint channel, double voltage) { _directVoltage[channel] = voltage; }
+        public void SetVoltage(uint channel, double voltage) { _channels[channel].DirectVoltage = voltage; }
         public CalibrationData GetADCCalibration(uint channel) { return _adc[channel]; }
 
         /// <summary>

@@ -106,6 +106,7 @@ namespace Generators.View
             {
                 isNotUpdate = true;
                 LengthValue.Value = chan.GetClockOutLength();
+                isNotUpdate = false;
             }
             UpdateControls();
         }
