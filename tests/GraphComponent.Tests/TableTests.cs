@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using GraphComponent.Editor.Undo;
 using GraphComponent.Signals;
@@ -79,17 +81,21 @@ namespace GraphComponent.Tests
 		[Fact]
 		public void ViewerShowsTheSamplesOfItsColumns()
 		{
-			using (var a = Host.Signal(i => 10 + i, 3, 1))
-			using (var b = SignalFixedFreq.CreateNewSignalMemoryBased("b", "g"))
+			var b = new SignalSimpleSorted();
+			b.AddSamples(new List<DataSample> { new DataSample(0.5, 20), new DataSample(1.5, 21) });
+			using (var a = Host.Signal(i => 10 + i, 120, 1))
 			using (var form = new Form { Width = 600, Height = 400 })
 			{
-				b.AddSamples(0.5, 1, new List<DataSampleFix> { new DataSampleFix(20), new DataSampleFix(21) });
 				var grid = Find<DataGridView>(Table(form, new DataSourceTableViewer(null, ""), a, b));
 				form.Show();
 				Assert.True(Pump(grid, () => Cell(grid, 0, 4) == "2"));
 				Assert.Equal(new[] { "t, s", "A, V", "B, V" }, grid.Columns.Cast<DataGridViewColumn>().Select(c => c.HeaderText));
 				Assert.Equal(new[] { "0|10|", "0.5||20", "1|11|", "1.5||21", "2|12|" },
 					Enumerable.Range(0, 5).Select(r => string.Join("|", Enumerable.Range(0, 3).Select(c => Cell(grid, c, r)))));
+				// End shows the last page, the fixed-frequency column with it
+				typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(grid, new object[] { new KeyEventArgs(Keys.End) });
+				Assert.True(Pump(grid, () => Cell(grid, 0, grid.RowCount - 1) == "119"));
+				Assert.Equal("129", Cell(grid, 1, grid.RowCount - 1));
 			}
 		}
 
@@ -143,6 +149,39 @@ namespace GraphComponent.Tests
 				while (e.Undo.Redo())
 					e.Refresh();
 				Assert.Equal(after, e.State);
+
+				// Import with a cell of B current, which Import hides first; one Undo takes it back
+				string file = Path.GetTempFileName();
+				File.WriteAllText(file, "t A B\r\n0 5 50\r\n1 6 60\r\n");
+				using (var answer = new Timer { Interval = 100 })
+				{
+					answer.Tick += (s, a) =>
+					{
+						foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f != e.Form).ToList())
+						{
+							var name = f.Controls.OfType<ComboBox>().FirstOrDefault(c => c.Text == "");
+							if (name == null)
+							{
+								f.Close();
+								continue;
+							}
+							name.Text = file;
+							f.Controls.OfType<Button>().First(c => c.Text == "Open").PerformClick();
+						}
+					};
+					e.Grid.CurrentCell = e.Grid[2, 1];
+					answer.Start();
+					((ToolStripButton)Host.Field(e.Control, "_tsbImport")).PerformClick();
+				}
+				File.Delete(file);
+				e.Refresh();
+				Assert.Equal("0:5 1:6 | 0:50 1:60", e.State);
+				Assert.Equal(3, e.Grid.ColumnCount);
+				Assert.True(e.Undo.Undo());
+				Assert.Equal(after, e.State);
+				// the Signals menu, opened, holds the editor's bold font until the editor is disposed
+				((ToolStripDropDownButton)Host.Field(e.Control, "_menuSignals")).ShowDropDown();
+				e.Refresh();
 			}
 		}
 

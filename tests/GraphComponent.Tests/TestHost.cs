@@ -23,7 +23,7 @@ namespace GraphComponent.Tests
 		public Host(bool two = false)
 		{
 			Form.Controls.Add(Graph);
-			SineW = Graph.AddGraph(new SimpleGraph(new PlotterY_t(Sine, new ThemePen(Color.Green)), "sine", "V") { Visible = true }, null);
+			SineW = Graph.AddGraph(new SimpleGraph(new PlotterY_t(Sine, new ThemePen(Color.Green), LineStyle.Solid), "sine", "V") { Visible = true }, null);
 			if (two)
 				CosW = Graph.AddGraph(new SimpleGraph(new PlotterY_t(Cos, new ThemePen(Color.Blue)), "cos", "A") { Visible = true }, null);
 			Form.Show();

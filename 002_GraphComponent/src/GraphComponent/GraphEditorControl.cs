@@ -867,9 +867,9 @@ namespace GraphComponent
 			if (disposing)
 			{
 				_UnsubscribeDelegates();
+				MenuBuilder.DestroyMenu(_menuSignals.DropDown, true);
 				if (_defaultBoldFont != null)
 					_defaultBoldFont.Dispose();
-				MenuBuilder.DestroyMenu(_menuSignals.DropDown, true);
 				if (components != null)
 					components.Dispose();
 			}

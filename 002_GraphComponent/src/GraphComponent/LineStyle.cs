@@ -15,8 +15,8 @@ namespace GraphComponent
 		LinearAutoDotted,
 		Stepwise,
 		/// <summary>Plain line, drawn as Linear</summary>
-		Solid,
+		Solid = Linear,
 		/// <summary>Line of a dashed pen, drawn as Linear</summary>
-		Dash,
+		Dash = Linear,
 	}
 }

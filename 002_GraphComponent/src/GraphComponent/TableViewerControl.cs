@@ -1262,7 +1262,11 @@ namespace GraphComponent
 
         private void OnGridBeforePaint(object sender, EventArgs e)
         {
-            UpdateData();
+            // A paint inside the grid's own column insert or removal (under Mono, showing or hiding
+            // a scroll bar paints at once) waits until the grid's columns match _visibleColumns:
+            // new rows then would take the row from under the grid's current cell move.
+            if (_grid.ColumnCount == _visibleColumns.Count + (ShowRowNumbers ? 1 : 0))
+                UpdateData();
         }
 
         #region Grid

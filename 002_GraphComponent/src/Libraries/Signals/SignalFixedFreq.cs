@@ -312,7 +312,7 @@ namespace Libraries.Signals {
         public override long FindPointByX(double x) {
             // Returns the first index whose time is at least x, in 0..PointsCnt. The two checks
             // correct ceiling rounding errors by one step.
-            long R = (long)Math.Ceiling((x - (XAxisAdditionalOffset + _startTime)) / _dT);
+            long R = (long)Math.Min(Math.Ceiling((x - (XAxisAdditionalOffset + _startTime)) / _dT), PointsCnt);
             if (R <= 0)
                 return 0;
             if (R >= PointsCnt)

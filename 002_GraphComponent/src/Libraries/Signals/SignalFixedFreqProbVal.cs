@@ -442,7 +442,7 @@ namespace Libraries.Signals
        {
           // Returns the first index whose time, including XAxisAdditionalOffset, is at or after x.
           // The range is 0 to PointsCnt. The two checks below correct for rounding in Ceiling.
-          long ind = (long)Math.Ceiling((x - (this.XAxisAdditionalOffset + _startTime)) / _dT);
+          long ind = (long)Math.Min(Math.Ceiling((x - (this.XAxisAdditionalOffset + _startTime)) / _dT), PointsCnt);
           if (ind <= 0)
              return 0;
           if (ind >= PointsCnt)
