@@ -42,6 +42,12 @@ namespace GeneratorsDevice
         public bool Enabled { get; private set; }
         internal CalibrationData Calibration { get; set; }
 
+        // a voltage set through the direct control; setting the offset ends it
+        internal double? DirectVoltage { get; set; }
+
+        // the voltage at the output: the offset through the channel's calibration, then the DAC's error
+        internal double Output => (_offset * Calibration.gain + Calibration.offset) * DacGainError + DacOffsetError;
+
         public uint GetChannelNumber() { return _number; }
         public ChannelStatus GetStatus() { return _status; }
 
@@ -141,11 +147,6 @@ namespace GeneratorsDevice
             DirectVoltage = null;
         }
 
-        // a voltage set through the direct control; setting the offset ends it
-        internal double? DirectVoltage { get; set; }
-
-        // the voltage at the output: the offset through the channel's calibration, then the DAC's error
-        internal double Output => (_offset * Calibration.gain + Calibration.offset) * DacGainError + DacOffsetError;
         public void SetFrequency(double frequencyValue) { _frequency = frequencyValue; }
         public double GetGain() { return _gain; }
         public double GetOffset() { return _offset; }
