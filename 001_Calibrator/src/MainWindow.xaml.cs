@@ -129,11 +129,17 @@ namespace Calibrator
                     {
                         // The limits passed are half the sync levels, e.g. levels -2 and 4 become
                         // -1 and 2.
-                        _direct.CalibrateExternalSync(
-                            _generator.Info.SyncInfo.minSyncLevel/2d,
-                            _generator.Info.SyncInfo.maxSyncLevel/2d
-                            );
-                        progress.Close();
+                        try
+                        {
+                            _direct.CalibrateExternalSync(
+                                _generator.Info.SyncInfo.minSyncLevel/2d,
+                                _generator.Info.SyncInfo.maxSyncLevel/2d
+                                );
+                        }
+                        finally
+                        {
+                            progress.Close();
+                        }
                     }));
             progress.ShowDialog();
             IsEnabled = true;
