@@ -149,32 +149,34 @@ namespace GraphComponent
 		/// </example>
 		public void Dispose()
 		{
+			ExecObj[] pending;
 			lock (this)
 			{
 				if (_disposed) return;
 				_disposed = true;
 				_CleanUp();
-				while (_Queue.Count > 0)
+				pending = _Queue.ToArray();
+				_Queue.Clear();
+			}
+			foreach (ExecObj execObj in pending)
+			{
+				try
 				{
-					try
+					// The message loop is pumped once before EndInvoke, which then blocks
+					// until the posted call has run.
+					if (!execObj.AsyncRes.IsCompleted)
 					{
-						ExecObj execObj = _Queue.Dequeue();
-						// The message loop is pumped once before EndInvoke, which then blocks
-						// until the posted call has run.
-						if (!execObj.AsyncRes.IsCompleted)
-						{
-							// window passes messages to other threads
-							Application.DoEvents();	
-						}
-						_control.EndInvoke(execObj.AsyncRes);
+						// window passes messages to other threads
+						Application.DoEvents();	
 					}
+					_control.EndInvoke(execObj.AsyncRes);
+				}
 #pragma warning disable 168
-					catch (Exception e)
+				catch (Exception e)
 #pragma warning restore 168
-					{
-						// just release OS resources (not interested in getting EndInvoke result)
-						// An exception might occur if the parent window was already destroyed.
-					}
+				{
+					// just release OS resources (not interested in getting EndInvoke result)
+					// An exception might occur if the parent window was already destroyed.
 				}
 			}
 		}
