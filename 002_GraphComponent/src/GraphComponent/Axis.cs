@@ -2009,7 +2009,7 @@ namespace GraphComponent
 				return;
 			//
 
-			var i = _graphs.BinarySearch(graph);
+			var i = _graphs.FindIndex(item => ReferenceEquals(item, graph));
 
 			if (i < 0)
 				return;
@@ -2076,6 +2076,7 @@ namespace GraphComponent
 		{
 			// Prefix strings come from the current culture, so formatting and TryParse follow the
 			// language; this runs on every culture change.
+			_InitializeLocalizations();
 			_prefix[(int) Mult.Tera] = localiz_Tera.GetTranslation();
 			_prefix[(int) Mult.Giga] = localiz_Giga.GetTranslation();
 			_prefix[(int) Mult.Mega] = localiz_Mega.GetTranslation();
