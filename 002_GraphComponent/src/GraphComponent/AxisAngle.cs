@@ -36,6 +36,7 @@ namespace GraphComponent
 
 	    public AxisAngle(AxisAngle template, bool cloneGraphs) : base(template, cloneGraphs)
 	    {
+	        ShowRadians = template._showRadians;
 	    }
 
 	    public override object Clone(bool cloneGraphs)
