@@ -327,7 +327,7 @@ namespace GraphComponent
                         Value = value == scaleOffset ? 0 : value,
                         Position = ValueToScreenSaturated(value),
                         Size = ScaleTickSize + 2,
-                        Text = (posStep == 1 || exponent % posStep == 0) ? (value == limitMin ? "0" : FormatValueByView(value)) : null,
+                        Text = (posStep == 1 || exponent % posStep == 0) ? (value == scaleOffset ? "0" : FormatValueByView(value)) : null,
                         IsMajor = posStep == 1 || exponent % posStep == 0,
                         IsGrid = true
                     });
