@@ -1149,8 +1149,10 @@ namespace GraphComponent {
         _cursors.RemoveAt( cursorIndex);
         _modified = true;
 
-        if( !_AddCursor(newValue))
+        if( !_AddCursor(newValue)) {
+          _cursors.Insert( cursorIndex, curValue);
           return false;
+        }
       }
       if( CursorsUpdated != null)
         CursorsUpdated(this, false);
