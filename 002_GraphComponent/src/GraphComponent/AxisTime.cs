@@ -650,7 +650,7 @@ namespace GraphComponent
                 val = days * _mult[(int)Part.Days];
                 }
             string[] pieces = text.Trim(" \t".ToCharArray()).Split(':');
-            if (pieces.Length == 0)
+            if (k >= 0 && pieces.Length == 1 && pieces[0].Length == 0)
                 {
                 value = negative ? -val : val;
                 return true;
