@@ -178,7 +178,7 @@ namespace GraphComponent
         public override int GetTypeId() { return TypeID; }
         public override int GetSize()
             {
-            return Serializer.GetSize(Version) + Serializer.GetSize(_trackRange) + Serializer.GetSize(_loggerMode);
+            return base.GetSize() + Serializer.GetSize(Version) + Serializer.GetSize(_trackRange) + Serializer.GetSize(_loggerMode);
             }
 
         public override void SerializeProperties(Serializer s)
