@@ -131,6 +131,9 @@ namespace GraphComponent
 				// Unsubscribe from the global culture changed event
 				LocalizationMan.OnCultureChanged -= _UpdateResources;
 
+				if (_tool != null)
+					_tool.CursorsUpdated -= _tool_CursorsUpdated;
+
 				if (components != null)
 					components.Dispose();
 			}
