@@ -583,10 +583,10 @@ namespace GraphComponent
 				if (r.Height < 10)
 					r.Height = 10;
 
+				g.FillRectangle(_graphBackBrush.Info, clip);
+
 				foreach (var obj in AdditionalDrawingObjects[0].Values)
 					obj.Draw(g, clip);
-
-				g.FillRectangle(_graphBackBrush.Info, clip);
 
 				_DrawGrid(g);
 
@@ -1788,7 +1788,7 @@ namespace GraphComponent
 			if (!Check.Valid(centerY))
 				return;
 
-			double deltaY = centerY + _graphSize.Height / 2.0;
+			double deltaY = centerY - _graphSize.Height / 2.0;
 			if (deltaY != 0)
 			{
 				foreach (var axis in _axes.VisibleItems)

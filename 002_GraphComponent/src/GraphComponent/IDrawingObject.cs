@@ -9,8 +9,8 @@ namespace GraphComponent
 	/// </summary>
 	public enum DrawingOrder
 	{
-		/// <summary>Before the background, which covers it</summary>
-		BeforeBackground,
+		/// <summary>Over the background, under the grid</summary>
+		UnderGrid,
 		/// <summary>Over the background and grid, under the graphs</summary>
 		UnderGraphs,
 		/// <summary>Over the graphs, under the cursors and markers</summary>
