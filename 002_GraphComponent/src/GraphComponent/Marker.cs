@@ -270,10 +270,10 @@ namespace GraphComponent
 		private void	CopyThemeElementsReferences(Marker template)
 		{
 			// Themed brush and pen are shared by reference and unnamed ones are cloned; the font
-			// test is the reverse of this.
+			// follows the same rule.
 			BackBrush	= template.BackBrush.ID != null ? template.BackBrush : (ThemeBrush) template.BackBrush.Clone();
 			ForePen		= template.ForePen.ID != null	? template.ForePen	 : (ThemePen)   template.ForePen.Clone();
-			ThemeFont	= template.ThemeFont.ID == null ? template.ThemeFont : (ThemeFont) template.ThemeFont.Clone();
+			ThemeFont	= template.ThemeFont.ID != null ? template.ThemeFont : (ThemeFont) template.ThemeFont.Clone();
 		}
 
 		private static int	ValidateCrossSize(int value)
