@@ -1337,7 +1337,7 @@ namespace GraphComponent
                 int[] stateCounts = new int[3];
                 foreach (var item in _subItems)
                 {
-                    if (item != null)
+                    if (item != null && !(item is SeparatorItemInfo))
                     {
                         CheckState state = item.InitCheckStateRecursive();
                         // CheckState values are 0 (Unchecked), 1 (Checked) and 2 (Indeterminate),
@@ -1400,7 +1400,7 @@ namespace GraphComponent
                     {
                         foreach (var item in _subItems)
                         {
-                            if (item == null || item.CheckState == newCheckState) continue;
+                            if (item == null || item is SeparatorItemInfo || item.CheckState == newCheckState) continue;
                             newCheckState = CheckState.Indeterminate;
                             break;
                         }
@@ -1512,7 +1512,7 @@ namespace GraphComponent
             // The menu is hidden first so that no drop-down is painted while its items are being
             // disposed.
             menu.Visible = false;
-            for (int i = 0; i < menu.Items.Count; i++)
+            for (int i = menu.Items.Count - 1; i >= 0; i--)
             {
                 RecursiveDispose(menu.Items[i]);
             }
@@ -1529,7 +1529,7 @@ namespace GraphComponent
             var dropdown = menu as ToolStripDropDownItem;
             if (dropdown != null)
             {
-                for (int i = 0; i < dropdown.DropDownItems.Count; i++)
+                for (int i = dropdown.DropDownItems.Count - 1; i >= 0; i--)
                 {
                     RecursiveDispose(dropdown.DropDownItems[i]);
                 }
