@@ -168,10 +168,15 @@ namespace GraphComponent
 
             addInfo = "";
 
-            // The cast fails at runtime for a source that does not implement IDataSourceTable; the
+            // For a source that does not implement IDataSourceTable there is no table index; the
             // point is found again by its X value, since screen samples keep no table index.
-            iPoint = ((Libraries.Signals.IDataSourceTable)_dataSource).FindPointByX (bestPoint.X);
-            addInfo = ((Libraries.Signals.IDataSourceTable)_dataSource).GetPointAdditionalInfo (iPoint);
+            Libraries.Signals.IDataSourceTable table = _dataSource as Libraries.Signals.IDataSourceTable;
+            iPoint = -1;
+            if (table != null)
+                {
+                iPoint = table.FindPointByX (bestPoint.X);
+                addInfo = table.GetPointAdditionalInfo (iPoint);
+                }
 
             pos = new MarkerPosInfo (bestPoint, connectedGraph, iPoint);
             pos.MarkerBrushOverride = ThemePenToBrush;
