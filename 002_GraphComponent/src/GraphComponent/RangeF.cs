@@ -36,7 +36,7 @@ namespace GraphComponent
             {
                 if (Single.IsNaN(value))
                 {
-                    value = Single.NegativeInfinity;
+                    _min = Single.NegativeInfinity;
                     return;
                 }
                 _min = value;
@@ -52,7 +52,7 @@ namespace GraphComponent
             {
                 if (Single.IsNaN(value))
                 {
-                    value = Single.PositiveInfinity;
+                    _max = Single.PositiveInfinity;
                     return;
                 }
                 _max = value;
