@@ -61,6 +61,7 @@ namespace GraphComponent
 				// re-added without disposal; graphs only in the old list are disposed. An empty
 				// list clears and disposes everything.
 				List<GraphWrapper> added, removed;
+				GraphWrapper oldActive, newActive;
 				lock (this)
 				{
 					if (_disposed) throw new ObjectDisposedException("GraphCollection");
@@ -81,6 +82,10 @@ namespace GraphComponent
 					}
 					// Find old graphs to remove
 					removed = new List<GraphWrapper>(_items.Count);
+					// A graph that leaves cannot stay active; Add below picks the first visible one.
+					oldActive = _activeItem;
+					if (_activeItem != null && !value.Contains(_activeItem))
+						_activeItem = null;
 					// Runs backwards so each removal does not shift indexes still to be visited.
 					// Every graph is removed, which clears Owner so the kept ones can be added
 					// again.
@@ -106,6 +111,7 @@ namespace GraphComponent
 						_disableEvents = false;
 					}
 					UpdateIndexes();
+					newActive = _activeItem;
 				} // lock(this)
 				if (ItemRemoved != null)
 				{
@@ -117,6 +123,8 @@ namespace GraphComponent
 					foreach(var a in added)
 						ItemAdded(this, new GraphChangedEventArgs(a));
 				}
+				if (!_disableEvents && ActiveItemChanged != null && oldActive != newActive)
+					ActiveItemChanged(this, new ActiveGraphChangedEventArgs(oldActive, newActive));
 			}
 		} // Items{ set }
         /// <summary>
