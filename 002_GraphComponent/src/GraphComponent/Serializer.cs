@@ -223,7 +223,7 @@ namespace GraphComponent
 				// bytes can differ from the real size. For example, a 10-byte string takes 1
 				// prefix byte here, not 4.
 				int count = Encoding.UTF8.GetByteCount(value);
-				sum += GetSize(count);
+				sum += count < 0x80 ? 1 : count < 0x4000 ? 2 : count < 0x200000 ? 3 : count < 0x10000000 ? 4 : 5;
 				sum += count;
 			}
 			return sum;
@@ -260,8 +260,9 @@ namespace GraphComponent
 		public static int GetSize(ISerializer value)
 		{
 			int size = GetSize(value != null);
-			if (value != null)
-				size += value.GetSize();
+			if (value == null)
+				return size;
+			size += value.GetSize();
 			// The count is the type ID, the size field, the object's own properties, and one more
 			// int that lines up with the trailing CRC written by Flush.
 			return GetSize(0)		// for the 'TypeId'  property
