@@ -218,13 +218,14 @@ namespace GraphComponent.Signal
                     MaxSample.Time = sample.Time;
                     MinSample.Value = sample.ValueMin;
                     MaxSample.Value = sample.ValueMax;
-                    // When the range had NaN times, the first valid sample sets the bounds and
-                    // returns before Summ and Cnt are set. Summ stays NaN, so the range is still a
-                    // discontinuity.
+                    // When the range had NaN times, the first valid sample sets the bounds, Summ
+                    // and Cnt, and returns.
                     if (Double.IsNaN(MinTime))
                     {
                         MinTime = sample.Time;
                         MaxTime = sample.Time;
+                        Summ = sample.ValueAverage;
+                        Cnt = 1;
                         return;
                     }
                     Summ = sample.ValueAverage;
@@ -283,6 +284,8 @@ namespace GraphComponent.Signal
                     {
                         MinTime = sample.Time;
                         MaxTime = sample.Time;
+                        Summ = sample.Value;
+                        Cnt = 1;
                         return;
                     }
                     Summ = sample.Value;
