@@ -835,12 +835,12 @@ namespace GraphComponent.Signal
                     exInfo[0] = exInfoLen[0];
                     exInfo[1] = exInfoLen[1];
                 }
-                _files[0].Write(exInfo.ToArray(), 0, exInfo.Count);
+                if (_pagePadding) _files[0].Write(exInfo.ToArray(), 0, exInfo.Count);
 
                 _files[0].Flush();
                 // The header is padded out to a full page, so data pages start at page-size
                 // offsets.
-                if (_files[0].Length < _pageSize) _files[0].SetLength(_pageSize);
+                if (_pagePadding && _files[0].Length < _pageSize) _files[0].SetLength(_pageSize);
 
                 _LastStoredPtsCnt = pointsCnt;
             }
