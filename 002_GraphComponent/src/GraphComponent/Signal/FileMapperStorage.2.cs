@@ -273,6 +273,7 @@ namespace GraphComponent.Signal
         {
             if (_curMode == StorageModeEx.Failed) throw new FileLoadException();
             if ((_pages.Count == 0) || (_pointsCnt <= 0)) throw new FileLoadException();
+            if (!_AccessPage(_pages.Count - 1)) throw new FileLoadException();
             PageInFile page = _pages[_pages.Count - 1].Value;
             uint PointPos = (uint)((_pointsCnt - 1) % _pointsPerPage);
             return page.GetPoint(PointPos, _structSize);
@@ -343,12 +344,12 @@ namespace GraphComponent.Signal
                             // at least _minStoreSizePts points exist, so smaller signals stay in
                             // memory.
                             if ((_curMode == StorageModeEx.FileStored) || (_curMode == StorageModeEx.LastPageModified)) _curMode = StorageModeEx.WriteQueueWaiting;
-                            _delayedCmd = CachedCommands.StorePages;
+                            if ((_delayedCmd != CachedCommands.StoreAllData) && (_delayedCmd != CachedCommands.StoreAllAndFinalize)) _delayedCmd = CachedCommands.StorePages;
 
                             if (_minStoreSizePts <= _pointsCnt) fNeedWriteQueue = true;
 
                             // This check always fails, because _delayedCmd was set to StorePages
-                            // just above.
+                            // just above unless a store-all command is pending.
                             if ((_delayedCmd == CachedCommands.AutoStoreLastPage) || (_delayedCmd == CachedCommands.NoCommands)) _delayedCmd = CachedCommands.StorePages;
                         }
                     }
