@@ -709,11 +709,11 @@ namespace GraphComponent.Signal
                     return false;
                 }
                 long toPoint = fromPoint + count;
-                double valLeft = GetPointTime(fromPoint);
+                double valLeft = _GetMyLowIndexer().GetSample(fromPoint).Time;
                 double valRight = double.PositiveInfinity;
                 if (toPoint < this.PointsCnt)
                 {
-                    valRight = GetPointTime(toPoint);
+                    valRight = _GetMyLowIndexer().GetSample(toPoint).Time;
                 }
 
                 FuzzyPoint fuzzyPointLeft = new FuzzyPoint(valLeft);
@@ -969,7 +969,7 @@ namespace GraphComponent.Signal
                             break;
                         }
                         ++iind;
-                        curIndexerNo = curIndexerNo / (long)indexers[iind + 1].GetIndexCompression();
+                        curIndexerNo = curIndexerNo / (long)indexers[iind].GetIndexCompression();
                     }
                     // Clears the accumulators of the levels just checked, so their next groups
                     // start empty.
