@@ -671,12 +671,12 @@ namespace GraphComponent.Signal
 				long toPoint = fromPoint + count;
 
 				//Значения по X = времени для точек отображаемого диапазона
-				double fromTime = this.GetPointTime(fromPoint);
+				double fromTime = this._GetMyLowIndexer().GetSample(fromPoint).Time;
 				double toTime = double.PositiveInfinity;
 
 				if (toPoint < PointsCnt)
 				{
-					toTime = GetPointTime(toPoint);
+					toTime = this._GetMyLowIndexer().GetSample(toPoint).Time;
 				}
 
 				FuzzyPoint x_left = new FuzzyPoint(fromTime);
