@@ -402,7 +402,7 @@ namespace GraphComponent.Signal
             long minIndex = (long)Math.Ceiling(minContDataIndex);
             if (minIndex < 0)
                 minIndex = 0;
-            if (minIndex >= this.FullPointsCnt)
+            if (minIndex >= realPointsCnt)
                 return;
 
             // Fraction of a pixel between the left edge of the current column and the first range.
