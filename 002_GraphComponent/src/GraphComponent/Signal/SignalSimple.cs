@@ -162,10 +162,10 @@ namespace GraphComponent.Signal
                     dataRange = null;
                     if (Check.Valid(_sensRect.Bottom) && Check.Valid(_sensRect.Top))
                         sensorRange = new RectD(
-                            Check.Valid(_sensRect.Left) ? _sensRect.Left : dataRange.Left,
-                            Check.Valid(_sensRect.Right) ? _sensRect.Right : dataRange.Right,
-                            Check.Valid(_sensRect.Bottom) ? _sensRect.Bottom : dataRange.Bottom,
-                            Check.Valid(_sensRect.Top) ? _sensRect.Top : dataRange.Top);
+                            Check.Valid(_sensRect.Left) ? _sensRect.Left : _dataRect.Left,
+                            Check.Valid(_sensRect.Right) ? _sensRect.Right : _dataRect.Right,
+                            Check.Valid(_sensRect.Bottom) ? _sensRect.Bottom : _dataRect.Bottom,
+                            Check.Valid(_sensRect.Top) ? _sensRect.Top : _dataRect.Top);
                     else
                         sensorRange = null;
                 }
@@ -216,10 +216,13 @@ namespace GraphComponent.Signal
         public double GetPointTime(long nIndex)
         {
             // An index out of range returns 0, not NaN.
-            if (nIndex >= _data.Count || nIndex < 0)
-                return 0;
+            lock (this)
+            {
+                if (nIndex >= _data.Count || nIndex < 0)
+                    return 0;
 
-            return _data[(int) nIndex].Time;
+                return _data[(int) nIndex].Time;
+            }
         }
         /// <summary>
         /// This method is called by PlotterX_t on moving cursor (data track mode).
@@ -230,10 +233,13 @@ namespace GraphComponent.Signal
         /// <returns></returns>
         public double GetPointValue(long nIndex)
         {
-            if (nIndex >= _data.Count || nIndex < 0)
-                return 0;
+            lock (this)
+            {
+                if (nIndex >= _data.Count || nIndex < 0)
+                    return 0;
 
-            return _data[(int)nIndex].Value;
+                return _data[(int)nIndex].Value;
+            }
         }
 
         /// <summary>
@@ -257,27 +263,30 @@ namespace GraphComponent.Signal
         /// <returns></returns>
         public virtual bool GetTableData(long index, int count, ref DataSample[] data)
         {
-            // A zero count, or an index past the end, gives an empty array and still returns true.
-            if (count == 0 || index >= _data.Count)
+            lock (this)
             {
+                // A zero count, or an index past the end, gives an empty array and still returns true.
+                if (count == 0 || index >= _data.Count)
+                {
+                    if (data == null)
+                        data = new DataSample[0];
+                    else
+                        Array.Resize(ref data, 0);
+                    return true;
+                }
+
+                // The count is clipped to the samples left after the index. For example, with 10
+                // points, index 8 and count 5, 2 samples are copied.
+                count = Math.Max(0, Math.Min(count, _data.Count - (int)index));
+
                 if (data == null)
-                    data = new DataSample[0];
-                else
-                    Array.Resize(ref data, 0);
-                return true;
+                    data = new DataSample[count];
+                else if (data.Length != count)
+                    Array.Resize(ref data, count);
+
+                // The copy is taken before the transform, so the stored samples stay untransformed.
+                _data.CopyTo((int)index, data, 0, count);
             }
-
-            // The count is clipped to the samples left after the index. For example, with 10
-            // points, index 8 and count 5, 2 samples are copied.
-            count = Math.Max(0, Math.Min(count, _data.Count - (int)index));
-
-            if (data == null)
-                data = new DataSample[count];
-            else if (data.Length != count)
-                Array.Resize(ref data, count);
-
-            // The copy is taken before the transform, so the stored samples stay untransformed.
-            _data.CopyTo((int)index, data, 0, count);
 
             if (!Transform.IsEmpty())
                 Transform.ListTransform(data);
