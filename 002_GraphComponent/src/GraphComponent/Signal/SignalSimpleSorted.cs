@@ -73,6 +73,9 @@ namespace GraphComponent.Signal {
                 hasValidSamples = true;
             }
 
+            if (!hasValidSamples)
+                return;
+
             if (isSortNeeded)
                 data.Sort(DataSample.TimeCompare);
 
@@ -225,7 +228,7 @@ namespace GraphComponent.Signal {
                         _data[srcIndex] = new DataSample(newTime, valToMove);
                         if (srcIndex == 0)
                             _dataRect.Left = newTime;
-                        if (dstIndex >= _data.Count - 1)
+                        if (srcIndex == _data.Count - 1)
                             _dataRect.Right = newTime;
 
                         _DataChanged();
@@ -297,11 +300,13 @@ namespace GraphComponent.Signal {
                 _data[index] = new DataSample(_data[index].Time, newValue);
 
                 if (needRecalcDataSpan) {
-                    // The scan is seeded from _data[0], and a NaN seed there makes no comparison
-                    // true, so the bounds stay NaN.
+                    // The scan is seeded from _data[0]; while the seed is NaN it is replaced by
+                    // the next value, since no comparison with NaN is true.
                     _dataRect.Top = _dataRect.Bottom = _data[0].Value;
                     foreach (DataSample d in _data) {
-                        if (d.Value > _dataRect.Top) {
+                        if (double.IsNaN(_dataRect.Top)) {
+                            _dataRect.Top = _dataRect.Bottom = d.Value;
+                        } else if (d.Value > _dataRect.Top) {
                             _dataRect.Top = d.Value;
                         } else if (d.Value < _dataRect.Bottom) {
                             _dataRect.Bottom = d.Value;
