@@ -118,9 +118,9 @@ namespace GraphComponent.Signals {
                 // The first point seeds the rect so the union starts from real data rather than
                 // from zero.
                 _dataRect.Left = _dataRect.Right = GetPointTime(0, false);
-                _dataRect.Top = _dataRect.Bottom = GetPointValue(0);
+                _dataRect.Top = _dataRect.Bottom = GetY(0);
                 for (int i = 1; i < PointsCnt; i++) {
-                    _dataRect.Union(GetPointTime(i, false), GetPointValue(i));
+                    _dataRect.Union(GetPointTime(i, false), GetY(i));
                 }
             }
         }
@@ -260,17 +260,18 @@ namespace GraphComponent.Signals {
                     end = PointsCnt - 1;
                 }
                 if (start > end) {
+                    Array.Resize(ref data, 0);
                     return true;
                 }
                 if (start == end) {
                     double time = GetPointTime(start);
                     int x = (int)Math.Floor(xAxis.ValueToScreenSaturated(time));
-                    outpCoords.Add(new GraphSample(x, new PointD(time, GetPointValue(start))));
+                    outpCoords.Add(new GraphSample(x, new PointD(time, GetY((int)start))));
                 } else {
                     GraphSample? lastPt = null;
                     for (long i = start; i <= end; i++) {
                         double time = GetPointTime(i);
-                        PointD nextPt = new PointD(time, GetPointValue(i));
+                        PointD nextPt = new PointD(time, GetY((int)i));
 
                         int x = (int)Math.Floor(xAxis.ValueToScreenSaturated(time));
                         // Off-screen points are emitted one by one without reduction, after
