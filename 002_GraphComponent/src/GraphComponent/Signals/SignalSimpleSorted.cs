@@ -73,6 +73,8 @@ namespace GraphComponent.Signals
             // Sorting happens only when the order check found a descent.
             if (b_unsorted)
                 data.Sort(DataSample.TimeCompare);
+            if (data.Count == 0)
+                return;
 
             lock (this)
             {
@@ -249,7 +251,7 @@ namespace GraphComponent.Signals
                     _data[iOld] = new DataSample(newTime, value);
                     if (iOld == 0)
                         _dataRect.Left = newTime;
-                    if (iNew >= _data.Count - 1)
+                    if (iOld == _data.Count - 1)
                         _dataRect.Right = newTime;
                     _DataChanged();
                     return true;
@@ -355,7 +357,7 @@ namespace GraphComponent.Signals
                         else
                             b_recalcBounds = true;
                 }
-                else if (!Single.IsNaN(newValue))
+                if (!Single.IsNaN(newValue))
                 {
                     if (newValue > _dataRect.Top)
                         _dataRect.Top = newValue;
@@ -376,9 +378,12 @@ namespace GraphComponent.Signals
 
                 if (b_recalcBounds)
                 {
+                    // A NaN seed is replaced by the next value, since no comparison with NaN is true.
                     _dataRect.Top = _dataRect.Bottom = _data[0].Value;
                     foreach (DataSample d in _data)
-                        if (d.Value > _dataRect.Top)
+                        if (double.IsNaN(_dataRect.Top))
+                            _dataRect.Top = _dataRect.Bottom = d.Value;
+                        else if (d.Value > _dataRect.Top)
                             _dataRect.Top = d.Value;
                         else if (d.Value < _dataRect.Bottom)
                             _dataRect.Bottom = d.Value;
