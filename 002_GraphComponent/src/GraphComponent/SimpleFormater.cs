@@ -134,7 +134,7 @@ namespace GraphComponent
 		{
 			// Use invariant info to parse a value.
 			return Double.TryParse(
-				str.Replace(',', '.').Replace(" ", ""), NumberStyles.Float,
+				str == null ? null : str.Replace(',', '.').Replace(" ", ""), NumberStyles.Float,
 				NumberFormatInfo.InvariantInfo,
 				out dRes);
 		}
