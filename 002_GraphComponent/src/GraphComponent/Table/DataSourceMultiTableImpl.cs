@@ -307,7 +307,7 @@ namespace GraphComponent.Table
 							return false;
 						}
 						int i = tmpSamples.Length - 1;
-						for (j = beforeDataErrFlag.Count; j < beforeData.Length; j++)
+						for (j = beforeDataErrFlag.Count; j < beforeData.Length - tmpList.Count; j++)
 						{
 							for (; i >= 0; i--)
 							{
