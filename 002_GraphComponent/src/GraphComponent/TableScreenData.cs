@@ -176,7 +176,7 @@ namespace GraphComponent
                     {
                         // In the middle, the new row takes the mean of its two neighbours (times 2
                         // and 4 give 3) and the index of the row it pushes down.
-                        valueTime = (_data[iPosition - 1].time + _data[iPosition].time) / 2;
+                        valueTime = _data[iPosition - 1].time / 2 + _data[iPosition].time / 2;
                         nIndex = _data[iPosition].lineIndex;
                     }
                 }
