@@ -77,6 +77,9 @@ namespace GraphComponent
 					// An invalid format falls back to printing the raw seconds through "{0}".
 					_Format = "";
 					_strFormat = "{0}";
+					symUsed = new bool[symCount];
+					symUsed[0] = true;
+					symFrac = 0;
 				}
 			}
 		}
@@ -335,6 +338,14 @@ namespace GraphComponent
 				sign = "-";
 			}
 
+			// round to the shown precision of the fractional unit so larger units carry
+			int fracDigits = FracDigits();
+			if (symFrac >= 0 && fracDigits >= 0)
+			{
+				value = Math.Round(value / TimeDividers[symFrac], fracDigits,
+					MidpointRounding.AwayFromZero) * TimeDividers[symFrac];
+			}
+
 			// compute and cut parts
             for (int i = symCount - 1; i >= 0; i--)
 			{
@@ -407,6 +418,17 @@ namespace GraphComponent
 
 			// final construction
 			return sign + String.Format(format, v[0], v[1], v[2], v[3]);
+		}
+
+		// number of digits shown after the point for the fractional unit, or -1 if none
+		private int FracDigits()
+		{
+			int start = _strFormat.IndexOf("{" + symFrac + ":");
+			if (start < 0) return -1;
+			int dot = _strFormat.IndexOf('.', start);
+			int end = _strFormat.IndexOf('}', start);
+			if (dot < 0 || end < dot) return -1;
+			return Math.Min(end - dot - 1, 15);
 		}
 
 		/// <summary>
