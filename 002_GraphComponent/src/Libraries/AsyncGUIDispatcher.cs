@@ -62,20 +62,23 @@ namespace Libraries
 
 		public void Dispose()
 		{
+			Queue<ExecObj> pending;
 			lock (this) {
 				if (_disposed) return;
 				_disposed = true;
 				_CleanUp();
-				while (_Queue.Count > 0) {
-					try {
-						ExecObj eo = _Queue.Dequeue();
-						// Pumps messages once so a pending call on this UI thread can run before
-						// EndInvoke waits for it.
-						if (!eo.AsyncRes.IsCompleted) Application.DoEvents();
-						_control.EndInvoke(eo.AsyncRes);
-					} catch (Exception) {
-						// ignore
-					}
+				pending = new Queue<ExecObj>(_Queue);
+				_Queue.Clear();
+			}
+			while (pending.Count > 0) {
+				try {
+					ExecObj eo = pending.Dequeue();
+					// Pumps messages once so a pending call on this UI thread can run before
+					// EndInvoke waits for it.
+					if (!eo.AsyncRes.IsCompleted) Application.DoEvents();
+					_control.EndInvoke(eo.AsyncRes);
+				} catch (Exception) {
+					// ignore
 				}
 			}
 		}
