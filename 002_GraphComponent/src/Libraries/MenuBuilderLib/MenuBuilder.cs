@@ -931,7 +931,7 @@ namespace Libraries.MenuBuilderLib
                 var counters = new int[3];
                 foreach (var item in _subItems)
                 {
-                    if (item != null)
+                    if (item != null && !(item is SeparatorItemInfo))
                     {
                         var state = item.InitCheckStateRecursive();
                         counters[(int)state]++;
@@ -973,7 +973,7 @@ namespace Libraries.MenuBuilderLib
                 // mixed. With a single child, the group simply copies that child.
                 if (newState != CheckState.Indeterminate && _subItems.Count > 1)
                     foreach (var item in _subItems)
-                        if (item != null && item.CheckState != newState)
+                        if (item != null && !(item is SeparatorItemInfo) && item.CheckState != newState)
                         {
                             newState = CheckState.Indeterminate;
                             break;
@@ -1011,7 +1011,7 @@ namespace Libraries.MenuBuilderLib
             menu.Visible = false;
             // Disposes every nested item depth first before clearing, because clearing a
             // collection alone does not dispose the items it held.
-            for (var i = 0; i < menu.Items.Count; i++)
+            for (var i = menu.Items.Count - 1; i >= 0; i--)
                 RecursiveDispose(menu.Items[i]);
             menu.Items.Clear();
             if (dispose)
@@ -1022,7 +1022,7 @@ namespace Libraries.MenuBuilderLib
             var container = menu as ToolStripDropDownItem;
             if (container!=null)
             {
-                for (var i = 0; i < container.DropDownItems.Count; i++)
+                for (var i = container.DropDownItems.Count - 1; i >= 0; i--)
                     RecursiveDispose(container.DropDownItems[i]);
                 container.DropDownItems.Clear();
             }
