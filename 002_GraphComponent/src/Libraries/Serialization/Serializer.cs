@@ -229,9 +229,14 @@ namespace Libraries.Serialization
             if (value != null)
             {
                 int dataLength = Encoding.UTF8.GetByteCount(value);
-                // Counted as four bytes, but BinaryWriter writes the string length as a 7-bit
-                // variable integer of 1 to 5 bytes, so "abc" is actually written as 1 + 1 + 3 = 5.
-                length += GetSize(dataLength);
+                // BinaryWriter writes the string length as a 7-bit variable integer of 1 to 5
+                // bytes, so "abc" is written as 1 + 1 + 3 = 5.
+                int prefixLength = 1;
+                for (uint rest = (uint)dataLength; rest >= 0x80; rest >>= 7)
+                {
+                    prefixLength++;
+                }
+                length += prefixLength;
                 length += dataLength;
             }
             return length;
@@ -280,7 +285,7 @@ namespace Libraries.Serialization
             {
                 dataLength += value.GetSize();
             }
-            return length + dataLength;
+            return value != null ? length + dataLength : dataLength;
         }
 
         #endregion
@@ -372,8 +377,13 @@ namespace Libraries.Serialization
         /// <param name="obj">ISerializer object.</param>
         public void Write(ISerializer obj)
         {
-            // Delegates to the object, which is expected to emit the same null flag and record
-            // that Deserialize reads.
+            // A null object is written as the null flag alone; any other object writes its own
+            // flag and record, as Deserialize reads them.
+            if (obj == null)
+            {
+                Write(true);
+                return;
+            }
             obj.Serialize(this);
         }
 
