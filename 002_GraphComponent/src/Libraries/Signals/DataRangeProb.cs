@@ -147,7 +147,7 @@ namespace Libraries.Signals
         /// </summary>
         public void ClearToDiscontinuity()
         {
-            MaxTime = MinTime = 0;
+            MaxTime = MinTime = double.NaN;
             MinSample = MaxSample = DataSample.Discontinuity;
             Summ = float.NaN;
             Cnt = 1;
@@ -201,18 +201,15 @@ namespace Libraries.Signals
                     MinSample.Value = sample.ValueMin;
                     MaxSample.Value = sample.ValueMax;
                     // A NaN MinTime means the time span is still unset; the span is taken from the
-                    // sample. Otherwise the span is kept, and the average is restarted from this
-                    // first real value.
+                    // sample. Otherwise the span is kept. In both cases the average is restarted
+                    // from this first real value.
                     if (double.IsNaN(MinTime))
                     {
                         MinTime = sample.Time;
                         MaxTime = sample.Time;
                     }
-                    else
-                    {
-                        Summ = sample.ValueAverage;
-                        Cnt = 1;
-                    }
+                    Summ = sample.ValueAverage;
+                    Cnt = 1;
                 }
                 else
                 {
@@ -259,11 +256,8 @@ namespace Libraries.Signals
                         MinTime = sample.Time;
                         MaxTime = sample.Time;
                     }
-                    else
-                    {
-                        Summ = sample.Value;
-                        Cnt = 1;
-                    }
+                    Summ = sample.Value;
+                    Cnt = 1;
                 }
                 else
                 {
