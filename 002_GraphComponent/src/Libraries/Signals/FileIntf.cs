@@ -225,11 +225,13 @@ namespace Libraries.Signals {
                         exInfo[1] = lenBytes[1];
                     }
                     
-                    _files[0].Write(exInfo.ToArray(), 0, exInfo.Count);
+                    // Version 0 data starts right after the fixed header, so it takes no extended data.
+                    if (_fileVersion != FileIntfFileVersion_0)
+                        _files[0].Write(exInfo.ToArray(), 0, exInfo.Count);
                     _files[0].Flush();
 
-                    // The header occupies a whole page, so data pages start at _pageSize.
-                    if (_files[0].Length < _pageSize) _files[0].SetLength(_pageSize);																
+                    // From version 1 on, the header occupies a whole page, so data pages start at _pageSize.
+                    if (_fileVersion != FileIntfFileVersion_0 && _files[0].Length < _pageSize) _files[0].SetLength(_pageSize);																
                     _LastStoredPtsCnt = pointsCnt;
                 } catch {
                     _files[0].Close();
