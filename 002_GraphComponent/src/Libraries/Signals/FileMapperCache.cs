@@ -564,7 +564,8 @@ namespace Libraries.Signals {
                 else if ( ForceWrite ) {
                     // The forced write runs outside the lock, and i moves on only after it, so the
                     // remaining elements are checked again under a fresh lock.
-                    ForceWriteLId.WriteCache();
+                    if ( !ForceWriteLId.WriteCache() )
+                        AddToWriteQueue(ForceWriteLId);
                     i++;
                 }
             }
