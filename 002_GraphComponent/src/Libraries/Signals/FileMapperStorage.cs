@@ -398,6 +398,7 @@ namespace Libraries.Signals
 			}
 			// Throws when there are no points at all, not just when the storage has Failed.
 			if (_pages.Count == 0 || _pointsCnt <= 0) throw new System.IO.FileLoadException();
+			if (!_AccessPage(_pages.Count - 1)) throw new System.IO.FileLoadException();
 			PageInFile pg = _pages[_pages.Count - 1].Value;
 			uint index = (uint)((_pointsCnt - 1) % _pointsPerPage);
 			return pg.GetPoint(index, _structSize);
@@ -460,7 +461,6 @@ namespace Libraries.Signals
 						if (_curMode != StorageModeEx.MemoryBased && !InplaceRestoreModeActivated)
 						{
 							if (_curMode == StorageModeEx.FileStored || _curMode == StorageModeEx.LastPageModified) _curMode = StorageModeEx.WriteQueueWaiting;
-							_delayedCmd = CachedCommands.StorePages;
 							// No write job is queued until MinPtsCountBeforeFirstStore points
 							// exist. Until then pages stay only in the cache.
 							if (MinPtsCountBeforeFirstStore <= _pointsCnt)
@@ -498,7 +498,7 @@ namespace Libraries.Signals
 				{
 					FileMapperCache.Inst.RemoveWriteableAttribute(new LinkedListNode<PageInFile>[] { _pages[_pages.Count - 1] });
 				}
-				for (int i = _pages.Count - 1; i > newLastPage; i--)
+				for (int i = _pages.Count - 1; i >= newLastPage; i--)
 				{
 					if (_pages[i] != null) FileMapperCache.Inst.RemoveFromCache(_pages[i]);
 				}
@@ -525,7 +525,7 @@ namespace Libraries.Signals
 
 				// The file's page count and point count are kept in step with the truncated memory
 				// state.
-				_fileIntf.Restore_SetPagesCount(_pages.Count, this.PointsCnt);
+				if (_fileIntf != null) _fileIntf.Restore_SetPagesCount(_pages.Count, this.PointsCnt);
 			}
 		}
 		public bool StoreFile(bool bSetReadonlyMode)
