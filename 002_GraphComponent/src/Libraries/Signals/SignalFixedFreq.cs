@@ -222,6 +222,7 @@ namespace Libraries.Signals {
                         double XAxis2PointsCoeffRes = xAxis.GetPixelWeight(0);
                         if (xAxis.GetPixelWeight(xAxis.Length - 1) != XAxis2PointsCoeffRes) {
                             Ok = false;
+                            FileMapperCache.Inst.UnlockPageUnload();
                             return true;
                         }
 
