@@ -285,6 +285,7 @@ namespace Libraries.Signals
                    if (xAxis.GetPixelWeight(xAxis.Length - 1) != pixelWeight)
                    {// axis is not stable
                       ret = false;
+                      FileMapperCache.Inst.UnlockPageUnload();
                       return true; // ошибки нет, но и данных нет
                    }
                    // точек на 1 пиксел * дробь точек
