@@ -646,11 +646,11 @@ namespace Libraries.Signals
                     return false;
 
                 long endPoint = fromPoint + count;
-                double fromTime = GetPointTime(fromPoint, true);
+                double fromTime = _GetMyLowIndexer().GetSample(fromPoint, true).Time;
                 double toTime = Double.PositiveInfinity;
                 // toTime remains +infinity when the range runs to the last stored point.
                 if (endPoint < PointsCnt)
-                    toTime = GetPointTime(endPoint, true);
+                    toTime = _GetMyLowIndexer().GetSample(endPoint, true).Time;
 
                 FuzzyPoint fromTimeFuzzy = new FuzzyPoint(fromTime);
                 FuzzyPoint toTimeFuzzy = new FuzzyPoint(toTime);
