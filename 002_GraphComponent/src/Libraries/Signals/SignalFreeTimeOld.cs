@@ -586,13 +586,13 @@ namespace Libraries.Signals
                 }
 
                 long resPointsCnt = fromPoint + count;
-                // timeBegin already includes XAxisAdditionalOffset through GetPointTime. When the
-                // range reaches the last point, the end is open.
-                double timeBegin = GetPointTime(fromPoint, true);
+                // Stored times, without XAxisAdditionalOffset, as the layer search expects. When
+                // the range reaches the last point, the end is open.
+                double timeBegin = _GetMyLowIndexer().GetSample(fromPoint, true).Time;
                 double timeEnd = double.PositiveInfinity;
                 if (resPointsCnt < PointsCnt)
                 {
-                    timeEnd = GetPointTime(resPointsCnt, true);
+                    timeEnd = _GetMyLowIndexer().GetSample(resPointsCnt, true).Time;
                 }
 
                 FuzzyPoint tmpPoint1 = new FuzzyPoint(timeBegin);
@@ -774,6 +774,7 @@ namespace Libraries.Signals
                     {
                         raisReadError |= !_fileReadFault;
                         _fileReadFault = true;
+                        FileMapperCache.Inst.UnlockPageUnload();
                         break;
                     }
                     FileMapperCache.Inst.UnlockPageUnload();
