@@ -839,7 +839,8 @@ namespace Libraries.Signals
                         byFileReadError |= !_fileReadFault;
                         _fileReadFault = true;
                         // Leaving the loop here skips the UnlockPageUnload below, so the
-                        // page-unload lock stays taken after a read fault.
+                        // page-unload lock is released before leaving.
+                        FileMapperCache.Inst.UnlockPageUnload();
                         break;
                     }
                     FileMapperCache.Inst.UnlockPageUnload();
