@@ -275,10 +275,15 @@ namespace Libraries.Signals
                     samples.Clear();
                     // The iterator is kept across chunks, so each later chunk goes on from where
                     // the previous one stopped.
-                    if (lastZnPoint == null)
-                        lastZnPoint = _storage.GetPointIterator(fromPoint);
                     DataRange point = new DataRange();
-                    bool bRes = lastZnPoint.GetCurPoint(ref point);
+                    bool bRes;
+                    if (lastZnPoint == null)
+                    {
+                        lastZnPoint = _storage.GetPointIterator(fromPoint);
+                        bRes = lastZnPoint.GetCurPoint(ref point);
+                    }
+                    else
+                        bRes = lastZnPoint.GetNextPoint(ref point);
                     // A failed read means the file is shorter than its point count says, and this
                     // is reported as a load error.
                     if (bRes == false) throw new System.IO.FileLoadException();
