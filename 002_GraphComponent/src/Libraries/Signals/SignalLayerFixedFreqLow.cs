@@ -142,9 +142,8 @@ namespace Libraries.Signals
             bool result = true;
             FileMapperStorage.PointerInFile pointIter = null;
             SignalLayerFixedFreq addTo = indexers[ThisIndexerIndex + 1];
-            // The list is not cleared between packets, so from the second packet on it also holds
-            // points already sent, while the packet start index still moves forward by the packet
-            // size.
+            // The list is cleared at the start of each packet, so each packet holds only its own
+            // points, matching the packet start index.
             for (long cnt = 0; cnt < pointsCnt; cnt += addPointsPacketSize)
             {
                 // Page unloading stays locked while the iterator walks mapped pages, and is always
@@ -154,15 +153,18 @@ namespace Libraries.Signals
                 {
                     // Читаем точки для добавления
                     int pktSize = (int)Math.Min(pointsCnt - cnt, addPointsPacketSize);
+                    points.Clear();
                     // The iterator is created once and carries on across packets, so reading stays
                     // sequential.
-                    if (pointIter == null)
+                    bool firstPacket = pointIter == null;
+                    if (firstPacket)
                         pointIter = _storage.GetPointIterator(fromPoint);
                     byte[] data;
-                    if (pointIter.GetCurPoint(out data) == false)
+                    if ((firstPacket ? pointIter.GetCurPoint(out data) : pointIter.GetNextPoint(out data)) == false)
                         throw new FileLoadException();
-                    // The first point of each packet is read from the current position and later
-                    // ones by advancing, so packet borders are neither skipped nor read twice.
+                    // The first packet starts at the current position and later packets advance
+                    // past the previous packet's last point, so packet borders are neither skipped
+                    // nor read twice.
                     points.Add(new DataSampleFix(data, 0));
                     for (int j = 1; j < pktSize; j++)
                     {
