@@ -234,10 +234,11 @@ namespace Libraries.Signals
                     if (pointInFile == null)
                         pointInFile = _storage.GetPointIterator(fromPoint);
 
+                    list.Clear();
                     DataRangeFixProb dataSample = new DataRangeFixProb();
                     // A point that cannot be read breaks the chain between layers, so reading
                     // stops with an exception instead of passing up partial data.
-                    if(!pointInFile.GetCurPoint(ref dataSample))
+                    if(!(packetFirstPoint == 0 ? pointInFile.GetCurPoint(ref dataSample) : pointInFile.GetNextPoint(ref dataSample)))
                         throw new FileLoadException();
                     list.Add(dataSample);
                     for (int i = 1; i < countInPacket; i++)
