@@ -140,10 +140,12 @@ namespace Libraries.Signals
                 int countInPacket = (int)Math.Min(pointsCnt - packetFirstPoint, 1000000);
                 try
                 {                    
+                    list.Clear();
+                    byte[] blob;
                     if (pointInFile == null)
                         pointInFile = _storage.GetPointIterator(fromPoint);
+                    else if (!pointInFile.GetNextPoint(out blob)) throw new FileLoadException();
                     
-                    byte[] blob;
                     if(!pointInFile.GetCurPoint(out blob)) throw new FileLoadException();
                     list.Add(new DataSampleFixProb(blob, 0));
                     for (int i = 1; i < countInPacket; i++)
