@@ -323,6 +323,8 @@ namespace Libraries.Signals
                     // Get source points
                     if (iterator == null)
                         iterator = _storage.GetPointIterator(fromPoint);
+                    else if (!iterator.MoveNext())
+                        throw new FileLoadException();
 
                     // Save first point from fixed range (by optimized algorithm we will not lock this point, so should save it)
                     byte[] bytes;
