@@ -224,13 +224,14 @@ namespace Libraries.Signals
                 try
                 {
                     samples.Clear();
-                    if (pi == null) pi = _storage.GetPointIterator(fromPoint);
+                    bool firstChunk = pi == null;
+                    if (firstChunk) pi = _storage.GetPointIterator(fromPoint);
                     byte[] buffer;
-                    if (!pi.GetCurPoint(out buffer))
+                    if (!(firstChunk ? pi.GetCurPoint(out buffer) : pi.GetNextPoint(out buffer)))
                         throw new FileLoadException();
                     samples.Add(new DataSampleProb(buffer));
-                    // Starts at 1 because the current point was already added above; a chunk's
-                    // first point is read with GetCurPoint and the rest with GetNextPoint.
+                    // Starts at 1 because the chunk's first point was already added above; only the
+                    // first chunk's first point is read with GetCurPoint, the rest with GetNextPoint.
                     for (int i = 1; i != len; i++)
                     {
                         if (!pi.GetNextPoint(out buffer)) throw new FileLoadException();
