@@ -47,30 +47,41 @@ namespace Generators.Controls.Value
             set
             {
                 var isMarked = false;
+                var isClamped = false;
                 // When a bound is not enforced, an out-of-range value is kept but shown in red.
                 if (value > Maximum)
                 {
                     if (CheckMaximum)
+                    {
                         value = _maximum;
+                        isClamped = true;
+                    }
                     else
                         isMarked = true;
                 }
                 if (value < Minimum)
                 {
                     if (CheckMinimum)
+                    {
                         value = _minimum;
+                        isClamped = true;
+                    }
                     else
                         isMarked = true;
                 }
 
                 TextBox.Foreground = isMarked ? _markedBrush : SystemColors.ControlTextBrush;
                 // ValueChanged fires only when the stored value actually changes; setting the same
-                // value again only recolors the text.
+                // value again only recolors the text, and rewrites it when it was clamped.
                 if (Math.Abs(_value - value) > double.Epsilon)
                 {
                     _value = value;
                     UpdateText();
                     OnValueChanged(EventArgs.Empty);
+                }
+                else if (isClamped)
+                {
+                    UpdateText();
                 }
             }
         }
@@ -144,6 +155,7 @@ namespace Generators.Controls.Value
                 this.Value = _formatProvider.ValueFromString(this.TextBox.Text);
             }
             catch (FormatException) { }
+            catch (OverflowException) { }
         }
 
         private void OnValueChanged(EventArgs args)
