@@ -103,11 +103,15 @@ namespace Generators.View
 					// The message is split after the "[string ...]:" chunk, and the line number is
 					// the text before the next colon, for example "3: unexpected symbol" gives
 					// line 3.
-					msg = Regex.Split(msg, @"\[string.*\]\:")[1];
-					var errorLineNumber = int.Parse(msg.Split(':')[0]);
-					_lineColorizer.Line = errorLineNumber;
-					// Adding it again is not guarded, but any text edit removes the colorizer.
-					TextEditor.TextArea.TextView.LineTransformers.Add(_lineColorizer);
+					var parts = Regex.Split(msg, @"\[string.*\]\:");
+					if (parts.Length > 1)
+					{
+						msg = parts[1];
+						var errorLineNumber = int.Parse(msg.Split(':')[0]);
+						_lineColorizer.Line = errorLineNumber;
+						// Adding it again is not guarded, but any text edit removes the colorizer.
+						TextEditor.TextArea.TextView.LineTransformers.Add(_lineColorizer);
+					}
 
 					MessageBox.Show(this, msg, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Warning);
 					return;
