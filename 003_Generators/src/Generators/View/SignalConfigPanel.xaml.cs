@@ -208,13 +208,13 @@ namespace Generators.View
             ValueUpDownFrequency.Minimum = minFreq;
             ValueUpDownFrequency.Maximum = _channel.ChannlInfo.MaxFreq;
             ValueUpDownFrequency.Value = _channel.Frequency;
-            ValueUpDownFrequency.ValueChanged += ValueUpDownFrequency_OnValueChanged;
+            if (_channel.ChannlInfo.IsFrequencySupport) ValueUpDownFrequency.ValueChanged += ValueUpDownFrequency_OnValueChanged;
             ValueUpDownPeriod.ValueChanged -= ValueUpDownPeriod_OnValueChanged;      
             // Limits swap under the reciprocal: the highest frequency gives the shortest period.
             ValueUpDownPeriod.Minimum = 1 / ValueUpDownFrequency.Maximum;
             ValueUpDownPeriod.Maximum = 1 / ValueUpDownFrequency.Minimum;
             ValueUpDownPeriod.Value = 1 / ValueUpDownFrequency.Value;
-            ValueUpDownPeriod.ValueChanged += ValueUpDownPeriod_OnValueChanged;
+            if (_channel.ChannlInfo.IsFrequencySupport) ValueUpDownPeriod.ValueChanged += ValueUpDownPeriod_OnValueChanged;
             
             var calData = _channel.Calibration.CalibrationData;
             ValueUpDownOffset.ValueChanged -= ValueUpDownOffset_OnValueChanged;
@@ -223,7 +223,7 @@ namespace Generators.View
             ValueUpDownOffset.Minimum = Math.Max(calData.minV, _channel.ChannlInfo.MinOffset);
             ValueUpDownOffset.Maximum = Math.Min(calData.maxV, _channel.ChannlInfo.MaxOffset);
             ValueUpDownOffset.Value = _channel.Offset;
-            ValueUpDownOffset.ValueChanged += ValueUpDownOffset_OnValueChanged;
+            if (_channel.ChannlInfo.IsOffsetSupport) ValueUpDownOffset.ValueChanged += ValueUpDownOffset_OnValueChanged;
 
             ValueUpDownPeakToPeak.ValueChanged -= ValueUpDownPeakToPeak_OnValueChanged;
             // The range is the gain times the amplitude span, e.g. gain 1 over -1..1 gives 2 Vpp.
@@ -232,7 +232,7 @@ namespace Generators.View
             ValueUpDownPeakToPeak.Minimum = _channel.ChannlInfo.MinGain *
                                             (_channel.ChannlInfo.MaxAmplitude - _channel.ChannlInfo.MinAmplitude);
             ValueUpDownPeakToPeak.Value = _channel.Amplitude;
-            ValueUpDownPeakToPeak.ValueChanged += ValueUpDownPeakToPeak_OnValueChanged;
+            if (_channel.ChannlInfo.IsAmplitudeSupport) ValueUpDownPeakToPeak.ValueChanged += ValueUpDownPeakToPeak_OnValueChanged;
         }
 
 		private void UpdateMaxMin()
