@@ -99,8 +99,16 @@ namespace Generators.View.SignalProviders
                     // Set before writing the other boxes so that their ValueChanged handlers do
                     // nothing and cannot start a second rebalance.
                     _controlsLocked = true;
-                    LengthBox.Value += Math.Floor(LengthBox.Value / sum * others);
-                    FallBox.Value += Math.Floor(FallBox.Value / sum * others);
+                    if (sum <= 0)
+                    {
+                        LengthBox.Value = 0;
+                        FallBox.Value = 0;
+                    }
+                    else
+                    {
+                        LengthBox.Value += Math.Floor(LengthBox.Value / sum * others);
+                        FallBox.Value += Math.Floor(FallBox.Value / sum * others);
+                    }
                     _controlsLocked = false;
                 }
 
@@ -137,12 +145,14 @@ namespace Generators.View.SignalProviders
         private void SetProviderSettings(ProviderSettings trapezium)
         {
             // The lock makes the three assignments write the values as given, without the 100
-            // percent rebalance between them. No share handler pushes them to the waveform here.
+            // percent rebalance between them. No share handler pushes them to the waveform, so
+            // they are given to it together afterwards.
             _controlsLocked = true;
             RaiseBox.Value = trapezium.Trapezium.raise *100;
             LengthBox.Value = trapezium.Trapezium.length * 100;
             FallBox.Value = trapezium.Trapezium.fall * 100;
             _controlsLocked = false;
+            _waveform.SetTrapezParams(GetTrapezium());
             // The inversion and phase setters raise their own handlers, which update the waveform
             // and fire ValueChanged.
             InvertCheckBox.IsChecked = trapezium.Inverted;
@@ -199,8 +209,16 @@ namespace Generators.View.SignalProviders
                 {
                     var sum = RaiseBox.Value + LengthBox.Value;
                     _controlsLocked = true;
-                    RaiseBox.Value += Math.Floor(RaiseBox.Value / sum * others);
-                    LengthBox.Value += Math.Floor(LengthBox.Value / sum * others);
+                    if (sum <= 0)
+                    {
+                        RaiseBox.Value = 0;
+                        LengthBox.Value = 0;
+                    }
+                    else
+                    {
+                        RaiseBox.Value += Math.Floor(RaiseBox.Value / sum * others);
+                        LengthBox.Value += Math.Floor(LengthBox.Value / sum * others);
+                    }
                     _controlsLocked = false;
                 }
 
