@@ -68,6 +68,7 @@ namespace Generators.View
                     DeviceInfoControl.Text = value.Name;
                     MainPanel.Visibility = Visibility.Visible;
                     _device.ConfigChanged += DeviceOnConfigChanged;
+                    Update();
                 }
             }
         }
