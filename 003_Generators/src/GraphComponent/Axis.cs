@@ -494,7 +494,7 @@ namespace GraphComponent
                 return;
             }
 
-            int position = graphs.BinarySearch(graph);
+            int position = graphs.FindIndex(item => ReferenceEquals(item, graph));
             if (position < 0)
             {
                 return;
@@ -1269,10 +1269,9 @@ namespace GraphComponent
                 // is treated as a decimal point after the suffix is cut off.
                 if (unitPrefixes[i].Length != 0 && text.EndsWith(unitPrefixes[i]))
                 {
-                    // The multiplier comes from the threshold table, not the factor table. These
-                    // match for every prefixed entry, and the plain entry is skipped by the length
-                    // test.
-                    factor = prefixThresholds[i];
+                    // The multiplier comes from the factor table, as in formatting, and the plain
+                    // entry is skipped by the length test.
+                    factor = prefixFactors[i];
                     text = text.Substring(0, text.Length - unitPrefixes[i].Length);
                     break;
                 }
