@@ -53,6 +53,7 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
         SelectableWrapperList sync = this;
         System.Threading.Monitor.Enter((object)sync);
         System.Collections.Generic.List<GraphWrapper> added, removed;
+        GraphWrapper prev, value;
         try {
             if (bin) {
                 throw new ObjectDisposedException(Messages.avx(1454620524));
@@ -78,11 +79,14 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
             // Walks backwards so that removing at i never shifts an index still to be visited.
             // Every item is detached, even ones that stay, because InsertSorted rejects an item
             // that still has an owner. Only items missing from the new list are disposed.
+            prev = bih;
             for (int i = big.Count; i-- > 0; )
             {
                 bool drop = !items.Contains(big[i]);
                 if (drop)
                     removed.Add(big[i]);
+                if (drop && big[i] == bih)
+                    bih = null;
                 DetachAt(i, drop);
             }
             // While set, Add, SetSelected and EnsureSelection raise no events. This method raises
@@ -96,11 +100,14 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
                 bii = false;
             }
             Renumber();
+            value = bih;
         } finally {
             System.Threading.Monitor.Exit((object)sync);
         }
         // Events are raised outside the lock so that handlers can call back into this list or wait
         // on other threads without deadlocking. Removals are reported before additions.
+        if (bil != null && prev != value)
+            bil(this, new SelectionChangedEventArgs(prev, value));
         if (bik != null)
             foreach (GraphComponent.GraphWrapper wr in removed)
                 bik(this, new WrapperEventArgs(wr));
@@ -537,7 +544,7 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
             // Otherwise IndexOf finds it, or returns -1 when the item is not in this list, and
             // then false is returned with no events.
             int i = item.cuk();
-            if (item.cuk() == -1 || this.big[i] != item)
+            if (i < 0 || i >= this.big.Count || this.big[i] != item)
                 i = big.IndexOf(item);    // Also checks if 'item' is a valid item in this collection.
             if (i < 0) return false;
             prev = bih;
