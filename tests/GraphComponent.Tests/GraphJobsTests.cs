@@ -40,6 +40,7 @@ namespace GraphComponent.Tests
 		{
 			var sorted = new SignalSimpleSorted();
 			sorted.AddSamples(Enumerable.Range(0, 100).Select(i => new DataSample(i * 0.01, (float)Math.Sin(i / 10.0))).ToList());
+			sorted.AddSamples(new List<DataSample>());
 			var prob = SignalFixedFreqProbVal.CreateNewSignalMemoryBased("p", "g");
 			prob.AddSamples(0, 0.01, Enumerable.Range(0, 100).Select(i => { float v = (float)Math.Cos(i / 10.0); return new DataSampleFixProb(v - .1f, v, v + .1f); }).ToList());
 			var plotters = new IPlotter[]
@@ -184,6 +185,10 @@ namespace GraphComponent.Tests
 				Assert.Equal(new[] { "= 20ms", "= 50ms", "= 120ms" }, list.Items.Cast<ListViewItem>().Select(i => i.Text));
 				Host.Click((CheckBox)form.Controls.Find("_chkRelative", true)[0]);
 				Assert.Equal(new[] { "= 20ms", "+ 30ms", "+ 70ms" }, list.Items.Cast<ListViewItem>().Select(i => i.Text));
+
+				// a cursor moved onto another stays where it was
+				Assert.False(tool.MoveCursor(0.05, 0.12));
+				Assert.Equal(new[] { 0.02, 0.05, 0.12 }, tool.Cursors);
 			}
 		}
 
@@ -243,6 +248,12 @@ namespace GraphComponent.Tests
 				Assert.Equal(strip.Items.IndexOf(graphs) + 1, strip.Items.IndexOf(extra));
 				h.Graph.ShowToolStrip = false;
 				Assert.False(strip.Visible);
+
+				// of two graphs with the same name the one asked for is removed
+				var first = h.Graph.AddGraph(new SimpleGraph(new PlotterY_t(h.Sine, new ThemePen(C1)), "twin", "V"), h.SineW.Axis);
+				var second = h.Graph.AddGraph(new SimpleGraph(new PlotterY_t(h.Sine, new ThemePen(C1)), "twin", "V"), h.SineW.Axis);
+				h.Graph.RemoveGraph(second);
+				Assert.Equal(new[] { h.SineW, first }, h.SineW.Axis.Graphs);
 			}
 		}
 
