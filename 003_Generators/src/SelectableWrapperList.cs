@@ -12,7 +12,7 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
     // Initializes a new instance of the <see cref="SelectableWrapperList"/> class.
     // </summary>
     public SelectableWrapperList() {
-        big = new System.Collections.Generic.List<GraphComponent.GraphWrapper>();
+        _items = new System.Collections.Generic.List<GraphComponent.GraphWrapper>();
     }
     // <summary>
     // Gets the <see cref="GraphWrapper"/> at the specified index.
@@ -22,7 +22,7 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
     // <exception cref="ArgumentOutOfRangeException"><paramref name="index"/> is less than zero or 
     // equal or greater than <see cref="Count"/>.</exception>
     public GraphComponent.GraphWrapper GetAt(int index) {
-        return big[index];
+        return _items[index];
     }
     // <summary>
     // Returns all items in this collection.
@@ -35,10 +35,10 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
         SelectableWrapperList sync = this;
         System.Threading.Monitor.Enter((object)sync);
         try {
-            if (bin) {
+            if (_disposed) {
                 throw new ObjectDisposedException(Messages.avx(1454620524));
             }
-            return new System.Collections.Generic.List<GraphComponent.GraphWrapper>(big);
+            return new System.Collections.Generic.List<GraphComponent.GraphWrapper>(_items);
         } finally {
             System.Threading.Monitor.Exit((object)sync);
         }
@@ -55,7 +55,7 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
         System.Collections.Generic.List<GraphWrapper> added, removed;
         GraphWrapper prev, value;
         try {
-            if (bin) {
+            if (_disposed) {
                 throw new ObjectDisposedException(Messages.avx(1454620524));
             }
             if (items == null) {
@@ -72,48 +72,48 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
             added =
                 new System.Collections.Generic.List<GraphWrapper>(items.Count);
             foreach (GraphWrapper wr in items)
-                if (!big.Contains(wr))
+                if (!_items.Contains(wr))
                     added.Add(wr);
             removed =
-                new System.Collections.Generic.List<GraphWrapper>(big.Count);
+                new System.Collections.Generic.List<GraphWrapper>(_items.Count);
             // Walks backwards so that removing at i never shifts an index still to be visited.
             // Every item is detached, even ones that stay, because InsertSorted rejects an item
             // that still has an owner. Only items missing from the new list are disposed.
-            prev = bih;
-            for (int i = big.Count; i-- > 0; )
+            prev = _activeItem;
+            for (int i = _items.Count; i-- > 0; )
             {
-                bool drop = !items.Contains(big[i]);
+                bool drop = !items.Contains(_items[i]);
                 if (drop)
-                    removed.Add(big[i]);
-                if (drop && big[i] == bih)
-                    bih = null;
+                    removed.Add(_items[i]);
+                if (drop && _items[i] == _activeItem)
+                    _activeItem = null;
                 DetachAt(i, drop);
             }
             // While set, Add, SetSelected and EnsureSelection raise no events. This method raises
             // the real added and removed events itself from the diff lists. The finally makes sure
             // the flag is cleared even if an Add throws.
-            bii = true;
+            _disableEvents = true;
             try {
                 for (int i = 0; i < items.Count; i++)
                     Add(items[i]);
             } finally {
-                bii = false;
+                _disableEvents = false;
             }
             Renumber();
-            value = bih;
+            value = _activeItem;
         } finally {
             System.Threading.Monitor.Exit((object)sync);
         }
         // Events are raised outside the lock so that handlers can call back into this list or wait
         // on other threads without deadlocking. Removals are reported before additions.
-        if (bil != null && prev != value)
-            bil(this, new SelectionChangedEventArgs(prev, value));
-        if (bik != null)
+        if (ActiveItemChanged != null && prev != value)
+            ActiveItemChanged(this, new SelectionChangedEventArgs(prev, value));
+        if (ItemRemoved != null)
             foreach (GraphComponent.GraphWrapper wr in removed)
-                bik(this, new WrapperEventArgs(wr));
-        if (bij != null)
+                ItemRemoved(this, new WrapperEventArgs(wr));
+        if (ItemAdded != null)
             foreach (GraphComponent.GraphWrapper wr in added)
-                bij(this, new WrapperEventArgs(wr));
+                ItemAdded(this, new WrapperEventArgs(wr));
     }
     // <summary>
     // Returns all visible items in this collection.
@@ -124,17 +124,17 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
         SelectableWrapperList sync = this;
         System.Threading.Monitor.Enter((object)sync);
         try {
-            if (bin) {
+            if (_disposed) {
                 throw new ObjectDisposedException(Messages.avx(1454620524));
             }
             // Gives selectable items visible indexes 0, 1, 2... in list order and every other item
             // -1. For example, selectable flags [yes, no, yes] give visible indexes 0, -1, 1.
-            List<GraphWrapper> list = new List<GraphWrapper>(big.Count);
+            List<GraphWrapper> list = new List<GraphWrapper>(_items.Count);
             int vis = -1;
-            foreach (GraphWrapper gw in big) {
-                bool ok = gw.cub();
-                gw.cgo(ok ? ++vis : -1);
-                if (ok) list.Add(gw);
+            foreach (GraphWrapper gw in _items) {
+                bool visible = gw.cub();
+                gw.cgo(visible ? ++vis : -1);
+                if (visible) list.Add(gw);
             }
             return list;
         } finally {
@@ -150,11 +150,11 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
         SelectableWrapperList sync = this;
         System.Threading.Monitor.Enter((object)sync);
         try {
-            if (bin) {
+            if (_disposed) {
                 throw new ObjectDisposedException(Messages.avx(1454620524));
             }
             int visItemCount = 0;
-            foreach (GraphWrapper gw in big) {
+            foreach (GraphWrapper gw in _items) {
                 if (gw.cub()) ++visItemCount;
             }
             return visItemCount;
@@ -174,7 +174,7 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
         try {
             // The predicate runs while the lock is held, so it must not wait on another thread
             // that uses this list.
-            return big.FindAll(match);
+            return _items.FindAll(match);
         } finally {
             System.Threading.Monitor.Exit((object)sync);
         }
@@ -184,7 +184,7 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
     // </summary>
     // <returns>The selected <see cref="GraphWrapper"/>, or null if there is none.</returns>
     public GraphComponent.GraphWrapper GetSelected() {
-        return bih;
+        return _activeItem;
     }
     // <summary>
     // Sets the selected <see cref="GraphWrapper"/>.
@@ -198,7 +198,7 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
         GraphWrapper prev, value;
         try {
             // Selecting the current item again does nothing and raises no event.
-            if (item == this.bih) return;
+            if (item == this._activeItem) return;
             if (item != null) {
                 if (item.cug() != this)
                     throw new ArgumentException(Messages.avx(1454620422), Messages.avx(1454607931));
@@ -206,18 +206,18 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
                     throw new ArgumentException(Messages.avx(1454620471), Messages.avx(1454607931));
                 // An item whose stored index lies outside the list clears the selection instead of
                 // being selected.
-                if (item.cuk() < 0 || item.cuk() >= this.big.Count)
+                if (item.cuk() < 0 || item.cuk() >= this._items.Count)
                     item = null;
             }
-            prev = this.bih;
-            this.bih = item;
-            value = this.bih;
+            prev = this._activeItem;
+            this._activeItem = item;
+            value = this._activeItem;
         } finally {
             System.Threading.Monitor.Exit((object)sync);
         }
         // Raised after the lock is released, and only when the selection really changed.
-        if (!this.bii && this.bil != null && prev != value) {
-            this.bil(this, new SelectionChangedEventArgs(prev, value));
+        if (!this._disableEvents && this.ActiveItemChanged != null && prev != value) {
+            this.ActiveItemChanged(this, new SelectionChangedEventArgs(prev, value));
         }
     }
 
@@ -232,11 +232,11 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
             // The monitor is reentrant, so calling a locking method here is allowed. This also
             // renumbers the visible indexes.
             List<GraphWrapper> list = this.RenumberAndGetSelectable();
-            if (this.bih != null) {
+            if (this._activeItem != null) {
                 // Moves the selection to the end. For example, [A, B, C] with B selected gives [A,
                 // C, B].
-                list.Remove(this.bih);
-                list.Add(this.bih);
+                list.Remove(this._activeItem);
+                list.Add(this._activeItem);
             }
             return list;
         } finally {
@@ -248,15 +248,15 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
     /// call Renumber afterwards or detach every item.
     /// </summary>
     private void DetachAt(int index, bool dispose) {
-        GraphComponent.GraphWrapper t = big[index];
-        big.RemoveAt(index);
+        GraphComponent.GraphWrapper wrapper = _items[index];
+        _items.RemoveAt(index);
         // The handler is unsubscribed so a detached item no longer forwards resize notifications
         // through this list.
-        t.cgl -= new GraphWrapper.WrapperResizedHandler(OnItemResized);
-        t.cgm((SelectableWrapperList)null);
-        t.cgn(-1);
-        t.cgo(-1);
-        if (dispose) t.Dispose();
+        wrapper.cgl -= new GraphWrapper.WrapperResizedHandler(OnItemResized);
+        wrapper.cgm((SelectableWrapperList)null);
+        wrapper.cgn(-1);
+        wrapper.cgo(-1);
+        if (dispose) wrapper.Dispose();
     }
     // <summary>
     // Selects the next visible item if the selection is empty or not visible.
@@ -267,17 +267,17 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
         System.Threading.Monitor.Enter((object)sync);
         GraphWrapper prev, value;
         try {
-            if (bin)
+            if (_disposed)
                 throw new ObjectDisposedException(Messages.avx(1454620524));
             // A selection that is still selectable is kept as is.
-            if (bih != null && bih.cub()) return;
-            prev = bih;
-            bih = FindNextSelectable();
-            value = bih;
+            if (_activeItem != null && _activeItem.cub()) return;
+            prev = _activeItem;
+            _activeItem = FindNextSelectable();
+            value = _activeItem;
         } finally {
             System.Threading.Monitor.Exit((object)sync);
         }
-        if (!bii && bil != null && prev != value) bil(this, new SelectionChangedEventArgs(prev, value));
+        if (!_disableEvents && ActiveItemChanged != null && prev != value) ActiveItemChanged(this, new SelectionChangedEventArgs(prev, value));
     }
 
     /// <summary>
@@ -286,28 +286,28 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
     /// </summary>
     private GraphComponent.GraphWrapper FindNextSelectable() {
         int startIndex = -1;
-        if (bih != null) {
-            startIndex = bih.cuk();
-            if (bih.cuh() != null && bih.cuh().ctq()) {
-                foreach (GraphWrapper gw in bih.cuh().ctg()) {
-                    if (gw.cub() && gw != bih) return gw;
+        if (_activeItem != null) {
+            startIndex = _activeItem.cuk();
+            if (_activeItem.cuh() != null && _activeItem.cuh().ctq()) {
+                foreach (GraphWrapper gw in _activeItem.cuh().ctg()) {
+                    if (gw.cub() && gw != _activeItem) return gw;
                 }
             }
         }
         // Scans forward from just after the current item and then wraps around. For example, with
         // 5 items and the selection at 2, it checks 3, 4, 0, 1. With no selection, the start is -1
         // and the scan covers the whole list. Returns null when nothing is selectable.
-        for (int i = startIndex + 1; i < big.Count; ++i) {
-            if (big[i].cub()) return big[i];
+        for (int i = startIndex + 1; i < _items.Count; ++i) {
+            if (_items[i].cub()) return _items[i];
         }
         for (int i = 0; i < startIndex; ++i) {
-            if (big[i].cub()) return big[i];
+            if (_items[i].cub()) return _items[i];
         }
         return null;
     }
     private void Renumber() {
         int index = -1, visIndex = -1;
-        foreach (GraphWrapper gw in big) {
+        foreach (GraphWrapper gw in _items) {
             // Newly inserted items have no owner yet. They get one here, after InsertSorted has
             // checked that they were unowned.
             if (gw.cug() == null) gw.cgm(this);
@@ -322,7 +322,7 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
     // Adds a handler to the event raised when an item is added to this collection.
     // </summary>
     public void AddItemAddedHandler(System.EventHandler<WrapperEventArgs> handler) {
-        bij += handler;
+        ItemAdded += handler;
     }
     // <summary>
     // Removes a handler from the event raised when a <see cref="GraphWrapper"/> is added to this
@@ -330,13 +330,13 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
     // </summary>
     // <param name="handler">The event handler to be removed.</param>
     public void RemoveItemAddedHandler(System.EventHandler<WrapperEventArgs> handler) {
-        bij -= handler;
+        ItemAdded -= handler;
     }
     // <summary>
     // Adds a handler to the event raised when a <see cref="GraphWrapper"/> is removed from this collection.
     // </summary>
     public void AddItemRemovedHandler(System.EventHandler<WrapperEventArgs> handler) {
-        bik += handler;
+        ItemRemoved += handler;
     }
     // <summary>
     // Removes a handler from the event raised when a <see cref="GraphWrapper"/> is removed from this 
@@ -344,13 +344,13 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
     // </summary>
     // <param name="handler">The event handler to be removed.</param>
     public void RemoveItemRemovedHandler(System.EventHandler<WrapperEventArgs> handler) {
-        bik -= handler;
+        ItemRemoved -= handler;
     }
     // <summary>
     // Adds a handler to the event raised when the selected item has changed.
     // </summary>
     public void AddSelectionChangedHandler(System.EventHandler<SelectionChangedEventArgs> handler) {
-        bil += handler;
+        ActiveItemChanged += handler;
     }
     // <summary>
     // Removes a handler from the event raised when the selected item has
@@ -358,13 +358,13 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
     // </summary>
     // <param name="handler">The event handler to be removed.</param>
     public void RemoveSelectionChangedHandler(System.EventHandler<SelectionChangedEventArgs> handler) {
-        bil -= handler;
+        ActiveItemChanged -= handler;
     }
     // <summary>
     // Adds a handler to the event raised when a <see cref="GraphWrapper"/>'s visible size has changed.
     // </summary>
     public void AddResizedHandler(GraphComponent.GraphWrapper.WrapperResizedHandler handler) {
-        bim += handler;
+        GraphImageModified += handler;
     }
     // <summary>
     // Removes a handler from the event raised when a <see cref="GraphWrapper"/>'s visible size has
@@ -372,13 +372,13 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
     // </summary>
     // <param name="handler">The event handler to be removed.</param>
     public void RemoveResizedHandler(GraphComponent.GraphWrapper.WrapperResizedHandler handler) {
-        bim -= handler;
+        GraphImageModified -= handler;
     }
     // <summary>
     // Passes an item's resize notification on to the registered handlers.
     // </summary>
     private void OnItemResized(GraphComponent.GraphWrapper item, System.Drawing.Size oldSize, System.Drawing.Size newSize) {
-        if (bim != null) bim(item, oldSize, newSize);
+        if (GraphImageModified != null) GraphImageModified(item, oldSize, newSize);
     }
 
     // <inheritdoc/>
@@ -387,7 +387,7 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
             SelectableWrapperList sync = this;
             System.Threading.Monitor.Enter((object)sync);
             try {
-                return big.Count; 
+                return _items.Count; 
             } finally {
                 System.Threading.Monitor.Exit((object)sync);
             }
@@ -404,7 +404,7 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
         // Checked before taking the lock. The sequence is enumerated twice, once to insert and
         // once to raise events, so it must give the same items both times.
         if (items == null) throw new ArgumentNullException(Messages.avx(1454605833));
-        bool ck = false;
+        bool activeChanged = false;
         SelectableWrapperList sync = this;
         System.Threading.Monitor.Enter((object)sync);
         try {
@@ -412,9 +412,9 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
                 InsertSorted(wr);
                 // The first selectable item added to a list with no selection becomes the
                 // selection.
-                if (bih == null && wr.cub()) {
-                    ck = true;
-                    bih = wr;
+                if (_activeItem == null && wr.cub()) {
+                    activeChanged = true;
+                    _activeItem = wr;
                 }
             }
             Renumber();
@@ -422,19 +422,19 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
             System.Threading.Monitor.Exit((object)sync);
         }
         // Inside ReplaceAll these events are suppressed, and ReplaceAll reports additions itself.
-        if (!bii) {
-            if (bij != null)
+        if (!_disableEvents) {
+            if (ItemAdded != null)
                 foreach (GraphWrapper wr in items)
-                    bij(this, new WrapperEventArgs(wr));
-            if (bil != null & ck)
-                bil(this, new SelectionChangedEventArgs(null, bih));
+                    ItemAdded(this, new WrapperEventArgs(wr));
+            if (ActiveItemChanged != null & activeChanged)
+                ActiveItemChanged(this, new SelectionChangedEventArgs(null, _activeItem));
         }
     }
     // <summary>
     // Inserts an item at its sorted position, after any items that compare equal to it.
     // </summary>
     private void InsertSorted(GraphComponent.GraphWrapper item) {
-        if (bin)
+        if (_disposed)
             throw new ObjectDisposedException(Messages.avx(1454620524));
         if (item == null)
             throw new ArgumentNullException(Messages.avx(1454605833));
@@ -446,33 +446,33 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
         // Uses GraphWrapper's default comparison, so the list must already be in that order. A
         // miss returns the complement of the insertion point. For example, inserting b into [a, c]
         // gives ~1, so i = 1.
-        int i = big.BinarySearch(item);
+        int i = _items.BinarySearch(item);
         if (i < 0) {
             i = ~i;
         } else {
-            while (i < big.Count && string.CompareOrdinal(big[i].cgp(), item.cgp()) == 0) ++i; 
+            while (i < _items.Count && string.CompareOrdinal(_items[i].cgp(), item.cgp()) == 0) ++i; 
         }
-        big.Insert(i, item);
+        _items.Insert(i, item);
         item.cgl += new GraphWrapper.WrapperResizedHandler(OnItemResized);
     }
     // <inheritdoc/>
     public void Add(GraphComponent.GraphWrapper item) {
-        bool ck = false;
+        bool activeChanged = false;
         SelectableWrapperList sync = this;
         System.Threading.Monitor.Enter((object)sync);
         try {
             InsertSorted(item);
-            if (bih == null && item.cub()) {
-                ck = true;
-                bih = item;
+            if (_activeItem == null && item.cub()) {
+                activeChanged = true;
+                _activeItem = item;
             }
             Renumber();
         } finally {
             System.Threading.Monitor.Exit((object)sync);
         }
-        if (!bii) {
-            if (bij != null) bij(this, new WrapperEventArgs(item));
-            if (bil != null & ck) bil(this, new SelectionChangedEventArgs(null, item));
+        if (!_disableEvents) {
+            if (ItemAdded != null) ItemAdded(this, new WrapperEventArgs(item));
+            if (ActiveItemChanged != null & activeChanged) ActiveItemChanged(this, new SelectionChangedEventArgs(null, item));
         }
     }
     // <inheritdoc/>
@@ -484,30 +484,30 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
         try {
             // Clearing a disposed list is silently ignored. Dispose relies on this by calling
             // Clear before it sets the flag.
-            if (bin) return;
-            prev = bih;
-            bih = null;
+            if (_disposed) return;
+            prev = _activeItem;
+            _activeItem = null;
             // The snapshot is taken before detaching so the removed items can be reported after
             // the lock is released.
             list = ToList();
-            int count = big.Count;
+            int count = _items.Count;
             while (count-- > 0) DetachAt(count, true);
         } finally {
             System.Threading.Monitor.Exit((object)sync);
         }
         // The selection change is reported before the removals.
-        if (bil != null && prev != null) bil(this, new SelectionChangedEventArgs(prev, null));
-        if (bik != null)
+        if (ActiveItemChanged != null && prev != null) ActiveItemChanged(this, new SelectionChangedEventArgs(prev, null));
+        if (ItemRemoved != null)
             foreach (GraphWrapper wr in list)
-                bik(this, new WrapperEventArgs(wr));
+                ItemRemoved(this, new WrapperEventArgs(wr));
     }
     // <inheritdoc/>
     public bool Contains(GraphComponent.GraphWrapper item) {
         SelectableWrapperList sync = this;
         System.Threading.Monitor.Enter((object)sync);
         try {
-            if (bin) return false;
-            return big.Contains(item);
+            if (_disposed) return false;
+            return _items.Contains(item);
         } finally {
             System.Threading.Monitor.Exit((object)sync);
         }
@@ -517,8 +517,8 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
         SelectableWrapperList sync = this;
         System.Threading.Monitor.Enter((object)sync);
         try {
-            if (bin) throw new ObjectDisposedException(Messages.avx(1454620524));
-            big.CopyTo(array, arrayIndex);
+            if (_disposed) throw new ObjectDisposedException(Messages.avx(1454620524));
+            _items.CopyTo(array, arrayIndex);
         } finally {
             System.Threading.Monitor.Exit((object)sync);
         }
@@ -538,31 +538,31 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
         System.Threading.Monitor.Enter((object)sync);
         GraphComponent.GraphWrapper prev, value;
         try {
-            if (bin) 
+            if (_disposed) 
                 throw new ObjectDisposedException(Messages.avx(1454620524));
             // Fast path: the stored index is trusted only if it still points to this item.
             // Otherwise IndexOf finds it, or returns -1 when the item is not in this list, and
             // then false is returned with no events.
             int i = item.cuk();
-            if (i < 0 || i >= this.big.Count || this.big[i] != item)
-                i = big.IndexOf(item);    // Also checks if 'item' is a valid item in this collection.
+            if (i < 0 || i >= this._items.Count || this._items[i] != item)
+                i = _items.IndexOf(item);    // Also checks if 'item' is a valid item in this collection.
             if (i < 0) return false;
-            prev = bih;
+            prev = _activeItem;
             // The next selection is chosen while the item is still in the list, because the search
             // starts from its index.
-            if (bih == item) bih = FindNextSelectable();
-            value = bih;
+            if (_activeItem == item) _activeItem = FindNextSelectable();
+            value = _activeItem;
             // Suppresses RemoveAt's own events so that this method raises each event exactly once,
             // after the lock is released.
-            bii = true;
+            _disableEvents = true;
             removed = RemoveAt(i, dispose);
-            bii = false;
+            _disableEvents = false;
         } finally {
             System.Threading.Monitor.Exit((object)sync);
         }
-        if (!bii) {
-            if (bil != null && prev != value) bil(this, new SelectionChangedEventArgs(prev, value));
-            if (bik != null) bik(this, new WrapperEventArgs(item));
+        if (!_disableEvents) {
+            if (ActiveItemChanged != null && prev != value) ActiveItemChanged(this, new SelectionChangedEventArgs(prev, value));
+            if (ItemRemoved != null) ItemRemoved(this, new WrapperEventArgs(item));
         }
         return removed;
     }
@@ -576,54 +576,54 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
         GraphComponent.GraphWrapper prev, value;
         try {
             // The range is checked before the disposed state.
-            if (index < 0 || index >= big.Count)
+            if (index < 0 || index >= _items.Count)
                 throw new System.ArgumentNullException(Messages.avx(1454605833));
-            if (bin) 
+            if (_disposed) 
                 throw new ObjectDisposedException(Messages.avx(1454620524));
-            prev = bih;
+            prev = _activeItem;
             // The replacement is chosen before detaching, while the index still refers to the
             // selected item.
-            if (bih == big[index]) bih = FindNextSelectable();
-            value = bih;
-            item = big[index];
+            if (_activeItem == _items[index]) _activeItem = FindNextSelectable();
+            value = _activeItem;
+            item = _items[index];
             DetachAt(index, dispose);
             this.Renumber();
         } finally {
             System.Threading.Monitor.Exit((object)sync);
         }
-        if (!bii) {
-            if (bil != null && prev != value) bil(this, new SelectionChangedEventArgs(prev, value));
-            if (bik != null) bik(this, new WrapperEventArgs(item));
+        if (!_disableEvents) {
+            if (ActiveItemChanged != null && prev != value) ActiveItemChanged(this, new SelectionChangedEventArgs(prev, value));
+            if (ItemRemoved != null) ItemRemoved(this, new WrapperEventArgs(item));
         }
         // Every path that does not throw removes an item, so this always returns true.
         return true;
     }
     // <inheritdoc/>
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() {
-        if (bin)
+        if (_disposed)
             throw new ObjectDisposedException(Messages.avx(1454620524));
-        return ((System.Collections.IEnumerable)big).GetEnumerator();
+        return ((System.Collections.IEnumerable)_items).GetEnumerator();
     }
     // <inheritdoc/>
     System.Collections.Generic.IEnumerator<GraphComponent.GraphWrapper> 
             System.Collections.Generic.IEnumerable<GraphComponent.GraphWrapper>.GetEnumerator() {
-        if (bin)
+        if (_disposed)
             throw new ObjectDisposedException(Messages.avx(1454620524));
-        return ((System.Collections.Generic.IEnumerable<GraphComponent.GraphWrapper>)big).GetEnumerator();
+        return ((System.Collections.Generic.IEnumerable<GraphComponent.GraphWrapper>)_items).GetEnumerator();
     }
     // <inheritdoc/>
     public void Dispose() {
         // The first check is a quick exit without locking. The second check, under the lock, makes
         // sure only one caller clears the list.
-        if (bin) return;
+        if (_disposed) return;
         SelectableWrapperList sync = this;
         System.Threading.Monitor.Enter((object)sync);
         try {
-            if (bin) return;
+            if (_disposed) return;
             // Must run before the flag is set, because Clear does nothing once the list is
             // disposed.
             Clear();
-            bin = true;
+            _disposed = true;
         } finally {
             System.Threading.Monitor.Exit((object)sync);
         }
@@ -632,6 +632,6 @@ internal sealed partial class SelectableWrapperList : System.Collections.Generic
     // Gets whether this instance has been disposed.
     // </summary>
     public bool IsDisposed() {
-        return bin;
+        return _disposed;
     }
 }
