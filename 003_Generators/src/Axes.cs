@@ -177,17 +177,17 @@ sealed class AxisCollection : IEnumerable<Axis>, ICollection<Axis>, IDisposable
 	/// </summary>
 	public void AddHandler(Axis.ChangeHandler handler)
 	{
-		Axis.ChangeHandler eh;
-		Axis.ChangeHandler eh0 = m_enabledstate_change;
+		Axis.ChangeHandler expected;
+		Axis.ChangeHandler current = m_enabledstate_change;
 		do
 		{
-			eh = eh0;
-			Axis.ChangeHandler eh1 = (Axis.ChangeHandler)Delegate.Combine(eh, handler);
+			expected = current;
+			Axis.ChangeHandler updated = (Axis.ChangeHandler)Delegate.Combine(expected, handler);
 			// The exchange succeeds only if no other thread swapped the delegate since it was
 			// read; otherwise the loop retries with the newer chain.
-			eh0 = System.Threading.Interlocked.CompareExchange(ref m_enabledstate_change, eh1, eh);
+			current = System.Threading.Interlocked.CompareExchange(ref m_enabledstate_change, updated, expected);
 		}
-		while (eh0 != eh);
+		while (current != expected);
 	}
 	/// <summary>
 	/// Removes the <see cref="Axis"/> enabled state change handler.
@@ -195,17 +195,17 @@ sealed class AxisCollection : IEnumerable<Axis>, ICollection<Axis>, IDisposable
 	/// <seealso cref="AddHandler"/>
 	public void RemoveHandler(Axis.ChangeHandler handler)
 	{
-		Axis.ChangeHandler eh;
-		Axis.ChangeHandler eh0 = m_enabledstate_change;
+		Axis.ChangeHandler expected;
+		Axis.ChangeHandler current = m_enabledstate_change;
 		do
 		{
-			eh = eh0;
-			Axis.ChangeHandler eh1 = (Axis.ChangeHandler)Delegate.Remove(eh, handler);
+			expected = current;
+			Axis.ChangeHandler updated = (Axis.ChangeHandler)Delegate.Remove(expected, handler);
 			// Same compare-and-swap retry as AddHandler, so concurrent add and remove calls never
 			// lose a handler.
-			eh0 = System.Threading.Interlocked.CompareExchange(ref m_enabledstate_change, eh1, eh);
+			current = System.Threading.Interlocked.CompareExchange(ref m_enabledstate_change, updated, expected);
 		}
-		while (eh0 != eh);
+		while (current != expected);
 	}
 	/// <summary>
 	/// Dispatches <see cref="Axis.EnabledStateChange"/> event.
