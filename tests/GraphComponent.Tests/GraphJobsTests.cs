@@ -289,6 +289,20 @@ namespace GraphComponent.Tests
 				using (var image = h.Graph.GetGraphAsImage(new Size(400, 300), h.Graph.Theme))
 					Assert.Equal(Color.White.ToArgb(), image.GetPixel(300, 100).ToArgb());
 			}
+			// a description equal to a cached one, changed after use, gets its own pen, brush and font
+			PenDescr pen = new PenDescr(C1), pen2 = new PenDescr(C1);
+			BrushDescr fill = new BrushDescr(C1), fill2 = new BrushDescr(C1);
+			FontDescr font = new FontDescr("Arial", 8, FontStyle.Regular), font2 = new FontDescr("Arial", 8, FontStyle.Regular);
+			using (var pens = new PenCache())
+			using (var brushes = new BrushCache())
+			using (var fonts = new FontCache())
+			{
+				pens.Get(pen); pens.Get(pen2); brushes.Get(fill); brushes.Get(fill2); fonts.Get(font); fonts.Get(font2);
+				pen2.Color = C2; fill2.Color = C2; font2.FontSize = 12;
+				Assert.Equal(C2, pens.Get(pen2).Color);
+				Assert.Equal(C2, ((SolidBrush)brushes.Get(fill2)).Color);
+				Assert.Equal(12, fonts.Get(font2).Size);
+			}
 		}
 
 		[Fact]

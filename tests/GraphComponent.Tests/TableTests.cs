@@ -60,6 +60,30 @@ namespace GraphComponent.Tests
 			return grid.EndEdit();
 		}
 
+		// answers the file dialog that open shows with the file's name
+		private static void AnswerFileDialog(Form owner, string file, string button, Action open)
+		{
+			using (var answer = new Timer { Interval = 100 })
+			{
+				answer.Tick += (s, a) =>
+				{
+					foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f != owner).ToList())
+					{
+						var name = f.Controls.OfType<ComboBox>().FirstOrDefault(c => c.Text == "");
+						if (name == null)
+						{
+							f.Close();
+							continue;
+						}
+						name.Text = file;
+						f.Controls.OfType<Button>().First(c => c.Text == button).PerformClick();
+					}
+				};
+				answer.Start();
+				open();
+			}
+		}
+
 		private static string Samples(SignalSimpleSorted s)
 		{
 			DataSample[] d = null;
@@ -86,9 +110,17 @@ namespace GraphComponent.Tests
 			using (var a = Host.Signal(i => 10 + i, 120, 1))
 			using (var form = new Form { Width = 600, Height = 400 })
 			{
-				var grid = Find<DataGridView>(Table(form, new DataSourceTableViewer(null, ""), a, b));
+				var table = Table(form, new DataSourceTableViewer(null, ""), a, b);
+				var grid = Find<DataGridView>(table);
 				form.Show();
 				Assert.True(Pump(grid, () => Cell(grid, 0, 4) == "2"));
+				// a last row less than half visible is dropped from the grid with its data
+				var visibleRows = typeof(TableViewerControl).GetMethod("GetVisibleRowsCount", BindingFlags.Instance | BindingFlags.NonPublic);
+				float visible = (float)visibleRows.Invoke(table, null);
+				form.Height += (int)Math.Round((0.25f - (visible - (int)visible)) * grid.Rows[0].Height);
+				visible = (float)visibleRows.Invoke(table, null);
+				Assert.True(Pump(grid, () => grid.RowCount == (int)visible));
+				Assert.NotEqual("", Cell(grid, 0, grid.RowCount - 1));
 				Assert.Equal(new[] { "t, s", "A, V", "B, V" }, grid.Columns.Cast<DataGridViewColumn>().Select(c => c.HeaderText));
 				Assert.Equal(new[] { "0|10|", "0.5||20", "1|11|", "1.5||21", "2|12|" },
 					Enumerable.Range(0, 5).Select(r => string.Join("|", Enumerable.Range(0, 3).Select(c => Cell(grid, c, r)))));
@@ -96,6 +128,10 @@ namespace GraphComponent.Tests
 				typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(grid, new object[] { new KeyEventArgs(Keys.End) });
 				Assert.True(Pump(grid, () => Cell(grid, 0, grid.RowCount - 1) == "119"));
 				Assert.Equal("129", Cell(grid, 1, grid.RowCount - 1));
+				// a second column under a sort key already used leaves the later keys to their columns
+				var columnB = table.FindColumn("2");
+				table.AddColumn(new ColumnConfig(a, "C", "V", "", Format, false, true, ColumnConfig.Interpolation.None), "1", false, false);
+				Assert.Same(columnB, table.FindColumn("2"));
 			}
 		}
 
@@ -153,32 +189,21 @@ namespace GraphComponent.Tests
 				// Import with a cell of B current, which Import hides first; one Undo takes it back
 				string file = Path.GetTempFileName();
 				File.WriteAllText(file, "t A B\r\n0 5 50\r\n1 6 60\r\n");
-				using (var answer = new Timer { Interval = 100 })
-				{
-					answer.Tick += (s, a) =>
-					{
-						foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f != e.Form).ToList())
-						{
-							var name = f.Controls.OfType<ComboBox>().FirstOrDefault(c => c.Text == "");
-							if (name == null)
-							{
-								f.Close();
-								continue;
-							}
-							name.Text = file;
-							f.Controls.OfType<Button>().First(c => c.Text == "Open").PerformClick();
-						}
-					};
-					e.Grid.CurrentCell = e.Grid[2, 1];
-					answer.Start();
-					((ToolStripButton)Host.Field(e.Control, "_tsbImport")).PerformClick();
-				}
+				e.Grid.CurrentCell = e.Grid[2, 1];
+				AnswerFileDialog(e.Form, file, "Open", ((ToolStripButton)Host.Field(e.Control, "_tsbImport")).PerformClick);
 				File.Delete(file);
 				e.Refresh();
 				Assert.Equal("0:5 1:6 | 0:50 1:60", e.State);
 				Assert.Equal(3, e.Grid.ColumnCount);
 				Assert.True(e.Undo.Undo());
 				Assert.Equal(after, e.State);
+				// Export of A with the first filter, tab-separated values
+				e.Refresh();
+				file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
+				e.Grid.CurrentCell = e.Grid[1, 1];
+				AnswerFileDialog(e.Form, file, "Save", ((ToolStripMenuItem)Host.Field(e.Table, "_tsmiExport")).PerformClick);
+				Assert.Equal("t\tA|1\t7.5|2\t3|5\t4", string.Join("|", File.ReadAllLines(file)));
+				File.Delete(file);
 				// the Signals menu, opened, holds the editor's bold font until the editor is disposed
 				((ToolStripDropDownButton)Host.Field(e.Control, "_menuSignals")).ShowDropDown();
 				e.Refresh();

@@ -255,9 +255,6 @@ namespace GraphComponent
             // Смещение ног строки
             row += GetCurrentRowCorrection(_upd);
 
-            // Изменить количество строк в таблице
-            int cnt = data.CachedLinesCnt;
-
             // Если последняя строка не видима, удалить её из счётчика:
             
             float rowPart = _upd.VisibleRowCount - (int)_upd.VisibleRowCount;
@@ -270,6 +267,9 @@ namespace GraphComponent
                 // И её нужно удалить. Передвинуть текущую строку.
                 data.RemoveLastRow(_upd.Columns);
             }
+
+            // Изменить количество строк в таблице
+            int cnt = data.CachedLinesCnt;
             
             // Results are published under the same lock ApplyData reads them with; the abort flag
             // is checked again inside so a cancelled load never overwrites data from a newer
@@ -1966,7 +1966,6 @@ namespace GraphComponent
             {
                 // Рассчитать индекс дополнительного элемента:
                 pos = ~pos;
-                _sortKeys.Insert(pos , sortKey);
             }
             else
             {
@@ -1974,6 +1973,7 @@ namespace GraphComponent
                 while ((pos < _sortKeys.Count) && (_sortKeys[pos] == sortKey))
                     pos++;
             }
+            _sortKeys.Insert(pos , sortKey);
             return pos;
         }
         /// <summary>
@@ -2293,7 +2293,7 @@ namespace GraphComponent
                 char[] separatorSymbol = {'\t', ';'};
                 // The separator follows the chosen filter: FilterIndex 1 gives a tab, 2 and above
                 // a semicolon.
-                char sep = separatorSymbol[Math.Min(Math.Max(dlg.FilterIndex, 0), separatorSymbol.Length - 1)];
+                char sep = separatorSymbol[Math.Min(Math.Max(dlg.FilterIndex - 1, 0), separatorSymbol.Length - 1)];
                 sb.Append("t").Append(sep).AppendLine(column.Name);
                 foreach (DataSample ds in points)
                     sb.AppendLine(String.Format(NumberFormatInfo.InvariantInfo, "{0}{1}{2}", ds.Time, sep, ds.Value));

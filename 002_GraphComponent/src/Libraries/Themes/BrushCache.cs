@@ -53,8 +53,8 @@ namespace Libraries.Themes
 				// CreateBrush locks the descriptor so it cannot change while used as a key.
 				found=dsc.CreateBrush();
 				_cache.Add(dsc,found);
+				dsc.Tag=found;
 			}
-			dsc.Tag=found;
 			return found;
 		}
 

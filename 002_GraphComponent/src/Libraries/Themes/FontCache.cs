@@ -56,11 +56,11 @@ namespace Libraries.Themes
 				// dictionary key.
 				found=dsc.CreateFont();
 				_cache.Add(dsc,found);
+				dsc.Tag=found;
 			}
 
-			// A second equal descriptor that missed its Tag gets the cached font here, without
-			// being locked itself.
-			dsc.Tag=found;
+			// A second equal descriptor gets the cached font here, but no Tag: it is not locked
+			// and may still change.
 			return found;
 		}
 

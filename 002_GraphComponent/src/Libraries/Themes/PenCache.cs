@@ -50,9 +50,9 @@ namespace Libraries.Themes
 				// CreatePen locks the key so its hash stays fixed while it is in the dictionary.
 				found=dsc.CreatePen();
 				_cache.Add(dsc,found);
+				dsc.Tag=found;
 			}
 
-			dsc.Tag=found;
 			return found;
 		}
 
